@@ -1,6 +1,5 @@
 using System;
 using UnityEngine;
-using Pritanor.Art;
 
 namespace Pritanor
 {

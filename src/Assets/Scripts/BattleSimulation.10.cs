@@ -1,5 +1,4 @@
 using UnityEngine;
-using Pritanor.Pvp;
 
 namespace Pritanor
 {

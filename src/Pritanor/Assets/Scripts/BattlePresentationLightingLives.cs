@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using UnityEngine;
-using Visuals;
 namespace Pritanor {
 public sealed partial class BattlePresentation {
     private void DrawBossTelegraphs(BattleSimulation battle, CanyonTerrain map, float elapsed) {

@@ -1,8 +1,5 @@
-// Stand-in for the Unity packages whose namespaces the game's files open: the scene manager, event system,
-// collections, transport and the Unity Gaming Services that the online code signs in through.
+// Stand-in for the Unity packages whose namespaces the game's files open without calling into them:
+// the scene manager, the event system and collections.
 namespace UnityEngine.SceneManagement { public static class SceneManager { } }
 namespace UnityEngine.EventSystems { public class EventSystem : UnityEngine.MonoBehaviour { } }
 namespace Unity.Collections { public enum Allocator { Invalid, None, Temp, TempJob, Persistent } }
-namespace Unity.Networking.Transport { public struct NetworkEndpoint { } }
-namespace Unity.Services.Core { public static class UnityServices { } }
-namespace Unity.Services.Authentication { public static class AuthenticationService { } }

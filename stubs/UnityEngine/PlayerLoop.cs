@@ -18,6 +18,16 @@ namespace UnityEngine
 
         public static bool QuitRequested { get; internal set; }
 
+        // Like Unity's, awaits that start on the main thread continue there, at the next frame.
+        sealed class MainThreadContext : System.Threading.SynchronizationContext
+        {
+            internal readonly System.Collections.Concurrent.ConcurrentQueue<(System.Threading.SendOrPostCallback, object)> Posted =
+                new System.Collections.Concurrent.ConcurrentQueue<(System.Threading.SendOrPostCallback, object)>();
+            public override void Post(System.Threading.SendOrPostCallback d, object state) => Posted.Enqueue((d, state));
+            public override System.Threading.SynchronizationContext CreateCopy() => this;
+        }
+        static readonly MainThreadContext mainThread = new MainThreadContext();
+
         // Runs the [RuntimeInitializeOnLoadMethod] methods of an assembly whose load type is one of those given.
         public static void RunInitializers(Assembly assembly, params RuntimeInitializeLoadType[] loadTypes)
         {
@@ -31,6 +41,7 @@ namespace UnityEngine
         // Boots like Unity's player: initializers before the scene, the scene's objects, then those after it.
         public static void Boot(Assembly assembly, Action loadScene)
         {
+            System.Threading.SynchronizationContext.SetSynchronizationContext(mainThread);
             RunInitializers(assembly, RuntimeInitializeLoadType.SubsystemRegistration, RuntimeInitializeLoadType.AfterAssembliesLoaded,
                 RuntimeInitializeLoadType.BeforeSplashScreen, RuntimeInitializeLoadType.BeforeSceneLoad);
             loadScene();
@@ -43,6 +54,11 @@ namespace UnityEngine
             double now = clock.Elapsed.TotalSeconds;
             Time.Advance(step ?? (float)Math.Min(now - lastFrameAt, 0.1), now);
             lastFrameAt = now;
+            System.Threading.SynchronizationContext.SetSynchronizationContext(mainThread);
+            for (int pending = mainThread.Posted.Count; pending > 0 && mainThread.Posted.TryDequeue(out var work); pending--)
+            {
+                try { work.Item1(work.Item2); } catch (Exception e) { Debug.LogException(e); }
+            }
             Input.BeginFrame();
             foreach (MonoBehaviour b in Live()) if (!b.started && b.isActiveAndEnabled) { b.started = true; Send(b, "Start"); }
             foreach (MonoBehaviour b in Live()) if (b.started && b.isActiveAndEnabled) Send(b, "Update");

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using Unity.Collections;
-using Unity.Networking.Transport;
 
 namespace Pritanor
 {

@@ -29,18 +29,17 @@ namespace UnityEngine
         public static double timeAsDouble { get; private set; }
         public static float unscaledTime => (float)unscaledTimeAsDouble;
         public static double unscaledTimeAsDouble { get; private set; }
-        public static float timeScale { get; set; } = 1f;
         public static float realtimeSinceStartup => (float)real.Elapsed.TotalSeconds;
         public static double realtimeSinceStartupAsDouble => real.Elapsed.TotalSeconds;
         internal static void Advance(float step, double now)
         {
             frameCount++;
             unscaledDeltaTime = step;
-            deltaTime = step * timeScale;
+            deltaTime = step;
             unscaledTimeAsDouble += step;
             timeAsDouble += deltaTime;
         }
-        internal static void Reset() { frameCount = 0; deltaTime = unscaledDeltaTime = 0; timeAsDouble = unscaledTimeAsDouble = 0; timeScale = 1f; }
+        internal static void Reset() { frameCount = 0; deltaTime = unscaledDeltaTime = 0; timeAsDouble = unscaledTimeAsDouble = 0; }
     }
 
     public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
@@ -72,7 +71,6 @@ namespace UnityEngine
         public static int targetFrameRate { get; set; } = -1;
         public static string unityVersion => "6000.0";
         public static string cloudProjectId => "";
-        public static string persistentDataPath => PlayerPrefs.Folder;
         public static event Action quitting;
         public static event Action<bool> focusChanged;
         public static void Quit() => PlayerLoop.QuitRequested = true;
@@ -109,7 +107,6 @@ namespace UnityEngine
 
         public static bool GetKey(KeyCode key) => held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => up.Contains(key);
         public static bool GetMouseButton(int button) => held.Contains(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => down.Contains(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonUp(int button) => up.Contains(KeyCode.Mouse0 + button);
@@ -120,12 +117,6 @@ namespace UnityEngine
         {
             steps.Enqueue(() => { MoveTo(x, y); if (modifier != KeyCode.None) Press(modifier, '\0', false); Press(KeyCode.Mouse0 + button, '\0', true); });
             steps.Enqueue(() => { Release(KeyCode.Mouse0 + button, true); if (modifier != KeyCode.None) Release(modifier, false); });
-        }
-        public static void QueueDrag(float fromX, float fromY, float toX, float toY)
-        {
-            steps.Enqueue(() => { MoveTo(fromX, fromY); Press(KeyCode.Mouse0, '\0', true); });
-            for (int i = 1; i <= 4; i++) { float t = i / 4f; steps.Enqueue(() => MoveTo(fromX + (toX - fromX) * t, fromY + (toY - fromY) * t)); }
-            steps.Enqueue(() => Release(KeyCode.Mouse0, true));
         }
         public static void QueueKey(KeyCode key)
         {
@@ -139,7 +130,7 @@ namespace UnityEngine
         static void Press(KeyCode key, char c, bool mouse)
         {
             held.Add(key); down.Add(key);
-            events.Add(mouse ? new Event { type = EventType.MouseDown, button = key - KeyCode.Mouse0, clickCount = 1 } : new Event { type = EventType.KeyDown, keyCode = key, character = c });
+            events.Add(mouse ? new Event { type = EventType.MouseDown, button = key - KeyCode.Mouse0 } : new Event { type = EventType.KeyDown, keyCode = key, character = c });
         }
         static void Release(KeyCode key, bool mouse)
         {

@@ -36,18 +36,14 @@ namespace UnityEngine
 
         public static void SetInt(string key, int value) => Values[key] = value.ToString(CultureInfo.InvariantCulture);
         public static void SetFloat(string key, float value) => Values[key] = value.ToString("R", CultureInfo.InvariantCulture);
-        public static void SetString(string key, string value) => Values[key] = value ?? "";
         public static int GetInt(string key, int fallback = 0) => Values.TryGetValue(key, out string v) && int.TryParse(v, NumberStyles.Integer, CultureInfo.InvariantCulture, out int i) ? i : fallback;
         public static float GetFloat(string key, float fallback = 0f) => Values.TryGetValue(key, out string v) && float.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out float f) ? f : fallback;
         public static string GetString(string key, string fallback = "") => Values.TryGetValue(key, out string v) ? v : fallback;
-        public static bool HasKey(string key) => Values.ContainsKey(key);
-        public static void DeleteKey(string key) => Values.Remove(key);
         public static void Save()
         {
             Directory.CreateDirectory(Folder);
             File.WriteAllLines(FilePath, Values.Select(p => Escape(p.Key) + "\t" + Escape(p.Value)));
         }
-        internal static void Forget() => values = null;
     }
 
     public static class JsonUtility
@@ -66,7 +62,6 @@ namespace UnityEngine
         public static T FromJson<T>(string json) => (T)FromJson(json, typeof(T));
         public static object FromJson(string json, Type type) =>
             string.IsNullOrEmpty(json) ? null : JsonConvert.DeserializeObject(json, type, settings);
-        public static void FromJsonOverwrite(string json, object target) => JsonConvert.PopulateObject(json, target, settings);
 
         // Unity's rules: public or [SerializeField] fields (not static, readonly or [NonSerialized]) of serializable
         // types; no properties or dictionaries; a null string, list or nested object is written as an empty one.

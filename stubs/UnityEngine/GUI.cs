@@ -21,14 +21,9 @@ namespace UnityEngine
         public static Event current { get => current0; internal set => current0 = value ?? new Event { type = EventType.Layout }; }
         public EventType type { get; set; }
         public int button { get; set; }
-        public int clickCount { get; set; }
         public KeyCode keyCode { get; set; }
         public char character { get; set; }
-        public bool alt => Input.GetKey(KeyCode.LeftAlt) || Input.GetKey(KeyCode.RightAlt);
-        public bool shift => Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift);
         public Vector2 mousePosition { get => GUI.ToGui(new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y)); set { } }
-        public bool isMouse => type == EventType.MouseDown || type == EventType.MouseUp || type == EventType.MouseDrag || type == EventType.MouseMove;
-        public bool isKey => type == EventType.KeyDown || type == EventType.KeyUp;
         public void Use() => type = EventType.Used;
     }
 
@@ -59,7 +54,7 @@ namespace UnityEngine
         public static GUIStyle none => new GUIStyle();
         public GUIStyleState normal = new GUIStyleState(), hover = new GUIStyleState(), active = new GUIStyleState(), focused = new GUIStyleState();
         public GUIStyleState onNormal = new GUIStyleState(), onHover = new GUIStyleState(), onActive = new GUIStyleState(), onFocused = new GUIStyleState();
-        public RectOffset border = new RectOffset(), margin = new RectOffset(), padding = new RectOffset(), overflow = new RectOffset();
+        public RectOffset border = new RectOffset(), margin = new RectOffset(), padding = new RectOffset();
         public Font font;
         public int fontSize;
         public FontStyle fontStyle;
@@ -68,7 +63,6 @@ namespace UnityEngine
         public bool wordWrap, richText;
         public float fixedWidth, fixedHeight;
         public Vector2 contentOffset;
-        public string name = "";
 
         public GUIStyle() { }
         public GUIStyle(GUIStyle other)
@@ -76,10 +70,10 @@ namespace UnityEngine
             if (other == null) return;
             normal = Copy(other.normal); hover = Copy(other.hover); active = Copy(other.active); focused = Copy(other.focused);
             onNormal = Copy(other.onNormal); onHover = Copy(other.onHover); onActive = Copy(other.onActive); onFocused = Copy(other.onFocused);
-            border = Copy(other.border); margin = Copy(other.margin); padding = Copy(other.padding); overflow = Copy(other.overflow);
+            border = Copy(other.border); margin = Copy(other.margin); padding = Copy(other.padding);
             font = other.font; fontSize = other.fontSize; fontStyle = other.fontStyle; alignment = other.alignment; clipping = other.clipping;
             wordWrap = other.wordWrap; richText = other.richText; fixedWidth = other.fixedWidth; fixedHeight = other.fixedHeight;
-            contentOffset = other.contentOffset; name = other.name;
+            contentOffset = other.contentOffset;
         }
         static GUIStyleState Copy(GUIStyleState s) => new GUIStyleState { textColor = s.textColor, background = s.background };
         static RectOffset Copy(RectOffset o) => new RectOffset(o.left, o.right, o.top, o.bottom);
@@ -128,7 +122,6 @@ namespace UnityEngine
     public sealed class GUISkin : ScriptableObject
     {
         public GUIStyle label = new GUIStyle { wordWrap = true }, button = new GUIStyle { alignment = TextAnchor.MiddleCenter };
-        public GUIStyle box = new GUIStyle(), textField = new GUIStyle(), horizontalSlider = new GUIStyle(), horizontalSliderThumb = new GUIStyle();
         public GUISettings settings = new GUISettings();
     }
 
@@ -155,11 +148,7 @@ namespace UnityEngine
         static bool textFieldClaimed;
 
         public static Color color { get; set; } = Color.white;
-        public static Color backgroundColor { get; set; } = Color.white;
-        public static Color contentColor { get; set; } = Color.white;
         public static bool enabled { get; set; } = true;
-        public static bool changed { get; set; }
-        public static int depth { get; set; }
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
         public static GUISkin skin { get; } = new GUISkin();
 
@@ -218,7 +207,6 @@ namespace UnityEngine
         public static void Label(Rect position, string text) => Label(position, text, skin.label);
         public static void Label(Rect position, string text, GUIStyle style) { ControlId(); Record(position, text, style); }
         public static void Label(Rect position, GUIContent content, GUIStyle style) => Label(position, content?.text, style);
-        public static void Box(Rect position, string text) => Label(position, text, skin.box);
         public static void DrawTexture(Rect position, Texture image) { }
         public static void DrawTexture(Rect position, Texture image, ScaleMode mode) { }
         public static void DrawTexture(Rect position, Texture image, ScaleMode mode, bool alphaBlend) { }
@@ -235,7 +223,7 @@ namespace UnityEngine
             else if (e.type == EventType.MouseUp && GUIUtility.hotControl == id)
             {
                 GUIUtility.hotControl = 0; e.Use();
-                if (Inside(position)) { changed = true; return true; }
+                return Inside(position);
             }
             return false;
         }
@@ -253,7 +241,7 @@ namespace UnityEngine
                 if (e.keyCode == KeyCode.Backspace && text.Length > 0) text = text.Substring(0, text.Length - 1);
                 else if (e.character >= ' ' && (maxLength <= 0 || text.Length < maxLength)) text += e.character;
                 else return text;
-                changed = true; e.Use();
+                e.Use();
             }
             return text;
         }
@@ -271,7 +259,7 @@ namespace UnityEngine
                 float t = Mathf.Clamp01((e.mousePosition.x - position.x) / Mathf.Max(1f, position.width));
                 value = Mathf.Lerp(leftValue, rightValue, t);
                 if (e.type == EventType.MouseUp) GUIUtility.hotControl = 0;
-                changed = true; e.Use();
+                e.Use();
             }
             return value;
         }

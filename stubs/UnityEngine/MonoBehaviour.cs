@@ -17,10 +17,7 @@ namespace UnityEngine
             c.Step(false);
             return c;
         }
-        public void StopCoroutine(Coroutine c) { if (c != null) { c.Done = true; coroutines.Remove(c); } }
         public void StopAllCoroutines() { foreach (Coroutine c in coroutines) c.Done = true; coroutines.Clear(); }
-
-        public static void print(object message) => Debug.Log(message);
     }
 
     public class ScriptableObject : Object
@@ -36,7 +33,6 @@ namespace UnityEngine
 
     public class YieldInstruction { }
     public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForSeconds : YieldInstruction { internal readonly float Seconds; public WaitForSeconds(float seconds) { Seconds = seconds; } }
     public class WaitForSecondsRealtime : YieldInstruction { internal readonly float Seconds; public WaitForSecondsRealtime(float time) { Seconds = time; } }
 
     public sealed class Coroutine : YieldInstruction
@@ -56,7 +52,7 @@ namespace UnityEngine
             if (Done) return;
             if (waitingFor is WaitForEndOfFrame != endOfFrame && waitingFor != null) return;
             if (waitingFor is Coroutine inner && !inner.Done) return;
-            if ((waitingFor is WaitForSeconds ? Time.timeAsDouble : Time.realtimeSinceStartupAsDouble) < resumeAt) return;
+            if (Time.realtimeSinceStartupAsDouble < resumeAt) return;
             if (waitingFor == null && endOfFrame) return;
             if (!endOfFrame && waitingFor == null && steppedFrame == Time.frameCount) return;
             steppedFrame = Time.frameCount;
@@ -70,8 +66,7 @@ namespace UnityEngine
                 object current = stack.Peek().Current;
                 if (current is IEnumerator nested) { stack.Push(nested); continue; }
                 waitingFor = current;
-                if (current is WaitForSeconds s) { resumeAt = Time.timeAsDouble + s.Seconds; }
-                else if (current is WaitForSecondsRealtime r) { resumeAt = Time.realtimeSinceStartupAsDouble + r.Seconds; }
+                if (current is WaitForSecondsRealtime r) { resumeAt = Time.realtimeSinceStartupAsDouble + r.Seconds; }
                 if (current is Coroutine c && c.Done) { waitingFor = null; continue; }
                 return;
             }

@@ -20,7 +20,6 @@ namespace UnityEngine
     public abstract class Collider : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isTrigger { get; set; }
         // Intersection in the collider's local space; t is the local ray parameter.
         internal abstract bool Intersect(Vector3 origin, Vector3 direction, float maxT, out float t, out Vector3 normal);
     }
@@ -53,7 +52,6 @@ namespace UnityEngine
     public sealed class MeshCollider : Collider
     {
         public Mesh sharedMesh { get; set; }
-        public bool convex { get; set; }
 
         // Triangles binned on a grid over the mesh's local x/z extent, so long thin queries test few triangles.
         sealed class Shape
@@ -150,7 +148,7 @@ namespace UnityEngine
                 if (!g.activeInHierarchy || ((1 << g.layer) & layerMask) == 0) continue;
                 foreach (Collider c in g.GetComponents<Collider>())
                 {
-                    if (!c.enabled || c.isTrigger && queryTriggerInteraction == QueryTriggerInteraction.Ignore) continue;
+                    if (!c.enabled) continue;
                     Matrix4x4 toLocal = g.transform.worldToLocalMatrix, toWorld = g.transform.localToWorldMatrix;
                     Vector3 lo = toLocal.MultiplyPoint3x4(origin), ld = toLocal.MultiplyVector(direction);
                     float scale = ld.magnitude;
@@ -166,15 +164,6 @@ namespace UnityEngine
             int count = Math.Min(hits.Count, results.Length);
             for (int i = 0; i < count; i++) results[i] = hits[i];
             return count;
-        }
-
-        public static bool Raycast(Ray ray, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int layerMask = ~0)
-        {
-            var all = new RaycastHit[256];
-            int count = RaycastNonAlloc(ray, all, maxDistance, layerMask);
-            hit = default;
-            for (int i = 0; i < count; i++) if (i == 0 || all[i].distance < hit.distance) hit = all[i];
-            return count > 0;
         }
     }
 }

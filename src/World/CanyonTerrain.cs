@@ -188,7 +188,7 @@ namespace Pritanor
                 g[material].Tri(c0, p + Vector3.up * height, c1);
             }
         }
-        static void Ring(Batch b, Vector3 p, float outer, float inner, int sides)
+        static void Ring(Batch b, Vector3 p, float outer, float inner, int sides = 36)
         {
             for (int i = 0; i < sides; i++)
             {

@@ -5,40 +5,16 @@ using System.Diagnostics;
 namespace UnityEngine
 {
     public enum AudioDataLoadState { Unloaded = 0, Loading = 1, Loaded = 2, Failed = 3 }
-    public enum AudioClipLoadType { DecompressOnLoad = 0, CompressedInMemory = 1, Streaming = 2 }
-    public enum AudioRolloffMode { Logarithmic = 0, Linear = 1, Custom = 2 }
-    public enum AudioVelocityUpdateMode { Auto = 0, Fixed = 1, Dynamic = 2 }
-    public enum AudioSpeakerMode { Mono = 1, Stereo = 2, Quad = 3, Surround = 4, Mode5point1 = 5, Mode7point1 = 6, Prologic = 7 }
-
-    public struct AudioConfiguration
-    {
-        public AudioSpeakerMode speakerMode;
-        public int dspBufferSize;
-        public int sampleRate;
-        public int numRealVoices;
-        public int numVirtualVoices;
-    }
 
     public sealed class AudioSettings
     {
         static readonly Stopwatch clock = Stopwatch.StartNew();
-        static AudioConfiguration config = new AudioConfiguration { speakerMode = AudioSpeakerMode.Stereo, dspBufferSize = 1024, sampleRate = 48000, numRealVoices = 32, numVirtualVoices = 512 };
         public static double dspTime => clock.Elapsed.TotalSeconds;
-        public static int outputSampleRate { get => config.sampleRate; set => config.sampleRate = value; }
-        public static AudioSpeakerMode speakerMode { get => config.speakerMode; set => config.speakerMode = value; }
-        public static AudioSpeakerMode driverCapabilities => AudioSpeakerMode.Stereo;
-        public static AudioConfiguration GetConfiguration() => config;
-        public static bool Reset(AudioConfiguration configuration) { config = configuration; return true; }
-        public static void GetDSPBufferSize(out int bufferLength, out int numBuffers) { bufferLength = config.dspBufferSize; numBuffers = 4; }
-        public delegate void AudioConfigurationChangeHandler(bool deviceWasChanged);
-        public static event AudioConfigurationChangeHandler OnAudioConfigurationChanged;
     }
 
     public sealed class AudioClip : Object
     {
         float[] data = new float[0];
-        public delegate void PCMReaderCallback(float[] data);
-        public delegate void PCMSetPositionCallback(int position);
 
         // Made by asset loading when only the file's existence is known: one frame of silence keeps length/position math finite.
         AudioClip() { samples = 1; channels = 1; frequency = 44100; data = new float[1]; }
@@ -48,22 +24,14 @@ namespace UnityEngine
         public int frequency { get; private set; }
         public float length => frequency > 0 ? (float)samples / frequency : 0f;
         public AudioDataLoadState loadState { get; private set; } = AudioDataLoadState.Loaded;
-        public AudioClipLoadType loadType => AudioClipLoadType.DecompressOnLoad;
-        public bool preloadAudioData => true;
-        public bool loadInBackground => false;
-        public bool ambisonic => false;
 
-        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) => Create(name, lengthSamples, channels, frequency, stream, null, null);
-        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream, PCMReaderCallback pcmreadercallback) => Create(name, lengthSamples, channels, frequency, stream, pcmreadercallback, null);
-        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream, PCMReaderCallback pcmreadercallback, PCMSetPositionCallback pcmsetpositioncallback)
+        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {
             if (name == null) throw new NullReferenceException();
             if (lengthSamples <= 0) throw new ArgumentException("Length of created clip must be larger than 0");
             if (channels <= 0) throw new ArgumentException("Number of channels in created clip must be greater than 0");
             if (frequency <= 0) throw new ArgumentException("Frequency in created clip must be greater than 0");
-            var clip = new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, data = new float[(long)lengthSamples * channels] };
-            if (pcmreadercallback != null) { pcmsetpositioncallback?.Invoke(0); pcmreadercallback(clip.data); }
-            return clip;
+            return new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, data = new float[(long)lengthSamples * channels] };
         }
 
         public bool SetData(float[] data, int offsetSamples)
@@ -85,19 +53,12 @@ namespace UnityEngine
             return true;
         }
         public bool LoadAudioData() { loadState = AudioDataLoadState.Loaded; return true; }
-        public bool UnloadAudioData() { return true; }
     }
 
     public sealed class AudioListener : Behaviour
     {
         public static float volume { get; set; } = 1f;
-        public static bool pause { get; set; }
-        public AudioVelocityUpdateMode velocityUpdateMode { get; set; }
-        public static void GetOutputData(float[] samples, int channel) => Array.Clear(samples, 0, samples.Length);
-        public static void GetSpectrumData(float[] samples, int channel, FFTWindow window) => Array.Clear(samples, 0, samples.Length);
     }
-
-    public enum FFTWindow { Rectangular = 0, Triangle = 1, Hamming = 2, Hanning = 3, Blackman = 4, BlackmanHarris = 5 }
 
     public sealed class AudioSource : Behaviour
     {
@@ -107,7 +68,7 @@ namespace UnityEngine
         double startDsp;       // DSP time at which position startSample is (or will be) reached
         long startSample;      // position (in sample frames) at startDsp, or the held position while stopped/paused
         double oneShotsUntil;
-        float volumeValue = 1f, pitchValue = 1f, pan, blend, doppler = 1f, spreadValue, reverbMix = 1f;
+        float volumeValue = 1f, pitchValue = 1f, pan, blend, doppler = 1f, spreadValue;
         int priorityValue = 128;
 
         public AudioClip clip { get => clipValue; set { if (!ReferenceEquals(clipValue, value)) { state = State.Stopped; startSample = 0; clipValue = value; } } }
@@ -121,17 +82,8 @@ namespace UnityEngine
         public bool playOnAwake { get; set; } = true;
         public float dopplerLevel { get => doppler; set => doppler = Math.Clamp(value, 0f, 5f); }
         public float spread { get => spreadValue; set => spreadValue = Math.Clamp(value, 0f, 360f); }
-        public float reverbZoneMix { get => reverbMix; set => reverbMix = Math.Clamp(value, 0f, 1.1f); }
         public bool bypassReverbZones { get; set; }
-        public bool bypassEffects { get; set; }
-        public bool bypassListenerEffects { get; set; }
         public bool ignoreListenerPause { get; set; }
-        public bool ignoreListenerVolume { get; set; }
-        public bool spatialize { get; set; }
-        public float minDistance { get; set; } = 1f;
-        public float maxDistance { get; set; } = 500f;
-        public AudioRolloffMode rolloffMode { get; set; } = AudioRolloffMode.Logarithmic;
-        public UnityEngine.Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
 
         static double Now => AudioSettings.dspTime;
         double Rate => clipValue == null ? 0 : clipValue.frequency * (double)Math.Abs(pitchValue);
@@ -158,7 +110,6 @@ namespace UnityEngine
                 return state == State.Playing || Now < oneShotsUntil;
             }
         }
-        public bool isVirtual => false;
         public int timeSamples
         {
             get => (int)Position();
@@ -176,8 +127,6 @@ namespace UnityEngine
         }
 
         public void Play() => PlayScheduled(Now);
-        public void Play(ulong delay) => PlayScheduled(Now + (clipValue == null || clipValue.frequency <= 0 ? 0.0 : delay / (double)clipValue.frequency));
-        public void PlayDelayed(float delay) => PlayScheduled(Now + Math.Max(0f, delay));
         public void PlayScheduled(double time)
         {
             if (clipValue == null) return;
@@ -186,8 +135,6 @@ namespace UnityEngine
             state = State.Playing;
             startDsp = Math.Max(Now, time);
         }
-        public void SetScheduledStartTime(double time) { if (state == State.Playing) startDsp = Math.Max(Now, time); }
-        public void SetScheduledEndTime(double time) { }
         public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
         public void PlayOneShot(AudioClip clip, float volumeScale)
         {
@@ -196,38 +143,13 @@ namespace UnityEngine
             if (until > oneShotsUntil) oneShotsUntil = until;
         }
         public void Stop() { state = State.Stopped; startSample = 0; oneShotsUntil = 0; }
-        public void Stop(bool stopOneShots) { state = State.Stopped; startSample = 0; if (stopOneShots) oneShotsUntil = 0; }
         public void Pause() { if (state != State.Playing) return; startSample = Position(); if (state == State.Playing) state = State.Paused; }
         public void UnPause() { if (state != State.Paused) return; state = State.Playing; startDsp = Now; }
-
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position) => PlayClipAtPoint(clip, position, 1f);
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume)
-        {
-            if (clip == null) return;
-            var go = new GameObject("One shot audio");
-            go.transform.position = position;
-            var source = go.AddComponent<AudioSource>();
-            source.clip = clip; source.spatialBlend = 1f; source.volume = volume;
-            source.Play();
-            Destroy(go, clip.length);
-        }
-        public void GetOutputData(float[] samples, int channel) => Array.Clear(samples, 0, samples.Length);
-        public void GetSpectrumData(float[] samples, int channel, FFTWindow window) => Array.Clear(samples, 0, samples.Length);
     }
 }
 
+// The game opens UnityEngine.Audio without calling into it; the namespace must exist.
 namespace UnityEngine.Audio
 {
-    public class AudioMixer : Object
-    {
-        readonly System.Collections.Generic.Dictionary<string, float> parameters = new System.Collections.Generic.Dictionary<string, float>();
-        public AudioMixerGroup outputAudioMixerGroup { get; set; }
-        public bool SetFloat(string name, float value) { parameters[name] = value; return true; }
-        public bool GetFloat(string name, out float value) => parameters.TryGetValue(name, out value);
-        public bool ClearFloat(string name) => parameters.Remove(name);
-        public AudioMixerGroup[] FindMatchingGroups(string subPath) => new AudioMixerGroup[0];
-        public AudioMixerSnapshot FindSnapshot(string name) => null;
-    }
-    public class AudioMixerGroup : Object { public AudioMixer audioMixer { get; set; } }
-    public class AudioMixerSnapshot : Object { public AudioMixer audioMixer { get; set; } public void TransitionTo(float timeToReach) { } }
+    public class AudioMixer : Object { }
 }

@@ -148,10 +148,31 @@ namespace UnityEngine
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             var g = new GameObject(type.ToString());
-            g.AddComponent<MeshFilter>();
+            var filter = g.AddComponent<MeshFilter>();
+            if (type == PrimitiveType.Cube) filter.sharedMesh = UnitCube();
             g.AddComponent<MeshRenderer>();
             g.AddComponent<BoxCollider>();
             return g;
+        }
+
+        // Unity's built-in cube: 1 unit, centred, four vertices and two triangles a face.
+        static Mesh UnitCube()
+        {
+            var vertices = new Vector3[24]; var normals = new Vector3[24]; var uv = new Vector2[24]; var triangles = new int[36];
+            Vector3[] axes = { Vector3.right, Vector3.left, Vector3.up, Vector3.down, Vector3.forward, Vector3.back };
+            for (int face = 0; face < 6; face++)
+            {
+                Vector3 n = axes[face], u = face < 2 ? Vector3.forward : Vector3.right, v = Vector3.Cross(n, u);
+                for (int corner = 0; corner < 4; corner++)
+                {
+                    float a = corner == 0 || corner == 3 ? -0.5f : 0.5f, b = corner < 2 ? -0.5f : 0.5f;
+                    vertices[face * 4 + corner] = n * 0.5f + u * a + v * b; normals[face * 4 + corner] = n;
+                    uv[face * 4 + corner] = new Vector2(a + 0.5f, b + 0.5f);
+                }
+                int[] quad = { 0, 2, 1, 0, 3, 2 };
+                for (int i = 0; i < 6; i++) triangles[face * 6 + i] = face * 4 + quad[i];
+            }
+            return new Mesh { name = "Cube", vertices = vertices, normals = normals, uv = uv, triangles = triangles };
         }
 
         internal override void DestroyNow()

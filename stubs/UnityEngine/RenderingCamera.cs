@@ -4,8 +4,6 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum TransparencySortMode { Default = 0, Perspective = 1, Orthographic = 2, CustomAxis = 3 }
-
     public class Camera : Behaviour
     {
         static readonly List<Camera> cameras = new List<Camera>();
@@ -22,9 +20,6 @@ namespace UnityEngine
                 if (c.gameObject != null && c.enabled && c.gameObject.activeInHierarchy) yield return c;
         }
         public static Camera main { get { foreach (var c in Live()) if (c.gameObject.tag == "MainCamera") return c; return null; } }
-        public static Camera current => null;
-        public static Camera[] allCameras { get { var r = new List<Camera>(Live()); r.Sort((a, b) => a.depth.CompareTo(b.depth)); return r.ToArray(); } }
-        public static int allCamerasCount => allCameras.Length;
 
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
@@ -32,28 +27,12 @@ namespace UnityEngine
         public bool orthographic { get; set; }
         public float orthographicSize { get; set; } = 5f;
         public float depth { get; set; }
-        public int cullingMask { get; set; } = -1;
-        public int eventMask { get; set; } = -1;
         public Color backgroundColor { get; set; } = new Color(0.19215687f, 0.3019608f, 0.4745098f, 0f);
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public CameraType cameraType { get; set; } = CameraType.Game;
-        public DepthTextureMode depthTextureMode { get; set; }
-        public TransparencySortMode transparencySortMode { get; set; }
         public bool usePhysicalProperties { get; set; }
         public Vector2 lensShift { get; set; }
-        public Vector2 sensorSize { get; set; } = new Vector2(36f, 24f);
-        public float focalLength
-        {
-            get => (float)(sensorSize.y * 0.5 / Math.Tan(fieldOfView * Math.PI / 360.0));
-            set => fieldOfView = (float)(2.0 * Math.Atan(sensorSize.y * 0.5 / value) * 180.0 / Math.PI);
-        }
-        public bool allowHDR { get; set; } = true;
-        public bool allowMSAA { get; set; } = true;
-        public bool allowDynamicResolution { get; set; }
-        public bool useOcclusionCulling { get; set; } = true;
         public RenderTexture targetTexture { get; set; }
-        public int targetDisplay { get; set; }
-        public bool stereoEnabled => false;
 
         int ScreenW => targetTexture != null ? targetTexture.width : Math.Max(1, Screen.width);
         int ScreenH => targetTexture != null ? targetTexture.height : Math.Max(1, Screen.height);
@@ -73,16 +52,12 @@ namespace UnityEngine
             get => new Rect(viewport.x * ScreenW, viewport.y * ScreenH, viewport.width * ScreenW, viewport.height * ScreenH);
             set => rect = new Rect(value.x / ScreenW, value.y / ScreenH, value.width / ScreenW, value.height / ScreenH);
         }
-        public int pixelWidth => (int)Math.Round(viewport.width * ScreenW);
         public int pixelHeight => (int)Math.Round(viewport.height * ScreenH);
-        public int scaledPixelWidth => pixelWidth;
-        public int scaledPixelHeight => pixelHeight;
         public float aspect
         {
             get { if (aspectOverride.HasValue) return aspectOverride.Value; var r = pixelRect; return r.height > 0f ? r.width / r.height : 1f; }
             set => aspectOverride = value;
         }
-        public void ResetAspect() => aspectOverride = null;
 
         Vector2 Shift => usePhysicalProperties && !orthographic ? lensShift : new Vector2(0f, 0f);
         float TanHalf => (float)Math.Tan(fieldOfView * Math.PI / 360.0);
@@ -109,7 +84,6 @@ namespace UnityEngine
             float t = TanHalf; Vector2 s = Shift;
             return ToWorld(new Vector3((position.x - 0.5f + s.x) * 2f * t * aspect * z, (position.y - 0.5f + s.y) * 2f * t * z, z));
         }
-        public Vector3 ScreenToWorldPoint(Vector3 position) => ViewportToWorldPoint(ScreenToViewportPoint(position));
 
         public Vector3 ViewportToScreenPoint(Vector3 position)
         {
@@ -134,14 +108,26 @@ namespace UnityEngine
             return new Ray(ToWorld(dir * nearClipPlane), transform.rotation * dir);
         }
         public Ray ScreenPointToRay(Vector3 position) => ViewportPointToRay(ScreenToViewportPoint(position));
-        public Ray ScreenPointToRay(Vector2 position) => ScreenPointToRay(new Vector3(position.x, position.y, 0f));
 
         public void Render() { }
-        public void CopyFrom(Camera other)
+    }
+    public static class GeometryUtility
+    {
+        // Unity's order: left, right, bottom, top, near, far; normals point into the frustum.
+        public static void CalculateFrustumPlanes(Camera camera, Plane[] planes)
         {
-            fieldOfView = other.fieldOfView; nearClipPlane = other.nearClipPlane; farClipPlane = other.farClipPlane; orthographic = other.orthographic;
-            orthographicSize = other.orthographicSize; depth = other.depth; cullingMask = other.cullingMask; backgroundColor = other.backgroundColor;
-            clearFlags = other.clearFlags; rect = other.rect; usePhysicalProperties = other.usePhysicalProperties; lensShift = other.lensShift; targetTexture = other.targetTexture;
+            float n = camera.nearClipPlane, f = camera.farClipPlane;
+            Vector3 C(float x, float y, float z) => camera.ViewportToWorldPoint(new Vector3(x, y, z));
+            Vector3 n00 = C(0, 0, n), n10 = C(1, 0, n), n01 = C(0, 1, n), n11 = C(1, 1, n);
+            Vector3 f00 = C(0, 0, f), f10 = C(1, 0, f), f01 = C(0, 1, f), f11 = C(1, 1, f);
+            Vector3 centre = (n00 + n11 + f00 + f11) * 0.25f;
+            Plane P(Vector3 a, Vector3 b, Vector3 c)
+            {
+                var plane = new Plane(Vector3.Cross(b - a, c - a), a);
+                return plane.GetDistanceToPoint(centre) < 0f ? new Plane(-plane.normal, a) : plane;
+            }
+            planes[0] = P(n00, n01, f00); planes[1] = P(n10, f10, n11); planes[2] = P(n00, f00, n10);
+            planes[3] = P(n01, n11, f01); planes[4] = P(n00, n10, n01); planes[5] = P(f00, f01, f10);
         }
     }
 }

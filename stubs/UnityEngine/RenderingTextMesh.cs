@@ -4,7 +4,7 @@ namespace UnityEngine
 
     public sealed class TextMesh : Component
     {
-        string textValue = ""; Font fontValue; int size; FontStyle style; float charSize = 1f, spacing = 1f, offset, tab = 4f;
+        string textValue = ""; Font fontValue; int size; FontStyle style; float charSize = 1f;
         TextAnchor anchorValue; TextAlignment alignmentValue; bool rich = true; Color colorValue = new Color(1f, 1f, 1f, 1f);
 
         void Ensure() { if (gameObject != null && gameObject.GetComponent<MeshRenderer>() == null) gameObject.AddComponent<MeshRenderer>(); }
@@ -13,11 +13,8 @@ namespace UnityEngine
         public int fontSize { get => size; set { Ensure(); size = value; } }
         public FontStyle fontStyle { get => style; set { Ensure(); style = value; } }
         public float characterSize { get => charSize; set { Ensure(); charSize = value; } }
-        public float lineSpacing { get => spacing; set { Ensure(); spacing = value; } }
-        public float offsetZ { get => offset; set { Ensure(); offset = value; } }
         public TextAnchor anchor { get => anchorValue; set { Ensure(); anchorValue = value; } }
         public TextAlignment alignment { get => alignmentValue; set { Ensure(); alignmentValue = value; } }
-        public float tabSize { get => tab; set { Ensure(); tab = value; } }
         public bool richText { get => rich; set { Ensure(); rich = value; } }
         public Color color { get => colorValue; set { Ensure(); colorValue = value; } }
     }

@@ -11,7 +11,7 @@ namespace Pritanor
             float fade = Mathf.Clamp01(1f - t);
             float area = (0.075f + 0.018f * effect.SourceStar) * fade;
             if (effect.SourceStar==3) area *= 1.65f;
-            if(effect.SourceKind==UnitKind.TempestArchon){DrawTempestEffect(effect,t,map);return;}
+            if(effect.SourceKind==(int)UnitKind.TempestArchon){DrawTempestEffect(effect,t,map);return;}
             if (effect.Type==0){
                 Vector3 forward=effect.To-effect.From;forward.y=0;
                 Quaternion turn=forward.sqrMagnitude>0.01f?Quaternion.LookRotation(forward):Quaternion.identity;

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Rendering;
+using EnemySnapshot = Pritanor.EnemyState;
 
 namespace Pritanor
 {

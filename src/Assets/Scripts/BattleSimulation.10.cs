@@ -4,7 +4,7 @@ namespace Pritanor
 {
     public sealed partial class BattleSimulation
     {
-        private void DamageSoldier(DefenderState d,MemberCombatState m,float damage,bool melee)
+        private void DamageSoldier(DefenderState d,MemberCombatState m,float damage,bool melee=false)
         {
             if(!m.Alive||(melee&&IsFriendlyFlying(d.Squad.Kind)))return;
             if(damage>0)InterruptScoutRecovery(d);

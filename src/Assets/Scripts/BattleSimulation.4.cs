@@ -434,7 +434,7 @@ public sealed partial class BattleSimulation
     {
         if (replica || !member.Alive || member.FrozenForWave) return false;
         var rootDef = CouncilModel.Definitions[(int)UnitKind.IronrootAncient];
-        for (var i = SelectLegendaryTargets(member.Position, 6f, rootDef,
+        for (int i = SelectLegendaryTargets(member.Position, 6f, rootDef,
             IronrootRootTargets, true, null, null, MarchRowSpacing), j = 0; j < i; j++)
             ApplyControlCore(legendaryTargets[j], 0f, 3f, 1f);
         ironrootFriends.Clear(); ironrootFriends.Add(member);
@@ -479,7 +479,7 @@ public sealed partial class BattleSimulation
         if (replica || target == null ||
             !CanHit(CouncilModel.Definitions[(int)source.Squad.Kind], target)) return false;
         for (var i = Areas.Count - 1; i >= 0; i--)
-            if (Areas[i].SourceKind == UnitKind.TempestArchon && Areas[i].OwnerMember == member.Id)
+            if (Areas[i].SourceKind == (int)UnitKind.TempestArchon && Areas[i].OwnerMember == member.Id)
                 Areas.RemoveAt(i);
         var point = target.Position; point.y = map.GroundHeight(point) + .06f;
         QueueArea(source, member, point, 5.5f, damage * .55f, .35f,

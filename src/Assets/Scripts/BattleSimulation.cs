@@ -149,7 +149,7 @@ namespace Pritanor
             return false;
         }
 
-        private bool QueueAetherShot(DefenderState source,MemberCombatState member,EnemyState target,float damage,bool ability)
+        private bool QueueAetherShot(DefenderState source,MemberCombatState member,EnemyState target,float damage,bool ability=false)
         {
             if(target==null||!target.Alive||aetherShots.Count>=MaxPendingAetherShots)return false;
             for(int i=0;i<aetherShots.Count;i++)if(aetherShots[i].Member==member&&!aetherShots[i].Released)return false;

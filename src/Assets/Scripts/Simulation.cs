@@ -59,7 +59,7 @@ namespace Pritanor
             EventMessage = "Simulation stress fixture: " + enemyCount + " concurrent enemies.";
         }
 
-        public void AddEffect(Vector3 from, Vector3 to, Color color, float life, float size, int type, bool explosion = false,
+        public void AddEffect(Vector3 from, Vector3 to, Color color, float life, float size, int type = 1, bool explosion = false,
             int victimKind = -1, Vector3 launchVelocity = default, int victimStar = 1, int sourceKind = -1, bool isAbility = false,
             float victimScale = 1f, int sequenceIndex = 0, int sourceStar = 1, EnemyState victim = null)
         {

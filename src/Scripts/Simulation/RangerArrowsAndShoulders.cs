@@ -23,7 +23,7 @@ namespace Pritanor
 
         /// <summary>Launches an arrow at the target's predicted position, cut short where the arc meets the ground.</summary>
         private bool QueueRangerArrow(DefenderState source, MemberCombatState member, EnemyState target,
-            float damage, bool flaming)
+            float damage, bool flaming = false)
         {
             if (!CanQueueRangerArrows(1) || target == null || !CanHit(CouncilModel.Definitions[1], target))
                 return false;

@@ -413,7 +413,7 @@ namespace Pritanor
         }
 
         private bool Hit(EnemyState e, float damage, DefenderState source,
-            MemberCombatState member, bool heavy, bool allowChain = true,
+            MemberCombatState member, bool heavy = false, bool allowChain = true,
             bool basicControl = true, float pierceOverride = -1f,
             Vector3? blastOrigin = null)
         {
@@ -826,7 +826,7 @@ namespace Pritanor
                     FlatSqr(defender.Position, position) >
                     (radius + defender.MemberReach) *
                     (radius + defender.MemberReach)) continue;
-                for (int j = 0; j < defender.Members.Count; j++)
+                for (int j = 0; j < defender.Members.Length; j++)
                 {
                     MemberCombatState occupant = defender.Members[j];
                     if (!occupant.Alive) continue;

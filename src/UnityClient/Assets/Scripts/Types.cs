@@ -44,15 +44,16 @@ public enum EnemyKind
     BlackwakeThrall,
     FallenVanguard,
     FallenRanger,
-    RiftHorror
+    RiftHorror,
+    OrcWarrior = Orc, OrcRaider = Orc, OrcSwordsman = Orc, Footman = Orc, OrcArcher = Orc, Grunt = Orc, Agitator = Orc, Wizard = Orc, BoneBrute = Orc, OrcSapper = Phalanx
 }
 
-public enum Phase { Council, Combat, Victory, Defeat }
+public enum Phase { Council, Combat, Victory, Defeat, Planning = Council, Prepare = Council, Rest = Council }
 public enum ValeMusicArrangement { Day, Council, Dusk, Night, Contract, OrcMarch }
 
 public enum ValeTimeOfDay { Day, Dusk, Night }
 
-public enum BountyContractStatus { Unavailable, Offered, Active, Succeeded, Failed }
+public enum BountyContractStatus { Unavailable, Offered, Active, Succeeded, Failed, None = Unavailable, Accepted = Unavailable }
 
 public enum WallRank { Outer, Middle, Inner }
 public enum UnitKind
@@ -60,10 +61,12 @@ public enum UnitKind
     ShieldInfantry, Ranger, BombardCannon, FrostMage, DwarfEngineer, Paladin, Arbalest, Alchemist,
     MortarBattery, WindrunnerSentinel, Geomancer, WyrmBane, AetherColossus, SunTemplar, Sapper,
     Oathblade, DawnKnight, Pikeman, BattleCleric, ScoutBrigade, DwarfGyrocopter,
-    IronrootAncient, TempestArchon, Ironbound, Dawnwarden
+    IronrootAncient, TempestArchon, Ironbound, Dawnwarden,
+    Vanguard = ShieldInfantry, Clanspear = Pikeman, ShadowCompany = AetherColossus, HunterLodge = WyrmBane, IceSister = FrostMage, DwarfPaladin = DwarfEngineer,
+    SteamMechanism = DwarfGyrocopter, SylvanRegular = WyrmBane, SylvanBrave = IronrootAncient, WallFortress = Geomancer, Arcanist = TempestArchon
 }
 
-public enum FormationTier { Grey, Bronze, Silver, Prismatic }
+public enum FormationTier { Grey, Bronze, Silver, Prismatic, None = Grey }
 
 [Serializable]
 public struct FormationBonuses
@@ -83,10 +86,10 @@ public struct FormationBonuses
 }
 
 public enum DefenseClass { Unarmored, Armored, Warded }
-public enum DamageSchool { Steel, Piercing, Siege, Magic }
-public enum CombatOrderKind { Auto, AttackMove, Focus, Return }
-public enum TargetPriority { Auto, AirFirst, Strongest }
-public enum GarrisonCannonOrderKind { Auto, Focus, Ground }
+public enum DamageSchool { Steel, Piercing, Siege, Magic, Physical = Steel }
+public enum CombatOrderKind { Auto, AttackMove, Focus, Return, None = Auto }
+public enum TargetPriority { Auto, AirFirst, Strongest, Air = AirFirst, Close = Auto }
+public enum GarrisonCannonOrderKind { Auto, Focus, Ground, AttackGround = Ground }
 
 [Serializable]
 public struct BlastMine
@@ -145,7 +148,8 @@ public enum BattlePingKind
 {
     Location,
     Squad,
-    Enemy
+    Enemy,
+    Position = Location
 }
 
 [Serializable]

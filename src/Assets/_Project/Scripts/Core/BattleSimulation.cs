@@ -103,9 +103,9 @@ namespace Pritanor
                         {
                             if (!member.Alive || member.FrozenForWave) continue;
                             ExpireShield(member);
-                            float wall = Mathf.Max(member.ShieldwallHealth, member.MaxHealth * DawnKnightMeleeReduction);
-                            member.ShieldHealth += wall - member.ShieldwallHealth;
-                            member.ShieldwallHealth = wall;
+                            float bulwark = Mathf.Max(member.ShieldwallHealth, member.MaxHealth * DawnKnightMeleeReduction);
+                            member.ShieldHealth += bulwark - member.ShieldwallHealth;
+                            member.ShieldwallHealth = bulwark;
                             member.ShieldUntil = Mathf.Max(member.ShieldUntil, Elapsed + 4f);
                         }
                     }
@@ -181,7 +181,7 @@ namespace Pritanor
             return true;
         }
 
-        private void ArrowTorrent(DefenderState d, MemberCombatState m, Vector3 aim, float damage, float radius, int cap, bool ability)
+        private void ArrowTorrent(DefenderState d, MemberCombatState m, Vector3 aim, float damage, float radius, int cap, bool ability = false)
         {
             Collect(aim, radius, shatterTargets);
             int hit = 0;
@@ -384,7 +384,7 @@ namespace Pritanor
         public static float SapperFlightTime(Vector3 from, Vector3 to) => Mathf.Clamp(FlatDistance(from, to) / 14f, 0.55f, ParasiteContactRange);
         public static float SiegeFlightTime(UnitKind kind, Vector3 from, Vector3 to) => kind == UnitKind.DwarfGyrocopter ? Mathf.Clamp(FlatDistance(from, to) / WarAirshipOrbitRadius, 0.45f, ParasiteContactRange)
             : kind == UnitKind.MortarBattery ? Mathf.Clamp(FlatDistance(from, to) / DeathRaiseRadius, 0.65f, 1.3f) : Mathf.Clamp(FlatDistance(from, to) / 24f, 0.3f, 0.8f);
-        private bool QueueSiege(DefenderState source, MemberCombatState member, EnemyState target, float damage, bool ability)
+        private bool QueueSiege(DefenderState source, MemberCombatState member, EnemyState target, float damage, bool ability = false)
         {
             bool mortar = source.Squad.Kind == UnitKind.MortarBattery, gyro = source.Squad.Kind == UnitKind.DwarfGyrocopter;
             int shots = mortar || gyro ? 3 : 1;
@@ -399,7 +399,7 @@ namespace Pritanor
             return true;
         }
 
-        private bool QueueHunterBolt(DefenderState source, MemberCombatState member, EnemyState target, float damage, bool ability)
+        private bool QueueHunterBolt(DefenderState source, MemberCombatState member, EnemyState target, float damage, bool ability = false)
         {
             if (target == null || !target.Alive || hunterBolts.Count >= 256) return false;
             hunterBolts.Add(new HunterBolt { Source = source, Member = member, EnemyId = target.Id, Damage = damage, Ability = ability, ReleaseAt = Elapsed + (ability ? 0.35f : 0.22f) });

@@ -407,8 +407,8 @@ namespace Pritanor
             {
                 nextGarrisonRecoilCleanup = Elapsed + 1f;
                 expiredGarrisonRecoils.Clear();
-                foreach (KeyValuePair<EnemyState, GarrisonRecoil> recoil in garrisonRecoils)
-                    if (!recoil.Key.Alive || recoil.Value.Finished && Elapsed >= recoil.Value.ReadyAt) expiredGarrisonRecoils.Add(recoil.Key);
+                foreach (KeyValuePair<EnemyState, GarrisonRecoil> entry in garrisonRecoils)
+                    if (!entry.Key.Alive || entry.Value.Finished && Elapsed >= entry.Value.ReadyAt) expiredGarrisonRecoils.Add(entry.Key);
                 foreach (EnemyState expired in expiredGarrisonRecoils) garrisonRecoils.Remove(expired);
             }
             if (garrisonRecoils.Count >= MaxPendingAetherShots && !garrisonRecoils.ContainsKey(enemy)) return;

@@ -492,7 +492,7 @@ namespace Pritanor
             member.Mana = Mathf.Min(member.MaxMana, member.Mana
                 + 10f + Mathf.Max(0, source.Bonuses.BasicAttackMana));
         }
-        private bool CastAbility(DefenderState d, MemberCombatState m, EnemyState target)
+        private bool CastAbility(DefenderState d, MemberCombatState m, EnemyState target = null)
         {
             if (!d.Alive || !m.Alive || m.FrozenForWave || m.StunnedUntil > Elapsed) return false;
             if ((d.Squad.Kind == UnitKind.Ironbound || d.Squad.Kind == UnitKind.Dawnwarden)

@@ -114,7 +114,7 @@ public Mesh RiverMesh => riverMesh;
                 signSites.Add(site);
                 float yaw = Hash(i + 938) * 70f - 35f;
                 var quat = Quaternion.Euler(0, yaw, 0);
-                var preserved = new Color(0.40f, 0.27f, 0.14f), pale = new Color(0.64f, 0.47f, 0.26f),
+                Color preserved = new Color(0.40f, 0.27f, 0.14f), pale = new Color(0.64f, 0.47f, 0.26f),
                     rune = new Color(0.85f, 0.76f, 0.48f);
                 // A timber post supports two broad sign boards.
                 batch.Box(site + Vector3.up * 1.1f, new Vector3(.23f, 2.2f, .23f), yaw, preserved);

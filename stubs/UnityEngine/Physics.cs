@@ -19,6 +19,8 @@ namespace UnityEngine
 
     public abstract class Collider : Component
     {
+        internal static readonly List<Collider> All = new List<Collider>();
+        protected Collider() { All.Add(this); }
         public bool enabled { get; set; } = true;
         // Intersection in the collider's local space; t is the local ray parameter.
         internal abstract bool Intersect(Vector3 origin, Vector3 direction, float maxT, out float t, out Vector3 normal);
@@ -28,9 +30,11 @@ namespace UnityEngine
     {
         public Vector3 center { get; set; }
         public Vector3 size { get; set; } = Vector3.one;
-        internal override bool Intersect(Vector3 o, Vector3 d, float maxT, out float t, out Vector3 normal)
+        internal override bool Intersect(Vector3 o, Vector3 d, float maxT, out float t, out Vector3 normal) =>
+            Slab(center - size * 0.5f, center + size * 0.5f, o, d, maxT, out t, out normal);
+
+        internal static bool Slab(Vector3 min, Vector3 max, Vector3 o, Vector3 d, float maxT, out float t, out Vector3 normal)
         {
-            Vector3 min = center - size * 0.5f, max = center + size * 0.5f;
             float near = 0f, far = maxT; int axis = -1; float sign = 0f;
             t = 0; normal = Vector3.zero;
             for (int i = 0; i < 3; i++)
@@ -56,7 +60,7 @@ namespace UnityEngine
         // Triangles binned on a grid over the mesh's local x/z extent, so long thin queries test few triangles.
         sealed class Shape
         {
-            public Vector3[] v; public int[] tri; public int count; public Vector3 min, max;
+            public Vector3[] source, v; public int[] tri; public int count; public Vector3 min, max;
             public const int Cells = 48; public List<int>[] grid = new List<int>[Cells * Cells];
             public int Cell(float value, float lo, float hi) => Mathf.Clamp((int)((value - lo) / Mathf.Max(1e-6f, hi - lo) * Cells), 0, Cells - 1);
         }
@@ -66,9 +70,9 @@ namespace UnityEngine
 
         static Shape ShapeOf(Mesh mesh)
         {
+            if (shapes.TryGetValue(mesh, out Shape s) && s.source == mesh.VertexArray && s.tri.Length == mesh.IndexTotal) return s;
             Vector3[] vertices = mesh.vertices; int[] triangles = mesh.triangles;
-            if (shapes.TryGetValue(mesh, out Shape s) && s.v.Length == vertices.Length && s.tri.Length == triangles.Length) return s;
-            s = new Shape { v = vertices, tri = triangles, count = triangles.Length / 3 };
+            s = new Shape { source = mesh.VertexArray, v = vertices, tri = triangles, count = triangles.Length / 3 };
             s.min = s.max = vertices.Length > 0 ? vertices[0] : Vector3.zero;
             foreach (Vector3 p in vertices) { s.min = Vector3.Min(s.min, p); s.max = Vector3.Max(s.max, p); }
             for (int i = 0; i < s.count; i++)
@@ -89,12 +93,12 @@ namespace UnityEngine
             Shape s = ShapeOf(sharedMesh);
             if (s.count == 0) return false;
             // Clip the ray to the mesh bounds (slightly grown) before walking the grid.
-            var box = new BoxCollider { center = (s.min + s.max) * 0.5f, size = s.max - s.min + Vector3.one * 0.01f };
-            if (!box.Intersect(o, d, maxT, out float enter, out _)) return false;
+            Vector3 lo = s.min - Vector3.one * 0.005f, hi = s.max + Vector3.one * 0.005f;
+            if (!BoxCollider.Slab(lo, hi, o, d, maxT, out float enter, out _)) return false;
             float exit = maxT;
             for (int i = 0; i < 3; i++)
                 if (Mathf.Abs(d[i]) > 1e-12f)
-                    exit = Mathf.Min(exit, Mathf.Max((box.center[i] - box.size[i] * 0.5f - o[i]) / d[i], (box.center[i] + box.size[i] * 0.5f - o[i]) / d[i]));
+                    exit = Mathf.Min(exit, Mathf.Max((lo[i] - o[i]) / d[i], (hi[i] - o[i]) / d[i]));
             Vector3 p0 = o + d * enter, p1 = o + d * exit;
             int cx0 = s.Cell(Mathf.Min(p0.x, p1.x), s.min.x, s.max.x), cx1 = s.Cell(Mathf.Max(p0.x, p1.x), s.min.x, s.max.x);
             int cz0 = s.Cell(Mathf.Min(p0.z, p1.z), s.min.z, s.max.z), cz1 = s.Cell(Mathf.Max(p0.z, p1.z), s.min.z, s.max.z);
@@ -143,23 +147,18 @@ namespace UnityEngine
         {
             var hits = new List<RaycastHit>();
             direction = direction.normalized;
-            foreach (GameObject g in GameObject.All.ToArray())
+            Collider.All.RemoveAll(c => c.destroyed);
+            foreach (Collider c in Collider.All)
             {
-                if (!g.activeInHierarchy || ((1 << g.layer) & layerMask) == 0) continue;
-                foreach (Collider c in g.GetComponents<Collider>())
-                {
-                    if (!c.enabled) continue;
-                    Matrix4x4 toLocal = g.transform.worldToLocalMatrix, toWorld = g.transform.localToWorldMatrix;
-                    Vector3 lo = toLocal.MultiplyPoint3x4(origin), ld = toLocal.MultiplyVector(direction);
-                    float scale = ld.magnitude;
-                    if (scale < 1e-12f) continue;
-                    float maxT = float.IsPositiveInfinity(maxDistance) ? float.MaxValue : maxDistance;
-                    if (!c.Intersect(lo, ld, maxT, out float t, out Vector3 n)) continue;
-                    Vector3 point = toWorld.MultiplyPoint3x4(lo + ld * t);
-                    float distance = Vector3.Distance(origin, point);
-                    if (distance > maxDistance) continue;
-                    hits.Add(new RaycastHit { point = point, normal = toWorld.MultiplyVector(n).normalized, distance = distance, collider = c });
-                }
+                GameObject g = c.gameObject;
+                if (!c.enabled || !g.activeInHierarchy || ((1 << g.layer) & layerMask) == 0) continue;
+                Matrix4x4 toWorld = g.transform.localToWorldMatrix, toLocal = toWorld.inverse;
+                Vector3 lo = toLocal.MultiplyPoint3x4(origin), ld = toLocal.MultiplyVector(direction);
+                if (ld.sqrMagnitude < 1e-24f) continue;
+                // The transform is affine, so the local parameter t is also the world distance along the ray.
+                float maxT = float.IsPositiveInfinity(maxDistance) ? float.MaxValue : maxDistance;
+                if (!c.Intersect(lo, ld, maxT, out float t, out Vector3 n)) continue;
+                hits.Add(new RaycastHit { point = origin + direction * t, normal = toWorld.MultiplyVector(n).normalized, distance = t, collider = c });
             }
             int count = Math.Min(hits.Count, results.Length);
             for (int i = 0; i < count; i++) results[i] = hits[i];

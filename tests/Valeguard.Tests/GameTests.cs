@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using Pritanor;
 using UnityEngine;
 using Xunit;
@@ -10,25 +9,9 @@ namespace Valeguard.Tests
 {
     public class GameTests
     {
-        // The game's project copies the placeholders of src/Assets/Resources beside the assembly; a build of the
-        // sources alone does not, so they are copied here when missing.
-        static void EnsureResources([CallerFilePath] string source = "")
-        {
-            string target = Path.Combine(AppContext.BaseDirectory, "Resources");
-            string from = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(source), "..", "..", "src", "Assets", "Resources"));
-            if (Directory.Exists(target) || !Directory.Exists(from)) return;
-            foreach (string file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
-            {
-                string to = Path.Combine(target, Path.GetRelativePath(from, file));
-                Directory.CreateDirectory(Path.GetDirectoryName(to));
-                File.Copy(file, to, true);
-            }
-        }
-
         [Fact]
         public void GameStartsInTheLobby()
         {
-            EnsureResources();
             Environment.SetEnvironmentVariable("UNITY_PREFS_DIR", Directory.CreateTempSubdirectory("valeguard-prefs").FullName);
             try
             {
@@ -44,7 +27,6 @@ namespace Valeguard.Tests
         [Fact]
         public void RenderDrawsDeployedSquadsAndThePlacementGhost()
         {
-            EnsureResources();
             try
             {
                 var council = new CouncilModel(7319, 1);

@@ -31,11 +31,12 @@ namespace UnityEngine
         public static double unscaledTimeAsDouble { get; private set; }
         public static float realtimeSinceStartup => (float)real.Elapsed.TotalSeconds;
         public static double realtimeSinceStartupAsDouble => real.Elapsed.TotalSeconds;
-        internal static void Advance(float step, double now)
+        // As Unity's, the scaled clock takes at most a third of a second a frame; the unscaled one is real time.
+        internal static void Advance(float step)
         {
             frameCount++;
             unscaledDeltaTime = step;
-            deltaTime = step;
+            deltaTime = Math.Min(step, 1f / 3f);
             unscaledTimeAsDouble += step;
             timeAsDouble += deltaTime;
         }

@@ -191,9 +191,12 @@ namespace UnityEngine
     {
         readonly List<Transform> children = new List<Transform>();
         Transform parentValue;
-        public Vector3 localPosition { get; set; }
-        public Quaternion localRotation { get; set; } = Quaternion.identity;
-        public Vector3 localScale { get; set; } = Vector3.one;
+        // Bumped by every change of any pose, so that cached world matrices (the colliders') know when to refresh.
+        internal static int Version;
+        Vector3 position0; Quaternion rotation0 = Quaternion.identity; Vector3 scale0 = Vector3.one;
+        public Vector3 localPosition { get => position0; set { position0 = value; Version++; } }
+        public Quaternion localRotation { get => rotation0; set { rotation0 = value; Version++; } }
+        public Vector3 localScale { get => scale0; set { scale0 = value; Version++; } }
         internal IEnumerable<Transform> Children => children;
         public System.Collections.IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 
@@ -204,6 +207,7 @@ namespace UnityEngine
             Vector3 p = position; Quaternion r = rotation; Vector3 s = lossyScale;
             parentValue?.children.Remove(this);
             parentValue = newParent;
+            Version++;
             newParent?.children.Add(this);
             if (!worldPositionStays) return;
             rotation = r;

@@ -24,12 +24,38 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         // Intersection in the collider's local space; t is the local ray parameter.
         internal abstract bool Intersect(Vector3 origin, Vector3 direction, float maxT, out float t, out Vector3 normal);
+        internal abstract object LocalBounds(out Vector3 min, out Vector3 max);
+
+        // World matrices and bounds, kept while no transform and no shape has changed.
+        int cachedVersion = -1; object cachedShape;
+        internal Matrix4x4 ToWorld, ToLocal;
+        internal Vector3 WorldMin, WorldMax;
+        internal void Refresh()
+        {
+            object shape = LocalBounds(out Vector3 min, out Vector3 max);
+            if (cachedVersion == Transform.Version && ReferenceEquals(shape, cachedShape)) return;
+            cachedVersion = Transform.Version; cachedShape = shape;
+            ToWorld = transform.localToWorldMatrix; ToLocal = ToWorld.inverse;
+            WorldMin = Vector3.positiveInfinity; WorldMax = -Vector3.positiveInfinity;
+            for (int corner = 0; corner < 8; corner++)
+            {
+                Vector3 p = ToWorld.MultiplyPoint3x4(new Vector3((corner & 1) == 0 ? min.x : max.x, (corner & 2) == 0 ? min.y : max.y, (corner & 4) == 0 ? min.z : max.z));
+                WorldMin = Vector3.Min(WorldMin, p); WorldMax = Vector3.Max(WorldMax, p);
+            }
+        }
     }
 
     public sealed class BoxCollider : Collider
     {
         public Vector3 center { get; set; }
         public Vector3 size { get; set; } = Vector3.one;
+        internal override object LocalBounds(out Vector3 min, out Vector3 max)
+        {
+            min = center - size * 0.5f; max = center + size * 0.5f;
+            return boxShape = boxShape.Item1 == min && boxShape.Item2 == max ? boxShape : Tuple.Create(min, max);
+        }
+        Tuple<Vector3, Vector3> boxShape = Tuple.Create(Vector3.zero, Vector3.zero);
+
         internal override bool Intersect(Vector3 o, Vector3 d, float maxT, out float t, out Vector3 normal) =>
             Slab(center - size * 0.5f, center + size * 0.5f, o, d, maxT, out t, out normal);
 
@@ -83,6 +109,13 @@ namespace UnityEngine
                 for (int x = x0; x <= x1; x++) for (int z = z0; z <= z1; z++) (s.grid[x * Shape.Cells + z] ??= new List<int>()).Add(i);
             }
             shapes.AddOrUpdate(mesh, s);
+            return s;
+        }
+
+        internal override object LocalBounds(out Vector3 min, out Vector3 max)
+        {
+            Shape s = sharedMesh == null ? null : ShapeOf(sharedMesh);
+            min = s == null ? Vector3.zero : s.min; max = s == null ? Vector3.zero : s.max;
             return s;
         }
 
@@ -152,11 +185,13 @@ namespace UnityEngine
             {
                 GameObject g = c.gameObject;
                 if (!c.enabled || !g.activeInHierarchy || ((1 << g.layer) & layerMask) == 0) continue;
-                Matrix4x4 toWorld = g.transform.localToWorldMatrix, toLocal = toWorld.inverse;
+                c.Refresh();
+                float maxT = float.IsPositiveInfinity(maxDistance) ? float.MaxValue : maxDistance;
+                if (!BoxCollider.Slab(c.WorldMin - Vector3.one * 0.01f, c.WorldMax + Vector3.one * 0.01f, origin, direction, maxT, out _, out _)) continue;
+                Matrix4x4 toWorld = c.ToWorld, toLocal = c.ToLocal;
                 Vector3 lo = toLocal.MultiplyPoint3x4(origin), ld = toLocal.MultiplyVector(direction);
                 if (ld.sqrMagnitude < 1e-24f) continue;
                 // The transform is affine, so the local parameter t is also the world distance along the ray.
-                float maxT = float.IsPositiveInfinity(maxDistance) ? float.MaxValue : maxDistance;
                 if (!c.Intersect(lo, ld, maxT, out float t, out Vector3 n)) continue;
                 hits.Add(new RaycastHit { point = origin + direction * t, normal = toWorld.MultiplyVector(n).normalized, distance = t, collider = c });
             }

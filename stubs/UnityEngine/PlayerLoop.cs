@@ -46,13 +46,14 @@ namespace UnityEngine
                 RuntimeInitializeLoadType.BeforeSplashScreen, RuntimeInitializeLoadType.BeforeSceneLoad);
             loadScene();
             RunInitializers(assembly, RuntimeInitializeLoadType.AfterSceneLoad);
+            lastFrameAt = clock.Elapsed.TotalSeconds;
         }
 
         // One frame. Without a step the frame takes the real time since the last one.
         public static void Frame(float? step = null)
         {
             double now = clock.Elapsed.TotalSeconds;
-            Time.Advance(step ?? (float)Math.Min(now - lastFrameAt, 0.1), now);
+            Time.Advance(step ?? (float)(now - lastFrameAt));
             lastFrameAt = now;
             System.Threading.SynchronizationContext.SetSynchronizationContext(mainThread);
             for (int pending = mainThread.Posted.Count; pending > 0 && mainThread.Posted.TryDequeue(out var work); pending--)

@@ -1,7 +1,7 @@
 // Stand-in for Unity's player: it does the scene's part (an object carrying ValeguardGame), runs the game's
 // [RuntimeInitializeOnLoadMethod] methods, then runs frames in real time until quit or Application.Quit().
 // Commands, one a line, from standard input or --script FILE, are applied between frames:
-//   screen | click TEXT | click X Y | rightclick ... | altclick ... | mouse X Y | key NAME | type TEXT | wait SECONDS | quit
+//   screen | click TEXT | click X Y | rightclick ... | altclick ... | drag X Y TOX TOY | mouse X Y | key NAME | type TEXT | wait SECONDS | quit
 using System;
 using System.Collections.Concurrent;
 using System.Globalization;
@@ -58,6 +58,10 @@ static class Program
             case "click": case "rightclick": case "altclick":
                 if (!Point(rest, out Vector2 p)) { Console.WriteLine("no text: " + rest); break; }
                 Input.QueueClick(p.x, p.y, verb == "rightclick" ? 1 : 0, verb == "altclick" ? KeyCode.LeftAlt : KeyCode.None);
+                break;
+            case "drag":
+                float[] d = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(v => float.Parse(v, CultureInfo.InvariantCulture)).ToArray();
+                if (d.Length == 4) Input.QueueDrag(d[0], d[1], d[2], d[3]); else Console.WriteLine("drag X Y TOX TOY");
                 break;
             case "mouse":
                 if (Point(rest, out Vector2 m)) Input.QueueMouseMove(m.x, m.y);

@@ -119,6 +119,12 @@ namespace UnityEngine
             steps.Enqueue(() => { MoveTo(x, y); if (modifier != KeyCode.None) Press(modifier, '\0', false); Press(KeyCode.Mouse0 + button, '\0', true); });
             steps.Enqueue(() => { Release(KeyCode.Mouse0 + button, true); if (modifier != KeyCode.None) Release(modifier, false); });
         }
+        public static void QueueDrag(float x, float y, float toX, float toY)
+        {
+            steps.Enqueue(() => { MoveTo(x, y); Press(KeyCode.Mouse0, '\0', true); });
+            for (int i = 1; i <= 4; i++) { float t = i / 4f; steps.Enqueue(() => MoveTo(x + (toX - x) * t, y + (toY - y) * t)); }
+            steps.Enqueue(() => Release(KeyCode.Mouse0, true));
+        }
         public static void QueueKey(KeyCode key)
         {
             steps.Enqueue(() => Press(key, '\0', false));

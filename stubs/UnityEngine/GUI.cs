@@ -23,7 +23,7 @@ namespace UnityEngine
         public int button { get; set; }
         public KeyCode keyCode { get; set; }
         public char character { get; set; }
-        public Vector2 mousePosition { get => GUI.ToGui(new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y)); set { } }
+        public Vector2 mousePosition { get { Vector2 m = new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y); return GUI.InClip(m) ? GUI.ToGui(m) : new Vector2(-10000f, -10000f); } set { } }
         public void Use() => type = EventType.Used;
     }
 
@@ -189,6 +189,8 @@ namespace UnityEngine
             return Rect.MinMaxRect(Mathf.Min(a.x, b.x), Mathf.Min(a.y, b.y), Mathf.Max(a.x, b.x), Mathf.Max(a.y, b.y));
         }
         static bool Visible(Rect r) => r.Overlaps(clip);
+        // As Unity's GUIClip: outside the topmost clip the mouse is moved far away, so clipped controls never see it.
+        internal static bool InClip(Vector2 screen) => clip.Contains(screen);
         static bool Inside(Rect r) { Rect s = ToScreen(r); Vector2 m = new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y); return s.Contains(m) && clip.Contains(m); }
         static void Record(Rect r, string text, GUIStyle style)
         {
@@ -282,6 +284,9 @@ namespace UnityEngine
                 scrollPosition.y = Mathf.Clamp(scrollPosition.y + Input.mouseScrollDelta.y * 20f, 0f, Mathf.Max(0f, viewRect.height - position.height));
                 e.Use();
             }
+            // As Unity: the scroll position stays inside the content (content narrower than the view scrolls to 0).
+            scrollPosition.x = Mathf.Clamp(scrollPosition.x, 0f, Mathf.Max(0f, viewRect.width - position.width));
+            scrollPosition.y = Mathf.Clamp(scrollPosition.y, 0f, Mathf.Max(0f, viewRect.height - position.height));
             Push(position, scrollPosition);
             return scrollPosition;
         }

@@ -148,6 +148,11 @@ namespace Valeguard.Tests
             var battle = Start(council);
             Run(battle, 600f, () => battle.Leaked > 0);
             Assert.True(council.FortressHealth < 100f);
+            // The Blackwake's marching parasites find no prey here and wither after their lifetime.
+            Run(battle, 600f, () => battle.Enemies.Any(e => e.Alive && e.Kind == EnemyKind.Parasite));
+            EnemyState parasite = battle.Enemies.First(e => e.Alive && e.Kind == EnemyKind.Parasite);
+            Run(battle, BattleSimulation.ParasiteLifetime + .5f);
+            Assert.False(parasite.Alive);
             Run(battle, 900f);
             Assert.False(battle.Running);
             Assert.Equal(0f, council.FortressHealth);

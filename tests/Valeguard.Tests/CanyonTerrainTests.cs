@@ -48,6 +48,8 @@ namespace Valeguard.Tests
                 Assert.True(crossing.y > 1.2f && Mathf.Abs(map.GroundHeight(crossing) - crossing.y) < 0.01f);
                 Assert.True(map.CombatGroundSegment(crossing + Vector3.back * 14f, crossing + Vector3.forward * 14f, 0.35f));
                 Assert.False(map.CombatGroundSegment(crossing + new Vector3(-9f, 0f, -14f), crossing + new Vector3(-9f, 0f, 14f), 0.35f));
+                // Marching columns fall back to the base road, so it stays open past the scenery and up to the gate.
+                Assert.All(map.Routes[route], p => Assert.True(map.CombatGroundClear(p, 0.75f), "road " + route + " at " + p));
             }
             foreach (int wave in new[] { 1, 5, 10, 25 })
             {

@@ -181,8 +181,7 @@ namespace Pritanor
             while (pendingBirths.Count > 0 && Spawned - Killed - SelfDestructed - Leaked < MaxConcurrentEnemies)
             {
                 Birth birth = pendingBirths.Dequeue();
-                EnemyState parasite = AddEnemy(EnemyKind.Parasite, birth.Route, birth.Position, birth.Segment, true, birth.Star);
-                parasite.ParasiteExpiresAt = Elapsed + ParasiteLifetime;
+                AddEnemy(EnemyKind.Parasite, birth.Route, birth.Position, birth.Segment, true, birth.Star);
             }
             PendingBirths = pendingBirths.Count;
             BountyContractState c = Contract;
@@ -223,7 +222,9 @@ namespace Pritanor
             {
                 Id = id, Kind = kind, Star = star, Route = route, Segment = segment, Position = position,
                 Health = health, MaxHealth = health, Speed = EnemySpeed[(int)kind], Lane = (id * 7 % 11 - 5) * .25f,
-                MaxMana = kind == EnemyKind.ShadowAssassin || kind == EnemyKind.Orc && star >= 2 ? EnemyMaxMana : 0f
+                MaxMana = kind == EnemyKind.ShadowAssassin || kind == EnemyKind.Orc && star >= 2 ? EnemyMaxMana : 0f,
+                // Every parasite, thrown or marching with the Blackwake, withers after its lifetime.
+                ParasiteExpiresAt = kind == EnemyKind.Parasite ? Elapsed + ParasiteLifetime : 0f
             };
             Vector3[] road = map.Routes[route];
             Face(e, road[Mathf.Clamp(segment, 0, road.Length - 1)]);

@@ -243,15 +243,17 @@ namespace Pritanor
 
         // Soldier-scale ground: inside the valley or a mountain pass, out of the river unless on a deck,
         // clear of the garrison pads and of every obstacle taller than a step by the body's radius.
+        // The base road (2.45 either side of a main route) stays open up to the gate: marching columns fall back to it.
         public bool CombatGroundClear(Vector3 point, float radius)
         {
-            if (!Finite(point) || !WithinCombatGroundBounds(point) && !MountainPassGround(point) || GarrisonFootprintBlocked(point, radius)) return false;
+            if (!Finite(point) || GarrisonFootprintBlocked(point, radius)) return false;
             if (combatClearanceBuild != contentRoot) { combatClearance.Clear(); combatClearanceBuild = contentRoot; }
             int qx = Mathf.RoundToInt(point.x * 4), qz = Mathf.RoundToInt(point.z * 4), qr = Mathf.RoundToInt(radius * 20);
             long key = ((qx + 4000L) * 8000L + qz + 4000L) * 1000L + qr;
             if (combatClearance.TryGetValue(key, out bool cached)) return cached;
             point.x = qx * .25f; point.z = qz * .25f; radius = qr * .05f;
-            bool clear = IsBridge(point, radius) || RiverDistance(point) >= 6.2f + radius;
+            bool clear = (WithinCombatGroundBounds(point) || MountainPassGround(point) || MainRoadDistance(point) < 2.45f)
+                && (IsBridge(point, radius) || RiverDistance(point) >= 6.2f + radius);
             if (clear)
             {
                 IndexCreatureObstacles();
@@ -263,6 +265,7 @@ namespace Pritanor
                         if (creatureObstacles.TryGetValue(CreatureCell(x, z), out List<PlacementObstacle> local))
                             foreach (PlacementObstacle obstacle in local)
                                 if (obstacle.Top > ground + .5f && FlatDistance(point, obstacle.Position) < obstacle.Radius + radius) { clear = false; break; }
+                clear = clear || MainRoadDistance(point) < 2.45f;
             }
             combatClearance[key] = clear;
             return clear;

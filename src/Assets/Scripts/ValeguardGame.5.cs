@@ -19,7 +19,7 @@ namespace Pritanor {
             if(Council.Phase==Phase.Combat) DrawRecoveryIndicators();
             if(Council.Phase==Phase.Prepare){ DrawCouncil(); DrawBottom(); }
             DrawMapLabels(); DrawFormations(); DrawBountyContract(); DrawOutposts(); DrawForwardBaseNotice();
-            if(Council.Phase!=Phase.Prepare) DrawCombatOverlay(); if(Council.Phase==Phase.Combat) DrawCombatOrders(); DrawWaveIntroduction(); DrawTeamPings(); DrawFusionCallouts();
+            if(Council.Phase!=Phase.Prepare) DrawCombatOverlay(); if(Council.Phase==Phase.Combat) DrawCombatOrders(); DrawWaveIntroduction(); DrawTeamPings(); DrawStragglers(); DrawFusionCallouts();
             } else DrawLobby();
             if(drawModal){roleTooltip=incomeTooltip=threatTooltip=displayTooltip=null;}
             if(roleTooltip!=null){ float w=Mathf.Clamp(small.CalcSize(new GUIContent(roleTooltip)).x+22,116,350); float h=Mathf.Max(27,small.CalcHeight(new GUIContent(roleTooltip),w-20)+12); Rect card=new Rect(Mathf.Clamp(roleTooltipAnchor.x,6,1600-6-w),Mathf.Clamp(roleTooltipAnchor.y-h-4,58,1000-16-h),w,h); Panel(card); Label(new Rect(card.x+10,card.y+5,w-20,h-10),roleTooltip,small,white);}

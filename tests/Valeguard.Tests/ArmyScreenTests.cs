@@ -9,9 +9,6 @@ namespace Valeguard.Tests
     // The war council's army jobs as a solo host plays them: the map, the staging strip and the ORDERS tab.
     public class ArmyScreenTests
     {
-        // Where the commander's camera shows a point of the canyon (screen pixels, y down).
-        static Vector2 OnScreen(Vector3 world) { Vector3 s = Camera.main.WorldToScreenPoint(world); return new Vector2(s.x, Screen.height - s.y); }
-
         static string Status => TextAt(280, 731);
         static string TextAt(float x, float y) => GUI.LastFrameTexts.LastOrDefault(t => t.Rect.x == x && t.Rect.y == y).Text;
 
@@ -52,10 +49,10 @@ namespace Valeguard.Tests
                 Assert.True(g.Shows("1 / 3") && g.Shows("ARMY 1") && g.Shows("0 staging · 2 / 8 bench"));
 
                 // Dragged, it takes the post under the pointer.
-                Vector2 from = OnScreen(g.Game.Map.GetSquadPosition(a)), to = from + new Vector2(-80f, 40f);
+                Vector2 from = GameDriver.OnScreen(g.Game.Map.GetSquadPosition(a)), to = from + new Vector2(-80f, 40f);
                 g.Drag(from.x, from.y, to.x, to.y);
                 Assert.Equal(Name(a) + " moved to its new post.", Status);
-                Assert.True(Vector2.Distance(OnScreen(g.Game.Map.GetSquadPosition(a)), to) < 25f);
+                Assert.True(Vector2.Distance(GameDriver.OnScreen(g.Game.Map.GetSquadPosition(a)), to) < 25f);
 
                 // Right-clicked, it returns to staging; from staging a click on open ground deploys it again.
                 g.Click(to.x, to.y, 1);
@@ -67,7 +64,7 @@ namespace Valeguard.Tests
                 g.Click(820, 540);
                 Assert.Equal(Name(a) + " deployed.", Status);
                 Assert.True(a.Slot >= 0 && me.DeployedCount == 1);
-                g.Click(OnScreen(g.Game.Map.GetSquadPosition(a)).x, OnScreen(g.Game.Map.GetSquadPosition(a)).y, 1);
+                g.Click(GameDriver.OnScreen(g.Game.Map.GetSquadPosition(a)).x, GameDriver.OnScreen(g.Game.Map.GetSquadPosition(a)).y, 1);
                 Assert.Equal(SquadState.Staging, a.Slot);
 
                 // A bench squad picked, then the staging squad: they exchange places.
@@ -124,7 +121,7 @@ namespace Valeguard.Tests
             {
                 g.HostSolo();
                 CommanderState me = g.Game.Council.Players[0];
-                for (int i = 0; i < 5; i++) g.Click(31, 27);
+                g.OpenWorkshop();
                 g.Click("ENABLE DEBUG SESSION");
                 for (int i = 0; i < 2; i++) g.Click(731, 430);
                 g.Click("START FRESH TEST WAVE");
@@ -137,15 +134,15 @@ namespace Valeguard.Tests
                 Assert.True(g.Shows("NEW FORWARD BASES · 2 UNLOCKED") && g.Shows("WESTWATCH") && g.Shows("EASTWATCH"));
                 // The commander's camera looks at its focus from above the screen's centre line: the focus shows at (800, 447).
                 var focus = new Vector2(800, 447);
-                Assert.True(Vector2.Distance(OnScreen(west.Position), focus) > 200f);
+                Assert.True(Vector2.Distance(GameDriver.OnScreen(west.Position), focus) > 200f);
                 g.Click("WESTWATCH");
-                Assert.True(Vector2.Distance(OnScreen(west.Position), focus) < 2f);
+                Assert.True(Vector2.Distance(GameDriver.OnScreen(west.Position), focus) < 2f);
                 g.Click(1547, 138);
                 Assert.False(g.ShowsPart("NEW FORWARD BASES"));
                 Assert.False(me.HasRally);
 
                 // Wave 5, the first milestone boss, with gold, level 9 and eight ★★★ squads.
-                for (int i = 0; i < 5; i++) g.Click(31, 27);
+                g.OpenWorkshop();
                 for (int i = 0; i < 2; i++) g.Click(731, 430);
                 g.Click("500");
                 for (int i = 0; i < 8; i++) g.Click(731, 643);
@@ -163,7 +160,7 @@ namespace Valeguard.Tests
                 g.Click("PLANT WAR FLAG");
                 g.Click(820, 560);
                 Assert.True(me.HasRally);
-                Vector2 fort = OnScreen(west.Position);
+                Vector2 fort = GameDriver.OnScreen(west.Position);
                 DeployNear(g, fort + new Vector2(-90f, 0f));
                 DeployNear(g, fort + new Vector2(90f, 0f));
                 g.Click("SHOW BOSS OBJECTIVE");

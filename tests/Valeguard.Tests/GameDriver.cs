@@ -61,6 +61,12 @@ namespace Valeguard.Tests
         public void Key(KeyCode key) { Input.QueueKey(key); Settle(); }
         public void Type(string text) { Input.QueueText(text); Settle(); }
 
+        // Where a world point is drawn, in the player's screen pixels (y down).
+        public static Vector2 OnScreen(Vector3 world) { Vector3 s = Camera.main.WorldToScreenPoint(world); return new Vector2(s.x, Screen.height - s.y); }
+
+        // The host's PLAYTEST WORKSHOP: five clicks on the crest within two seconds.
+        public void OpenWorkshop() { for (int i = 0; i < 5; i++) Click(31, 27); }
+
         // Hosts a council of one from the lobby and opens it.
         public void HostSolo(string name = "Solo")
         {

@@ -11,7 +11,7 @@ namespace Valeguard.Tests
     // A host and a joiner in one process on the loopback, each joined as ValeguardGame.Start joins them.
     public class OnlineTests
     {
-        static OnlineCoordinator Commander(string name)
+        internal static OnlineCoordinator Commander(string name)
         {
             var map = new GameObject("Canyon of the Last Light").AddComponent<CanyonTerrain>();
             map.Build(); map.SetWave(1); map.SetPlanning(true);

@@ -12,16 +12,6 @@ namespace Valeguard.Tests
     // A host and a joiner through a wave, in one process on the loopback; the host steps the battle as ValeguardGame.Update does.
     public class PartyTests
     {
-        static OnlineCoordinator Commander(string name)
-        {
-            var map = new GameObject("Canyon of the Last Light").AddComponent<CanyonTerrain>();
-            map.Build(); map.SetWave(1); map.SetPlanning(true);
-            var council = new CouncilModel(7319, 1);
-            var online = new GameObject(name).AddComponent<OnlineCoordinator>();
-            online.Initialize(council, new BattleSimulation(council, map), map);
-            return online;
-        }
-
         static OnlineCoordinator host;
 
         // One frame of both players; the host begins the wave and steps it `steps` times while not paused.
@@ -50,8 +40,8 @@ namespace Valeguard.Tests
         {
             try
             {
-                host = Commander("Amber host");
-                OnlineCoordinator guest = Commander("Guest");
+                host = OnlineTests.Commander("Amber host");
+                OnlineCoordinator guest = OnlineTests.Commander("Guest");
                 Await(host.Host("Amber"), "the allocation");
                 Await(guest.Join(host.Relay.JoinCode, "Guest"), "the connection");
                 Until(() => guest.LocalSlot == 1, "the welcome");

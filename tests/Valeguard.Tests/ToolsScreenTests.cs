@@ -26,7 +26,7 @@ namespace Valeguard.Tests
 
         static void Workshop(GameDriver g)
         {
-            for (int i = 0; i < 5; i++) g.Click(31, 27);
+            g.OpenWorkshop();
             Assert.True(g.Shows("PLAYTEST WORKSHOP"), string.Join(" | ", g.Texts));
         }
 

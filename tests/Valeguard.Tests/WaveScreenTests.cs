@@ -9,13 +9,6 @@ namespace Valeguard.Tests
     // Readying up, the running wave and its end, played from the screen of a solo host.
     public class WaveScreenTests
     {
-        // Where a world point is drawn, in the player's screen pixels (y down).
-        static Vector2 ScreenOf(Vector3 world)
-        {
-            Vector3 s = Camera.main.WorldToScreenPoint(world);
-            return new Vector2(s.x, Screen.height - s.y);
-        }
-
         // The host takes one combat order from a commander every 0.3 s of unscaled time.
         static void Acknowledged(GameDriver g) => g.Frames(24);
 
@@ -51,7 +44,7 @@ namespace Valeguard.Tests
 
         static void Workshop(GameDriver g, int wave, int level)
         {
-            for (int i = 0; i < 5; i++) g.Click(31, 27);
+            g.OpenWorkshop();
             g.Click("ENABLE DEBUG SESSION");
             for (int w = 1; w < wave; w++) g.Click(731, 430);
             for (int l = 1; l < level; l++) g.Click(731, 643);
@@ -74,7 +67,7 @@ namespace Valeguard.Tests
                 g.Key(KeyCode.Alpha1);
                 // Beside the second road, where the frontier view looks.
                 Vector3 road = g.Game.Map.Routes[1].OrderBy(q => Vector3.Distance(q, new Vector3(-39f, 0f, 72f))).First();
-                PlantAndDeploy(g, 1, Enumerable.Range(0, 12).Select(i => ScreenOf(road + Quaternion.Euler(0f, i * 60f, 0f) * Vector3.forward * (3f + i / 2)))
+                PlantAndDeploy(g, 1, Enumerable.Range(0, 12).Select(i => GameDriver.OnScreen(road + Quaternion.Euler(0f, i * 60f, 0f) * Vector3.forward * (3f + i / 2)))
                     .Select(v => (v.x, v.y)).ToArray());
                 SquadState vanguard = p.Squads.Single(s => s.Slot >= 0);
 
@@ -113,7 +106,7 @@ namespace Valeguard.Tests
 
                 // A left-click on the squad selects it.
                 DefenderState line = g.Game.Battle.CombatDefender(vanguard.Id);
-                Vector2 at = ScreenOf(line.Position + Vector3.up * .8f);
+                Vector2 at = GameDriver.OnScreen(line.Position + Vector3.up * .8f);
                 g.Click(at.x, at.y);
                 float radius = BattleSimulation.CombatCommandRadius(UnitKind.ShieldInfantry);
                 Assert.True(g.Shows("AUTOMATIC COMBAT · " + Mathf.RoundToInt(radius) + "m COMMAND CIRCLE"), string.Join(" | ", g.Texts));
@@ -124,7 +117,7 @@ namespace Valeguard.Tests
                 {
                     Vector3 point = line.Anchor + Quaternion.Euler(0f, i * 22.5f, 0f) * Vector3.forward * (radius * .5f);
                     bool level = Enumerable.Range(0, 11).All(k => Mathf.Abs(map.GroundHeight(Vector3.Lerp(line.Anchor, point, k / 10f)) - line.Anchor.y) < .3f);
-                    Vector2 ground = ScreenOf(point);
+                    Vector2 ground = GameDriver.OnScreen(point);
                     if (level && OnMap(ground)) g.Click(ground.x, ground.y, 1);
                 }
                 Assert.Equal(CombatOrderKind.AttackMove, line.CombatOrder.Kind);
@@ -143,18 +136,18 @@ namespace Valeguard.Tests
                 // Right-click on an enemy inside the circle: attack that one; AUTO · ⌫ releases the order.
                 Func<EnemyState, bool> inCircle = e => e.Alive && !e.Flying && !e.Burrowed && !e.ShadowConcealed
                     && BattleSimulation.FlatDistance(e.Position, line.Anchor) < radius - 3f && Mathf.Abs(e.Position.y - line.Anchor.y) < 1.5f
-                    && OnMap(ScreenOf(e.Position));
+                    && OnMap(GameDriver.OnScreen(e.Position));
                 g.Until(() => g.Game.Battle.Enemies.Count(inCircle) >= 1, "an enemy in the command circle", 90);
                 g.Click("PAUSE");
                 g.Frames(20);
                 EnemyState[] near = g.Game.Battle.Enemies.Where(inCircle).ToArray();
                 Assert.NotEmpty(near);
-                Vector2 aim = ScreenOf(near[0].Position + Vector3.up);
+                Vector2 aim = GameDriver.OnScreen(near[0].Position + Vector3.up);
                 g.Click(aim.x, aim.y, 1);
                 Assert.Equal(CombatOrderKind.Focus, line.CombatOrder.Kind);
                 // The one under the pointer: enemies of a packet may stand within the pick's reach of each other.
                 EnemyState target = g.Game.Battle.Enemies.Single(e => e.Id == line.CombatOrder.TargetId);
-                Assert.True(target.Alive && Vector2.Distance(ScreenOf(target.Position + Vector3.up), aim) < 20f);
+                Assert.True(target.Alive && Vector2.Distance(GameDriver.OnScreen(target.Position + Vector3.up), aim) < 20f);
                 Assert.True(g.ShowsPart("ATTACK TARGET · "), string.Join(" | ", g.Texts));
                 Acknowledged(g);
                 g.Click("AUTO · ⌫");
@@ -177,7 +170,7 @@ namespace Valeguard.Tests
                 Offer(council, UnitKind.Ranger);
                 g.Key(KeyCode.Alpha1);
                 // Where the four roads meet before the gate. Six squads: the army list reaches down to READY UP →.
-                PlantAndDeploy(g, 6, Enumerable.Range(0, 40).Select(i => ScreenOf(new Vector3(0f, 0f, 112f) + Quaternion.Euler(0f, i * 67f, 0f) * Vector3.forward * (2f + i * .6f)))
+                PlantAndDeploy(g, 6, Enumerable.Range(0, 40).Select(i => GameDriver.OnScreen(new Vector3(0f, 0f, 112f) + Quaternion.Euler(0f, i * 67f, 0f) * Vector3.forward * (2f + i * .6f)))
                     .Select(v => (v.x, v.y)).ToArray());
                 g.Click("READY UP →");
                 Assert.True(g.Shows("Your commander has room for 14 more squads."), string.Join(" | ", g.Texts));
@@ -246,7 +239,7 @@ namespace Valeguard.Tests
 
                 // A click on the fort's badge selects its cannon.
                 Vector3 foot = fort.Position; foot.y = g.Game.Map.GroundHeight(foot);
-                Vector2 badge = ScreenOf(foot + Vector3.up * GarrisonPresentation.BadgeHeight(fort));
+                Vector2 badge = GameDriver.OnScreen(foot + Vector3.up * GarrisonPresentation.BadgeHeight(fort));
                 Assert.True(OnMap(badge), badge.ToString());
                 g.Click(badge.x, badge.y);
                 Assert.True(g.Shows("WESTWATCH · AUTOMATIC FIRE"), string.Join(" | ", g.Texts));
@@ -254,20 +247,20 @@ namespace Valeguard.Tests
                 // Right-click an enemy in its 40 m circle: the cannon's priority target.
                 BattleSimulation battle = g.Game.Battle;
                 Func<EnemyState, bool> inReach = e => e.Alive && !e.Flying && !e.Burrowed && !e.ShadowConcealed
-                    && BattleSimulation.FlatDistance(e.Position, fort.Position) < 34f && OnMap(ScreenOf(e.Position));
+                    && BattleSimulation.FlatDistance(e.Position, fort.Position) < 34f && OnMap(GameDriver.OnScreen(e.Position));
                 g.Until(() => battle.Enemies.Any(inReach), "an enemy in the cannon's reach", 120);
                 g.Click("PAUSE");
                 g.Frames(20);
-                Vector2 aim = ScreenOf(battle.Enemies.First(inReach).Position + Vector3.up);
+                Vector2 aim = GameDriver.OnScreen(battle.Enemies.First(inReach).Position + Vector3.up);
                 g.Click(aim.x, aim.y, 1);
                 Assert.Equal(GarrisonCannonOrderKind.Focus, fort.CannonOrder);
                 EnemyState target = battle.Enemies.Single(e => e.Id == fort.CannonTargetId);
-                Assert.True(target.Alive && Vector2.Distance(ScreenOf(target.Position + Vector3.up), aim) < 20f);
+                Assert.True(target.Alive && Vector2.Distance(GameDriver.OnScreen(target.Position + Vector3.up), aim) < 20f);
                 Assert.True(g.Shows("WESTWATCH · PRIORITY TARGET") && g.Shows("CANNON TARGET"));
 
                 // Right-click open ground in the circle: bombard it; Backspace hands the cannon back to automatic fire.
                 Acknowledged(g);
-                Vector2 ground = ScreenOf(foot + new Vector3(12f, 0f, 9f));
+                Vector2 ground = GameDriver.OnScreen(foot + new Vector3(12f, 0f, 9f));
                 g.Click(ground.x, ground.y, 1);
                 Assert.Equal(GarrisonCannonOrderKind.Ground, fort.CannonOrder);
                 Assert.True(BattleSimulation.FlatDistance(fort.CannonOrderPoint, foot + new Vector3(12f, 0f, 9f)) < 1f);

@@ -63,6 +63,10 @@ static class Program
                 float[] d = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(v => float.Parse(v, CultureInfo.InvariantCulture)).ToArray();
                 if (d.Length == 4) Input.QueueDrag(d[0], d[1], d[2], d[3]); else Console.WriteLine("drag X Y TOX TOY");
                 break;
+            case "scroll":
+                float[] w = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(v => float.Parse(v, CultureInfo.InvariantCulture)).ToArray();
+                if (w.Length == 3) Input.QueueScroll(w[0], w[1], w[2]); else Console.WriteLine("scroll X Y NOTCHES");
+                break;
             case "mouse":
                 if (Point(rest, out Vector2 m)) Input.QueueMouseMove(m.x, m.y);
                 break;

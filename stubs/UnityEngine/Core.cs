@@ -125,6 +125,8 @@ namespace UnityEngine
             for (int i = 1; i <= 4; i++) { float t = i / 4f; steps.Enqueue(() => MoveTo(x + (toX - x) * t, y + (toY - y) * t)); }
             steps.Enqueue(() => Release(KeyCode.Mouse0, true));
         }
+        // Notches of the wheel at a point: positive away from the user (up), as Unity's mouseScrollDelta.
+        public static void QueueScroll(float x, float y, float notches) => steps.Enqueue(() => { MoveTo(x, y); mouseScrollDelta = new Vector2(0f, notches); events.Add(new Event { type = EventType.ScrollWheel }); });
         public static void QueueKey(KeyCode key)
         {
             steps.Enqueue(() => Press(key, '\0', false));

@@ -123,6 +123,12 @@ namespace Valeguard.Tests
                 from = step;
             }
             Assert.False(map.TryCombatGroundPath(west, east, west, 3f, 0.3f, out _));
+            // A soldier standing behind the grave, where the 1 m grid point nearest it lies on the grave, still has a way out and back.
+            Vector3 beside = Enumerable.Range(0, 3600).Select(k => grave + new Vector3(k % 60 * .1f - 3f, 0f, k / 60 * .1f - 3f))
+                .First(p => map.CombatGroundClear(p, 0.3f) && !map.CombatGroundSegment(p, west, 0.3f)
+                    && !map.CombatGroundClear(new Vector3(Mathf.Round(p.x), 0f, Mathf.Round(p.z)), 0.3f));
+            Assert.True(map.TryCombatGroundPath(beside, west, grave, 20f, 0.3f, out _));
+            Assert.True(map.TryCombatGroundPath(west, beside, grave, 20f, 0.3f, out _));
         }
     }
 }

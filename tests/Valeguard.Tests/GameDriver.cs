@@ -58,6 +58,7 @@ namespace Valeguard.Tests
         public void Click(float x, float y, int button = 0, KeyCode modifier = KeyCode.None) { Input.QueueClick(x, y, button, modifier); Settle(); }
         public void Drag(float x, float y, float toX, float toY) { Input.QueueDrag(x, y, toX, toY); Settle(); }
         public void Mouse(float x, float y) { Input.QueueMouseMove(x, y); Settle(); }
+        public void Scroll(float x, float y, float notches) { Input.QueueScroll(x, y, notches); Settle(); }
         public void Key(KeyCode key) { Input.QueueKey(key); Settle(); }
         public void Type(string text) { Input.QueueText(text); Settle(); }
 

@@ -117,8 +117,11 @@ namespace Valeguard.Tests
                 g.Key(KeyCode.Escape);
                 Assert.False(g.ShowsPart("SHOP OFFER"));
 
-                // Home looks at the frontier; D and W move the camera right and up the map; Home comes back.
+                // Home looks at the frontier; the wheel over the map zooms in; D and W move the camera right and up the map; Home comes back.
                 g.Key(KeyCode.Home);
+                float size = Camera.main.orthographicSize;
+                g.Scroll(800, 450, 2);
+                Assert.True(Camera.main.orthographicSize < size * .9f);
                 Vector3 frontier = g.Game.Map.CouncilFocus(council.Wave);
                 Vector3 home = Looking(frontier.y);
                 Assert.True(Vector3.Distance(home, frontier) < 1f, home + " is not the frontier " + frontier);
@@ -129,7 +132,7 @@ namespace Valeguard.Tests
                 Vector3 up = Looking(frontier.y);
                 Assert.True(Vector3.Dot(up - right, Vector3.ProjectOnPlane(Camera.main.transform.up, Vector3.up)) > 1f, right + " -> " + up);
                 g.Key(KeyCode.Home);
-                Assert.True(Vector3.Distance(Looking(frontier.y), home) < .01f);
+                Assert.True(Vector3.Distance(Looking(frontier.y), home) < .01f && Camera.main.orthographicSize == size);
             }
         }
 
@@ -166,6 +169,11 @@ namespace Valeguard.Tests
                 Assert.Equal(new[] { UnitKind.ShieldInfantry, UnitKind.ShieldInfantry, UnitKind.Ranger, UnitKind.Ranger }, p.Squads.Select(s => s.Kind));
                 Assert.All(p.Squads, s => Assert.True(s.Star == 3 && s.Slot == SquadState.Bench));
                 Assert.True(g.Shows("Bench 4 / 8 · Free recruit at chosen rank"));
+                // The wheel brings the last kinds of the list into view.
+                Assert.False(g.Shows("Dawnwarden · TIER 5"));
+                g.Scroll(1028, 558, -60);
+                g.Click("Dawnwarden · TIER 5");
+                Assert.True(g.Shows("ADD DAWNWARDEN"));
                 g.Click("CLOSE");
                 Assert.False(g.Shows("PLAYTEST WORKSHOP"));
                 Assert.True(g.Shows("0 staging · 4 / 8 bench"));

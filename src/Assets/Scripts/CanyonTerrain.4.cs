@@ -290,20 +290,26 @@ namespace Pritanor
             path = null; goal.y = GroundHeight(goal);
             if (FlatDistance(goal, anchor) > leashRadius || !CombatGroundClear(goal, bodyRadius)) return false;
             if (CombatGroundSegment(from, goal, bodyRadius)) { path = new[] { goal }; return true; }
-            int startKey = CombatCell(from), goalKey = CombatCell(goal);
-            if (!CombatGroundSegment(from, CombatCellPoint(startKey), bodyRadius) || !CombatGroundSegment(CombatCellPoint(goalKey), goal, bodyRadius)) return false;
+            // The search starts from any cell point around `from` that it can step to, and ends at any that can step to the goal.
             var nodes = new Dictionary<int, CreatureNode>(); var open = new List<CreatureNode>();
-            var first = new CreatureNode { Key = startKey, Parent = -1, Estimate = FlatDistance(from, goal) };
-            nodes.Add(startKey, first); open.Add(first);
+            for (int dx = -1; dx <= 1; dx++)
+                for (int dz = -1; dz <= 1; dz++)
+                {
+                    int key = CombatCell(from + new Vector3(dx, 0f, dz)); Vector3 cell = CombatCellPoint(key);
+                    if (nodes.ContainsKey(key) || !CombatGroundSegment(from, cell, bodyRadius)) continue;
+                    var root = new CreatureNode { Key = key, Parent = -1, Cost = FlatDistance(from, cell), Estimate = FlatDistance(from, cell) + FlatDistance(cell, goal) };
+                    nodes.Add(key, root); open.Add(root);
+                }
             int searched = 0;
             while (open.Count > 0 && searched++ < 4000)
             {
                 int bestIndex = 0; for (int i = 1; i < open.Count; i++) if (open[i].Estimate < open[bestIndex].Estimate) bestIndex = i;
                 CreatureNode current = open[bestIndex]; open.RemoveAt(bestIndex); if (current.Closed) continue; current.Closed = true;
-                if (current.Key == goalKey)
+                Vector3 point = CombatCellPoint(current.Key);
+                if (FlatDistance(point, goal) < 1.5f && CombatGroundSegment(point, goal, bodyRadius))
                 {
                     var points = new List<Vector3> { goal };
-                    for (CreatureNode node = current; node.Parent != -1; node = nodes[node.Parent]) points.Add(CombatCellPoint(node.Key));
+                    for (CreatureNode node = current; ; node = nodes[node.Parent]) { points.Add(CombatCellPoint(node.Key)); if (node.Parent == -1) break; }
                     points.Add(from); points.Reverse();
                     var result = new List<Vector3>();
                     for (int index = 0; index < points.Count - 1;)
@@ -315,7 +321,6 @@ namespace Pritanor
                     }
                     path = result.ToArray(); return true;
                 }
-                Vector3 point = CombatCellPoint(current.Key);
                 for (int dx = -1; dx <= 1; dx++)
                     for (int dz = -1; dz <= 1; dz++)
                     {

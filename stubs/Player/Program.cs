@@ -60,11 +60,11 @@ static class Program
                 Input.QueueClick(p.x, p.y, verb == "rightclick" ? 1 : 0, verb == "altclick" ? KeyCode.LeftAlt : KeyCode.None);
                 break;
             case "drag":
-                float[] d = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(v => float.Parse(v, CultureInfo.InvariantCulture)).ToArray();
+                float[] d = Numbers(rest);
                 if (d.Length == 4) Input.QueueDrag(d[0], d[1], d[2], d[3]); else Console.WriteLine("drag X Y TOX TOY");
                 break;
             case "scroll":
-                float[] w = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(v => float.Parse(v, CultureInfo.InvariantCulture)).ToArray();
+                float[] w = Numbers(rest);
                 if (w.Length == 3) Input.QueueScroll(w[0], w[1], w[2]); else Console.WriteLine("scroll X Y NOTCHES");
                 break;
             case "mouse":
@@ -80,6 +80,8 @@ static class Program
         Console.Out.Flush();
         return true;
     }
+
+    static float[] Numbers(string argument) => argument.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(v => float.Parse(v, CultureInfo.InvariantCulture)).ToArray();
 
     // "X Y" in screen pixels, or the centre of the last-drawn text equal to the argument.
     static bool Point(string argument, out Vector2 point)

@@ -297,7 +297,8 @@ namespace Pritanor
                 {
                     int key = CombatCell(from + new Vector3(dx, 0f, dz)); Vector3 cell = CombatCellPoint(key);
                     if (nodes.ContainsKey(key) || !CombatGroundSegment(from, cell, bodyRadius)) continue;
-                    var root = new CreatureNode { Key = key, Parent = -1, Cost = FlatDistance(from, cell), Estimate = FlatDistance(from, cell) + FlatDistance(cell, goal) };
+                    float cost = FlatDistance(from, cell);
+                    var root = new CreatureNode { Key = key, Parent = -1, Cost = cost, Estimate = cost + FlatDistance(cell, goal) };
                     nodes.Add(key, root); open.Add(root);
                 }
             int searched = 0;

@@ -1,7 +1,7 @@
 // Stand-in for Unity's player: it does the scene's part (an object carrying ValeguardGame), runs the game's
 // [RuntimeInitializeOnLoadMethod] methods, then runs frames in real time until quit or Application.Quit().
 // Commands, one a line, from standard input or --script FILE, are applied between frames:
-//   screen | click TEXT | click X Y | rightclick ... | altclick ... | drag X Y TOX TOY | mouse X Y | key NAME | type TEXT | wait SECONDS | quit
+//   screen | click TEXT | click X Y | rightclick ... | altclick ... | drag X Y TOX TOY | scroll X Y NOTCHES | mouse X Y | key NAME | type TEXT | wait SECONDS | quit
 using System;
 using System.Collections.Concurrent;
 using System.Globalization;

@@ -281,7 +281,7 @@ namespace UnityEngine
             Event e = Event.current;
             if (e.type == EventType.ScrollWheel && Inside(position))
             {
-                scrollPosition.y = Mathf.Clamp(scrollPosition.y - Input.mouseScrollDelta.y * 20f, 0f, Mathf.Max(0f, viewRect.height - position.height));
+                scrollPosition.y -= Input.mouseScrollDelta.y * 20f;
                 e.Use();
             }
             // As Unity: the scroll position stays inside the content (content narrower than the view scrolls to 0).

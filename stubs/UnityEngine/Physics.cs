@@ -24,17 +24,17 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         // Intersection in the collider's local space; t is the local ray parameter.
         internal abstract bool Intersect(Vector3 origin, Vector3 direction, float maxT, out float t, out Vector3 normal);
-        internal abstract object LocalBounds(out Vector3 min, out Vector3 max);
+        internal abstract void LocalBounds(out Vector3 min, out Vector3 max);
 
-        // World matrices and bounds, kept while no transform and no shape has changed.
-        int cachedVersion = -1; object cachedShape;
+        // World matrices and bounds, kept while no transform and no local bounds have changed.
+        int cachedVersion = -1; Vector3 cachedMin, cachedMax;
         internal Matrix4x4 ToWorld, ToLocal;
         internal Vector3 WorldMin, WorldMax;
         internal void Refresh()
         {
-            object shape = LocalBounds(out Vector3 min, out Vector3 max);
-            if (cachedVersion == Transform.Version && ReferenceEquals(shape, cachedShape)) return;
-            cachedVersion = Transform.Version; cachedShape = shape;
+            LocalBounds(out Vector3 min, out Vector3 max);
+            if (cachedVersion == Transform.Version && min == cachedMin && max == cachedMax) return;
+            cachedVersion = Transform.Version; cachedMin = min; cachedMax = max;
             ToWorld = transform.localToWorldMatrix; ToLocal = ToWorld.inverse;
             WorldMin = Vector3.positiveInfinity; WorldMax = -Vector3.positiveInfinity;
             for (int corner = 0; corner < 8; corner++)
@@ -49,12 +49,7 @@ namespace UnityEngine
     {
         public Vector3 center { get; set; }
         public Vector3 size { get; set; } = Vector3.one;
-        internal override object LocalBounds(out Vector3 min, out Vector3 max)
-        {
-            min = center - size * 0.5f; max = center + size * 0.5f;
-            return boxShape = boxShape.Item1 == min && boxShape.Item2 == max ? boxShape : Tuple.Create(min, max);
-        }
-        Tuple<Vector3, Vector3> boxShape = Tuple.Create(Vector3.zero, Vector3.zero);
+        internal override void LocalBounds(out Vector3 min, out Vector3 max) { min = center - size * 0.5f; max = center + size * 0.5f; }
 
         internal override bool Intersect(Vector3 o, Vector3 d, float maxT, out float t, out Vector3 normal) =>
             Slab(center - size * 0.5f, center + size * 0.5f, o, d, maxT, out t, out normal);
@@ -112,11 +107,10 @@ namespace UnityEngine
             return s;
         }
 
-        internal override object LocalBounds(out Vector3 min, out Vector3 max)
+        internal override void LocalBounds(out Vector3 min, out Vector3 max)
         {
             Shape s = sharedMesh == null ? null : ShapeOf(sharedMesh);
             min = s == null ? Vector3.zero : s.min; max = s == null ? Vector3.zero : s.max;
-            return s;
         }
 
         internal override bool Intersect(Vector3 o, Vector3 d, float maxT, out float t, out Vector3 normal)

@@ -252,7 +252,8 @@ namespace Pritanor
             long key = ((qx + 4000L) * 8000L + qz + 4000L) * 1000L + qr;
             if (combatClearance.TryGetValue(key, out bool cached)) return cached;
             point.x = qx * .25f; point.z = qz * .25f; radius = qr * .05f;
-            bool clear = (WithinCombatGroundBounds(point) || MountainPassGround(point) || MainRoadDistance(point) < 2.45f)
+            bool road = MainRoadDistance(point) < 2.45f;
+            bool clear = (WithinCombatGroundBounds(point) || MountainPassGround(point) || road)
                 && (IsBridge(point, radius) || RiverDistance(point) >= 6.2f + radius);
             if (clear)
             {
@@ -265,7 +266,7 @@ namespace Pritanor
                         if (creatureObstacles.TryGetValue(CreatureCell(x, z), out List<PlacementObstacle> local))
                             foreach (PlacementObstacle obstacle in local)
                                 if (obstacle.Top > ground + .5f && FlatDistance(point, obstacle.Position) < obstacle.Radius + radius) { clear = false; break; }
-                clear = clear || MainRoadDistance(point) < 2.45f;
+                clear = clear || road;
             }
             combatClearance[key] = clear;
             return clear;

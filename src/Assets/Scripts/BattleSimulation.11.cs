@@ -82,11 +82,12 @@ namespace Pritanor
             return d;
         }
 
-        // Soldiers stand in one rank of up to three, otherwise in two ranks, spaced for the largest rank's bodies.
+        // Soldiers stand in one rank of up to three, otherwise in two ranks, spaced for the largest rank's bodies
+        // with half a metre between them.
         public static Vector3 MemberOffset(int index, int count, UnitKind kind)
         {
             if (count <= 1) return Vector3.zero;
-            float spacing = 2f * CanyonTerrain.MemberBodyRadius(kind, 3) + .3f;
+            float spacing = 2f * CanyonTerrain.MemberBodyRadius(kind, 3) + .5f;
             int ranks = count <= 3 ? 1 : 2, perRank = (count + ranks - 1) / ranks, rank = index / perRank;
             int inRank = rank == ranks - 1 ? count - rank * perRank : perRank;
             return new Vector3((index % perRank - (inRank - 1) * .5f) * spacing, 0f, ((ranks - 1) * .5f - rank) * spacing);

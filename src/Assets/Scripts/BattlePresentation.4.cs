@@ -176,7 +176,7 @@ namespace Pritanor
             }
             LoadRankMeshes(orcRankMeshes, FriendlyCount, "Orc");
             LoadRankMeshes(phalanxRankMeshes, FriendlyCount + 8, "Phalanx");
-            LoadRankMeshes(aetherRankMeshes, MaxDetailedGyrocopterCrashes, "AetherColossus");
+            LoadRankMeshes(aetherRankMeshes, 12, "AetherColossus");
             LoadRankMeshes(tempestRankMeshes, 22, "TempestArchon");
             LoadRankMeshes(dawnwardenRankMeshes, 24, "Dawnwarden");
             for (int i = 0; i < particles.Length; i++) particles[i] = new List<Matrix4x4>(1023);

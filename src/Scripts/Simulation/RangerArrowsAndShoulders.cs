@@ -524,6 +524,7 @@ namespace Pritanor
                 }
                 if (!joined)
                 {
+                    walker.Expected = new Vector3(float.PositiveInfinity, 0f, 0f);
                     walker.RetryAt = Elapsed + 0.75f;
                     return !onRoad;
                 }

@@ -577,7 +577,7 @@ public sealed partial class BattlePresentation
                     Particle(8,drawnNozzle,
                         new Vector3(0.15f,2.0f,0.18f)*scale,thrust);
                 }
-                for(int i=0;i<MaxDetailedGyrocopterCrashes;i++)
+                for(int i=0;i<12;i++)
                 {
                     float puffPhase=Mathf.Repeat(age*0.4f+i/12f,1);
                     var center2=center+new Vector3(
@@ -589,7 +589,7 @@ public sealed partial class BattlePresentation
                         *(1-puffPhase)*fade,
                         Quaternion.Euler(i*31,age*19,20));
                 }
-                for(int i=0;i<MaxDetailedGyrocopterCrashes;i++)
+                for(int i=0;i<12;i++)
                 {
                     float angle=i*2.39996f;
                     var radial=new Vector3(Mathf.Sin(angle),0,

@@ -90,7 +90,7 @@ namespace Pritanor
                     Particle(symbol,origin+p+Vector3.up*.3f*scale,Vector3.one*.17f*scale);
                     if(casting)Lightning(origin+p,point+Vector3.up*num*.5f*scale,.035f*scale,i,Time.time*3);
                 }
-            const int count = BattlePresentation.MaxDetailedGyrocopterCrashes;
+            const int count = 12;
             for(int i=0;i<count;i++){float angle=i*Mathf.PI/6;Vector3 tail=point+new Vector3(Mathf.Cos(angle)*1.5f,.1f,Mathf.Sin(angle)*1.5f)*scale;Particle(symbol,tail,new Vector3(.12f,.05f,.32f)*scale,Quaternion.Euler(0,-angle*Mathf.Rad2Deg,0));}
         }
 
@@ -270,7 +270,7 @@ namespace Pritanor
             }
             DrawTimberSiegeProjectile(effect,t);
             if(effect.Type!=1)return;
-            for(int i=0;i<BattlePresentation.MaxDetailedGyrocopterCrashes;i++)
+            for(int i=0;i<12;i++)
             {
                 float angle=i*2.39996f;
                 Vector3 shard=new Vector3(Mathf.Cos(angle),.35f+i%3*.3f,Mathf.Sin(angle));
@@ -313,15 +313,15 @@ namespace Pritanor
             bool ranger=kind==UnitKind.Ranger;Vector3 band=point+turn*new Vector3(ranger?-.58f:-.68f,ranger?.94f:1.13f,.4f)*scale;
             float fade=Mathf.Clamp01(remaining/.16f);
             Particle(ranger?5:4,band,new Vector3(.065f,.08f,.33f)*scale*fade,turn);
-            Particle(ranger?10:MaxDetailedGyrocopterCrashes,band+turn*new Vector3(0,.055f,.18f)*scale,new Vector3(.04f,.12f,.2f)*scale*fade,turn*Quaternion.Euler(-18,0,0));
+            Particle(ranger?10:12,band+turn*new Vector3(0,.055f,.18f)*scale,new Vector3(.04f,.12f,.2f)*scale*fade,turn*Quaternion.Euler(-18,0,0));
         }
 
         void RangerArrowModel(Vector3 point,Quaternion turn,float scale)
         {
             Particle(6,point,new Vector3(.037f,.037f,1.05f)*scale,turn);
             Particle(8,point+turn*Vector3.forward*.55f,new Vector3(.1f,.06f,.22f)*scale,turn);
-            Particle(BattlePresentation.MaxDetailedGyrocopterCrashes,point-turn*Vector3.forward*.41f,new Vector3(.19f,.025f,.22f)*scale,turn);
-            Particle(BattlePresentation.MaxDetailedGyrocopterCrashes,point-turn*Vector3.forward*.41f,new Vector3(.025f,.19f,.22f)*scale,turn);
+            Particle(12,point-turn*Vector3.forward*.41f,new Vector3(.19f,.025f,.22f)*scale,turn);
+            Particle(12,point-turn*Vector3.forward*.41f,new Vector3(.025f,.19f,.22f)*scale,turn);
         }
 
         void EnsureShieldArrowFace()

@@ -135,7 +135,7 @@ namespace Pritanor
                 BattleSimulation.PhalanxCanopyActive(e, elapsed))
             {
                 GroundThreat(shown, 5.5f,
-                    MaxDetailedGyrocopterCrashes, 14);
+                    12, 14);
                 return;
             }
             if (e.Kind == EnemyKind.Skitterer)
@@ -148,7 +148,7 @@ namespace Pritanor
                     motion.x = 0f;
                     motion.y = 0.7f;
                     GroundThreat(e.CreatureTo, 1.65f, 13,
-                        MaxDetailedGyrocopterCrashes);
+                        12);
                     for (int i = 0; i < 3; i++)
                     {
                         Particle(13, shown + new Vector3((i - 1) * 0.15f,
@@ -178,7 +178,7 @@ namespace Pritanor
                 DrawBroodBundle(shown + turn * new Vector3(-0.35f,
                     1.35f + progress * 0.9f, 0.15f - progress * 0.4f), 0.5f,
                     elapsed);
-                GroundThreat(e.CreatureTo, 1.5f, 13, MaxDetailedGyrocopterCrashes);
+                GroundThreat(e.CreatureTo, 1.5f, 13, 12);
                 return;
             }
             if (e.Kind == EnemyKind.DeathKnight)
@@ -217,7 +217,7 @@ namespace Pritanor
                 {
                     GroundThreat(e.TelegraphPosition,
                         1.65f, 9,
-                        MaxDetailedGyrocopterCrashes);
+                        12);
                 }
             }
         }
@@ -301,7 +301,7 @@ namespace Pritanor
             }
             if (fx.SourceKind == FriendlyCount + 19 && fx.SequenceIndex == 6)
             {
-                GroundThreat(fx.To, 1.2f, 9, MaxDetailedGyrocopterCrashes);
+                GroundThreat(fx.To, 1.2f, 9, 12);
                 for (int i = 0; i < 7; i++)
                 {
                     float angle = i * 2.39996f;

@@ -14,9 +14,9 @@ namespace Pritanor
 
             if (!victor && squad.Star == 3)
             {
-                for (int orbit = 0; orbit < MaxDetailedGyrocopterCrashes; ++orbit)
+                for (int orbit = 0; orbit < 12; ++orbit)
                 {
-                    float angle = orbit * Mathf.PI * 2f / (squad.Star == 3 ? MaxDetailedGyrocopterCrashes : 6) + Time.time * 0.4f;
+                    float angle = orbit * Mathf.PI * 2f / (squad.Star == 3 ? 12 : 6) + Time.time * 0.4f;
                     Vector3 crash = headset + new Vector3(Mathf.Cos(angle) * 0.65f, 0.15f, Mathf.Sin(angle) * 0.65f) * scale;
                     Particle(victor ? 10 : 8, crash, new Vector3(0.09f, 0.24f, 0.09f) * scale, turn * Quaternion.Euler(0f, 0f, 20f));
                 }
@@ -38,7 +38,7 @@ namespace Pritanor
 
             if (casting)
             {
-                for (int petal = 0; petal < MaxDetailedGyrocopterCrashes; ++petal)
+                for (int petal = 0; petal < 12; ++petal)
                 {
                     float angle = petal * Mathf.PI / 6f;
                     Vector3 mark = point + new Vector3(Mathf.Cos(angle) * 1.3f, 0.08f, Mathf.Sin(angle) * 1.3f) * scale;
@@ -159,7 +159,7 @@ namespace Pritanor
             float radius = Mathf.Min(effect.Size, 6f) * Mathf.Sin(t * Mathf.PI * 0.5f);
             Particle(9, effect.To + Vector3.up * 0.8f, Vector3.one * (0.8f + radius * 0.3f) * miracle * fade,
                 Quaternion.Euler(t * 120f, 45f, t * 90f));
-            Particle(MaxDetailedGyrocopterCrashes, effect.To + Vector3.up * 0.8f,
+            Particle(12, effect.To + Vector3.up * 0.8f,
                 Vector3.one * DaybreakLandingSeconds * miracle * Mathf.Clamp01(1f - t * 4f));
             int petals = effect.SourceStar == 3 ? 32 : 20;
             for (int dust = 0; dust < petals; ++dust)
@@ -167,13 +167,13 @@ namespace Pritanor
                 float angle = dust * Mathf.PI * 2f / petals;
                 Vector3 ground = new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle));
                 Vector3 mote = effect.To + ground * radius + Vector3.up * (0.15f + Mathf.Sin(t * Mathf.PI) * (dust % 3) * 0.35f);
-                Particle(dust % 5 == 0 ? MaxDetailedGyrocopterCrashes : 9, mote, new Vector3(0.18f, 0.13f, 0.6f) * miracle * fade,
+                Particle(dust % 5 == 0 ? 12 : 9, mote, new Vector3(0.18f, 0.13f, 0.6f) * miracle * fade,
                     Quaternion.LookRotation(ground));
                 if (effect.SourceStar == 3 && dust % 4 == 0)
                 {
                     Vector3 pillarTop = mote + Vector3.up * (1.5f + fade * 2f);
                     LegendaryBeam(9, effect.To + Vector3.up * 0.5f, pillarTop, 0.13f * fade);
-                    LegendaryBeam(MaxDetailedGyrocopterCrashes, pillarTop, mote, 0.05f * fade);
+                    LegendaryBeam(12, pillarTop, mote, 0.05f * fade);
                 }
             }
         }
@@ -349,7 +349,7 @@ namespace Pritanor
             for (int quill = 0; quill < 4; quill++)
             {
                 Quaternion turn = forward * Quaternion.Euler(0f, 0f, quill * 90f);
-                Particle(MaxDetailedGyrocopterCrashes, center - forward * Vector3.forward * 0.64f + turn * Vector3.up * 0.12f,
+                Particle(12, center - forward * Vector3.forward * 0.64f + turn * Vector3.up * 0.12f,
                     new Vector3(0.045f, 0.3f, 0.42f), turn);
             }
         }
@@ -371,7 +371,7 @@ namespace Pritanor
             for (int bloom = 0; bloom < 4; ++bloom)
                 Particle(6, effect.To + clockwise * new Vector3((bloom - 1.5f) * t * 0.24f, t * 0.35f,
                     0.2f + t * 0.5f), Vector3.one * (0.18f + t * 0.3f) * fade);
-            if (t < 0.22f) Particle(MaxDetailedGyrocopterCrashes, effect.To, Vector3.one * 0.32f * (1f - t / 0.22f));
+            if (t < 0.22f) Particle(12, effect.To, Vector3.one * 0.32f * (1f - t / 0.22f));
         }
         /// <summary>Number of directional rock bodies drawn this frame.</summary>
         public int LastDetailedGraveRises { get; private set; }

@@ -122,7 +122,7 @@ namespace Pritanor
                 for(int p=0;p<9;p++)Particle(p%3==0?10:4,Vector3.Lerp(e.From,e.To,Mathf.Repeat(t*1.8f+p/9f,1f)),new Vector3(.075f,.075f,.25f),facing);
             }
             Vector3 blast=e.To+Vector3.up*.25f;
-            for(int spark=0;spark<MaxDetailedGyrocopterCrashes;spark++)
+            for(int spark=0;spark<12;spark++)
             {
                 float angle=spark*Mathf.PI/6+t*2;
                 Particle(spark%3==0?4:10,blast+new Vector3(Mathf.Cos(angle)*.65f,Mathf.Sin(angle)*.65f),new Vector3(.13f,.2f,.09f)*(1-t*.5f),Quaternion.Euler(0,0,angle*Mathf.Rad2Deg));

@@ -86,7 +86,7 @@ namespace Pritanor
                 // Daybreak Reversal: echo the descent and settling shockwave.
                 if (effect.IsAbility)
                 {
-                    for (var echo = 0; echo < MaxDetailedGyrocopterCrashes; echo++)
+                    for (var echo = 0; echo < 12; echo++)
                     {
                         var angle = echo * 2.4f;
                         Particle(6,
@@ -109,7 +109,7 @@ namespace Pritanor
                 Quaternion stakeRot = stakeDir.sqrMagnitude > 0.001f
                     ? Quaternion.LookRotation(stakeDir) : Quaternion.identity;
                 for (var tail = 0; tail < 5; tail++)
-                    Particle(tail == 0 ? MaxDetailedGyrocopterCrashes : 8,
+                    Particle(tail == 0 ? 12 : 8,
                         Vector3.Lerp(effect.From, effect.To, Mathf.Clamp01(t * 1.55f - tail * 0.09f)),
                         new Vector3(0.05f, 0.05f, DaybreakLandingSeconds - tail * 0.08f) * (1f - t), stakeRot);
 
@@ -403,7 +403,7 @@ namespace Pritanor
                         default: impactPearl = 9; break;
                     }
 
-                    for (var shard = 0; shard < MaxDetailedGyrocopterCrashes; shard++)
+                    for (var shard = 0; shard < 12; shard++)
                     {
                         float angle = shard * Mathf.PI / 6f;
                         Vector3 outward = new Vector3(Mathf.Cos(angle), 0, Mathf.Sin(angle));

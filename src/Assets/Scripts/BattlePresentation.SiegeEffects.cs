@@ -188,7 +188,7 @@ namespace Pritanor
                             piece * 31 + t * 78f, piece * 53, -t * 62f));
                 }
             }
-            for (int streak = 0; streak < MaxDetailedGyrocopterCrashes; streak++)
+            for (int streak = 0; streak < 12; streak++)
             {
                 float angle = streak * 2.39996f;
                 Vector3 direction = new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle));

@@ -192,12 +192,12 @@ namespace Pritanor
             var disturbance = new GraveGeometry();
 
             // The broken sod rim immediately around the grave.
-            disturbance.Box(new Vector3(0f, .007f, 0f), new Vector3(1.1f, .035f, 1.7f), MaxDetailedGyrocopterCrashes, 0);
+            disturbance.Box(new Vector3(0f, .007f, 0f), new Vector3(1.1f, .035f, 1.7f), 12, 0);
             for (int seam = 0; seam < 11; seam++)
             {
                 float angle = seam * Mathf.PI * 2f / 11f;
                 disturbance.Box(new Vector3(Mathf.Sin(angle) * .62f, .035f, Mathf.Cos(angle) * .92f),
-                    new Vector3(.22f, .095f, .3f), seam % 3 == 0 ? 10 : MaxDetailedGyrocopterCrashes, angle * 57.29578f);
+                    new Vector3(.22f, .095f, .3f), seam % 3 == 0 ? 10 : 12, angle * 57.29578f);
             }
             graveMeshes[6] = disturbance.Create("Disturbed grave soil and broken sod rim");
         }

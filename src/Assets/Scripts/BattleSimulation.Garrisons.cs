@@ -553,7 +553,7 @@ namespace Pritanor
             if (!site.Targetable)
                 return false;
             bool ranged = enemy.Kind == EnemyKind.OrcShaman || enemy.ThrowsAxes;
-            float targetRange = enemy.Kind == EnemyKind.OrcShaman ? ShamanBoltRange : ranged ? TimberBossWave : 12f;
+            float targetRange = enemy.Kind == EnemyKind.OrcShaman ? ShamanBoltRange : ranged ? 18 : 12f;
             if (FlatSqr(enemy.Position, site.Position) > targetRange * targetRange)
                 return false;
             if (FindDefender(enemy.Position, enemy.Kind == EnemyKind.OrcShaman ? ShamanBoltRange

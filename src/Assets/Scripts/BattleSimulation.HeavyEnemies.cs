@@ -108,7 +108,7 @@ namespace Pritanor
                 Vector3 from = tank.Position + Vector3.up * (1.33f * 2f * scale) + d * (0.85f * 2f * scale);
                 float flight = TimberSiegeFlightSeconds(from, tank.TelegraphPosition); MarkEnemyAttack(tank, tank.TelegraphPosition, 0.7f);
                 int existing = Effects.Count; AddEffect(from, tank.TelegraphPosition, new Color(0.96f, 0.54f, 0.22f), flight, 0.5f, 0, false, -1,
-                    default, 1, CouncilModel.Definitions.Length + TimberBossWave);
+                    default, 1, CouncilModel.Definitions.Length + 18);
                 if (Effects.Count == existing) return;
                 timberShells.Add(new TimberShell { Source = tank, From = from, To = tank.TelegraphPosition, ImpactAt = Elapsed + flight, Damage = 40f * CouncilModel.StarScale(tank.Star) }); ObserveIncomingAreaFire(tank, tank.TelegraphPosition, 3.3f); return;
             }
@@ -155,7 +155,7 @@ namespace Pritanor
                 Vector3 from = tank.Position + right * new Vector3(side * 1.15f, 1.05f, WarbossCleaveWindup) * scale;
                 Vector3 to = target.Member.Position;
                 int existing = Effects.Count; AddEffect(from, to, Amber, 0.55f, 1f, 0, false, -1,
-                    default, 1, CouncilModel.Definitions.Length + TimberBossWave, false, 1f, 8);
+                    default, 1, CouncilModel.Definitions.Length + 18, false, 1f, 8);
                 if (Effects.Count != existing) timberShells.Add(new TimberShell { Source = tank, From = from, To = to, ImpactAt = Elapsed + 0.55f, Damage = 9f * CouncilModel.StarScale(tank.Star), Radius = 1f });
             }
         }
@@ -177,7 +177,7 @@ namespace Pritanor
                     foreach (var c in d.Members) if (c.Alive && FlatSqr(c.Position, shell.To) <= radius * radius && Mathf.Abs(c.Position.y - shell.To.y) < 2f) DamageSoldier(d, c, shell.Damage, false);
                 }
                 AddEffect(shell.To, shell.To, new Color(1f, 0.46f, 0.14f), 0.85f, radius, 1, true, -1,
-                    default, 1, CouncilModel.Definitions.Length + TimberBossWave); OnImpact?.Invoke(2); timberShells.RemoveAt(i);
+                    default, 1, CouncilModel.Definitions.Length + 18); OnImpact?.Invoke(2); timberShells.RemoveAt(i);
             }
         }
         bool TrollTargetReachableRecently(EnemyState troll, MemberCombatState member)

@@ -157,7 +157,7 @@ namespace Pritanor
             if(enemy.CreaturePhase>0)motion.x=0;
             if(enemy.CreaturePhase!=1)return;
             Vector3 cup=BattleSimulation.OrcCatapultCup(shown,facing,scale,motion.y*Mathf.Rad2Deg);
-            DrawCatapultStone(cup,DaybreakLandingSeconds*scale,Quaternion.Euler(12,facing+18,24));
+            DrawCatapultStone(cup,0.7f*scale,Quaternion.Euler(12,facing+18,24));
         }
 
         void DrawCatapultStone(Vector3 point,float size,Quaternion rotation)
@@ -214,7 +214,7 @@ namespace Pritanor
                 GroundThreat(mark,radius,5,32);
                 if(ship.CreaturePhase==1)
                 {
-                    float f=Mathf.Clamp01(1-(ship.CreaturePhaseUntil-clock)/DaybreakHoverHeight);
+                    float f=Mathf.Clamp01(1-(ship.CreaturePhaseUntil-clock)/2.6f);
                     GroundThreat(mark,Mathf.Lerp(radius,.45f,f),10,24);
                 }
             }

@@ -89,7 +89,7 @@ namespace Pritanor
                 bool firing = ship.AttackUntil > clock;
                 Vector3 aim = firing ? ship.TelegraphPosition - muzzle : body * Vector3.forward;
                 Quaternion barrel = Quaternion.LookRotation(aim.normalized);
-                Particle(10, muzzle, new Vector3(0.85f, DaybreakLandingSeconds, 0.8f) * scale, body);
+                Particle(10, muzzle, new Vector3(0.85f, 0.7f, 0.8f) * scale, body);
                 Particle(8, muzzle + barrel * Vector3.forward * 0.6f * scale, new Vector3(0.45f, 0.45f, 1.65f) * scale, barrel);
                 Particle(11, muzzle + barrel * Vector3.forward * 1.45f * scale, new Vector3(0.33f, 0.33f, 0.07f) * scale, barrel);
 
@@ -160,7 +160,7 @@ namespace Pritanor
             Particle(9, effect.To + Vector3.up * 0.8f, Vector3.one * (0.8f + radius * 0.3f) * miracle * fade,
                 Quaternion.Euler(t * 120f, 45f, t * 90f));
             Particle(12, effect.To + Vector3.up * 0.8f,
-                Vector3.one * DaybreakLandingSeconds * miracle * Mathf.Clamp01(1f - t * 4f));
+                Vector3.one * 0.7f * miracle * Mathf.Clamp01(1f - t * 4f));
             int petals = effect.SourceStar == 3 ? 32 : 20;
             for (int dust = 0; dust < petals; ++dust)
             {

@@ -91,7 +91,7 @@ namespace Pritanor
                         var angle = echo * 2.4f;
                         Particle(6,
                             effect.To + new Vector3(Mathf.Cos(angle) * t * 2.5f,
-                                Mathf.Sin(t * Mathf.PI) * DaybreakLandingSeconds - 0.45f,
+                                Mathf.Sin(t * Mathf.PI) * 0.7f - 0.45f,
                                 Mathf.Sin(angle) * t * 2.5f),
                             Vector3.one * 0.13f * (1f - t));
                     }
@@ -111,7 +111,7 @@ namespace Pritanor
                 for (var tail = 0; tail < 5; tail++)
                     Particle(tail == 0 ? 12 : 8,
                         Vector3.Lerp(effect.From, effect.To, Mathf.Clamp01(t * 1.55f - tail * 0.09f)),
-                        new Vector3(0.05f, 0.05f, DaybreakLandingSeconds - tail * 0.08f) * (1f - t), stakeRot);
+                        new Vector3(0.05f, 0.05f, 0.7f - tail * 0.08f) * (1f - t), stakeRot);
 
                 return;
             }
@@ -372,7 +372,7 @@ namespace Pritanor
                 case UnitKind.Geomancer:
                 case UnitKind.AetherColossus:
                     Vector3 impactCenter = effect.To;
-                    float radius = Mathf.Max(DaybreakLandingSeconds, effect.Size);
+                    float radius = Mathf.Max(0.7f, effect.Size);
                     float fade = 1f - t;
                     if (source == UnitKind.Geomancer)
                     {

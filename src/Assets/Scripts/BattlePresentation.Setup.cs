@@ -96,7 +96,7 @@ namespace Pritanor
             particleMaterials[5] = MakeParticleMaterial(new Color(0.95f, 0.38f, 0.10f));
             particleMaterials[6] = MakeParticleMaterial(new Color(0.68f, 0.59f, 0.37f));
             particleMaterials[7] = MakeParticleMaterial(new Color(0.77f, 0.48f, 0.25f));
-            particleMaterials[8] = MakeParticleMaterial(new Color(DaybreakLandingSeconds, 0.78f, 0.85f));
+            particleMaterials[8] = MakeParticleMaterial(new Color(0.7f, 0.78f, 0.85f));
             particleMaterials[9] = MakeParticleMaterial(new Color(0.72f, 0.52f, 0.9f));
             particleMaterials[10] = MakeParticleMaterial(new Color(1f, 0.77f, 0.28f));
             particleMaterials[11] = MakeParticleMaterial(new Color(0.16f, 0.20f, 0.22f));

@@ -34,7 +34,7 @@ namespace Pritanor
                         ? Quaternion.LookRotation(flightDirection)
                         : targetRotation;
                 Particle(accent, effect.From + launchRotation * Vector3.forward * 0.22f,
-                    new Vector3(daybreak ? 0.52f : 0.78f, daybreak ? 0.52f : DaybreakLandingSeconds, daybreak ? 0.9f : 1.5f)
+                    new Vector3(daybreak ? 0.52f : 0.78f, daybreak ? 0.52f : 0.7f, daybreak ? 0.9f : 1.5f)
                     * muzzleFade, launchRotation);
                 Particle(12, effect.From + launchRotation * Vector3.forward * 0.18f,
                     new Vector3(0.26f, 0.26f, 0.64f) * muzzleFade, launchRotation);

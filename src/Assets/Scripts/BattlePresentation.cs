@@ -405,7 +405,7 @@ namespace Pritanor
                     float angle = i * 2.39996f;
                     Vector3 local = new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * (.3f + t * 2.2f);
                     local.y = .2f + Mathf.Sin(t * Mathf.PI) * (.5f + (i % 3) * .22f);
-                    Particle(i % 3 == 0 ? 5 : 7, impactCenter + local, new Vector3(.3f, .24f, .36f) * (1f - t * DaybreakLandingSeconds) * scale,
+                    Particle(i % 3 == 0 ? 5 : 7, impactCenter + local, new Vector3(.3f, .24f, .36f) * (1f - t * 0.7f) * scale,
                         Quaternion.Euler(i * 31f, t * 220f, i * 17f));
                 }
             }
@@ -424,7 +424,7 @@ namespace Pritanor
             {
                 for (int i = 0; i < 5; i++)
                 {
-                    float t = Mathf.Repeat(age * DaybreakLandingSeconds + i * .2f, 1f);
+                    float t = Mathf.Repeat(age * 0.7f + i * .2f, 1f);
                     Particle(11, impactCenter + new Vector3(Mathf.Sin(i * 2.1f + age) * .24f,
                         .55f + t * 1.8f, Mathf.Cos(i) * .2f), Vector3.one * (.24f + t * .3f) * (1f - age / 3.5f) * scale, null);
                 }

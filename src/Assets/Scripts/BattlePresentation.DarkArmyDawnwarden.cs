@@ -678,7 +678,7 @@ namespace Pritanor
                 // A brief ring and a falling flash mark the hit.
                 float brief = Mathf.Min(1f, (1f - t) * 6f);
                 HolyHalo(effect.To + Vector3.up * 0.1f,
-                    GyrocopterCrashFallSeconds * brief, true);
+                    1.7f * brief, true);
                 if (t < 0.12f)
                 {
                     HolyBeam(effect.To + Vector3.up * 3f,

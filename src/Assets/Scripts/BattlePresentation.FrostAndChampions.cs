@@ -94,7 +94,7 @@ namespace Pritanor
                 Particle(11, muzzle + barrel * Vector3.forward * 1.45f * scale, new Vector3(0.33f, 0.33f, 0.07f) * scale, barrel);
 
                 Particle(5, shown + body * new Vector3(side * 2.1f, 3.1f, -2.7f) * scale,
-                    new Vector3(0.16f, GyrocopterCrashFallSeconds, 1.4f) * scale, body * Quaternion.Euler(0f, 0f, -side * 25f));
+                    new Vector3(0.16f, 1.7f, 1.4f) * scale, body * Quaternion.Euler(0f, 0f, -side * 25f));
             }
 
             DrawAirshipDamage(ship, shown, body, scale, clock);
@@ -154,7 +154,7 @@ namespace Pritanor
 
         void DrawAetherBurst(BattleEffect effect, float t)
         {
-            float miracle = effect.SourceStar == 3 ? GyrocopterCrashFallSeconds : 1f;
+            float miracle = effect.SourceStar == 3 ? 1.7f : 1f;
             float fade = 1f - t;
             float radius = Mathf.Min(effect.Size, 6f) * Mathf.Sin(t * Mathf.PI * 0.5f);
             Particle(9, effect.To + Vector3.up * 0.8f, Vector3.one * (0.8f + radius * 0.3f) * miracle * fade,

@@ -381,7 +381,7 @@ namespace Pritanor
                             float angle = cone * 2.4f;
                             float along = cone == 0 ? 0 : radius * 0.5f;
                             float height = Mathf.Sin(t * Mathf.PI) *
-                                (cone == 0 ? 2.7f : GyrocopterCrashFallSeconds);
+                                (cone == 0 ? 2.7f : 1.7f);
                             Vector3 pillar = impactCenter + new Vector3(
                                 Mathf.Cos(angle) * along, height * 0.5f,
                                 Mathf.Sin(angle) * along);

@@ -139,7 +139,7 @@ namespace Pritanor
                 {
                     bool hidden = OpeningHillClearing(p) || MiddleWoodlandClearing(p) || MiddleWoodlandOverlook(p) || NearVolcanoFootprint(p, 1.3f) || NearGarrisonClearance(p, 1.3f);
                     int before = obstacles.Count;
-                    Rock(hidden ? new Group() : scenery, "stoneLight", p, Range(.35f, BossApproachLineWidth), Range(.35f, .9f), 6);
+                    Rock(hidden ? new Group() : scenery, "stoneLight", p, Range(.35f, 1.1f), Range(.35f, .9f), 6);
                     if (hidden) obstacles.RemoveRange(before, obstacles.Count - before);
                     continue;
                 }

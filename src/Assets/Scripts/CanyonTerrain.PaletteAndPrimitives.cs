@@ -149,7 +149,7 @@ namespace Pritanor
         {
             if (recordingObstacles && g.Transform(p).y < GroundHeight(g.Transform(p)) + .5f && height > .25f &&
                 (material == "stone" || material == "stoneLight" || material == "stoneDark"))
-                obstacles.Add(new PlacementObstacle { Position = g.Transform(p), Radius = radius * BossApproachLineWidth * g.Scale, Top = (p.y + height) * g.Scale + g.Offset.y });
+                obstacles.Add(new PlacementObstacle { Position = g.Transform(p), Radius = radius * 1.1f * g.Scale, Top = (p.y + height) * g.Scale + g.Offset.y });
             var offsets = new float[sides];
             float start = Range(0f, Mathf.PI * 2f);
             for (int i = 0; i < sides; i++) offsets[i] = radius * Range(.85f, 1.12f);

@@ -74,7 +74,7 @@ public sealed partial class CanyonTerrain : MonoBehaviour
 			Box(g, "woodLight", c + new Vector3(s * 4, 2.55f, 0), new Vector3(.23f,.3f,25));
 			Box(g, "wood", c + new Vector3(s * 4, 1.95f, 0), new Vector3(.17f,.18f,25));
 			for (int i = 0; i < 7; i++) Box(g, "wood", c + new Vector3(s * 4, 1.45f, -12 + i * 4), new Vector3(.42f,2.9f,.42f));
-			for (int ap = -1; ap <= 1; ap += 2) { Rock(g, "stoneLight", c + new Vector3(s * 4.3f, 0, ap * 12), BossApproachLineWidth, 2.8f, 6); Rock(g, "window", c + new Vector3(s * 4.3f, 2.8f, ap * 12), .32f, .55f, 5); }
+			for (int ap = -1; ap <= 1; ap += 2) { Rock(g, "stoneLight", c + new Vector3(s * 4.3f, 0, ap * 12), 1.1f, 2.8f, 6); Rock(g, "window", c + new Vector3(s * 4.3f, 2.8f, ap * 12), .32f, .55f, 5); }
 		}
 	}
 	void Waterfall(Group g, Vector3 p, float height, int direction)
@@ -107,7 +107,7 @@ public sealed partial class CanyonTerrain : MonoBehaviour
 			if (!Finite(p)) return;
 		}
 		p.y = GroundHeight(p);
-		for (int i = 0; i < 5; i++) obstacles.Add(new PlacementObstacle { Position = p + new Vector3(-6+i*3,0,i%2*2), Radius = BossApproachLineWidth, Top = 8f, Tree = true });
+		for (int i = 0; i < 5; i++) obstacles.Add(new PlacementObstacle { Position = p + new Vector3(-6+i*3,0,i%2*2), Radius = 1.1f, Top = 8f, Tree = true });
 		Rock(g, "moss", p, 8f, .28f, 9);
 		for (int i = 0; i < 5; i++)
 		{
@@ -116,7 +116,7 @@ public sealed partial class CanyonTerrain : MonoBehaviour
 			Box(g,"stoneLight",q+Vector3.up*(i%2==0?4.5f:7.1f),new Vector3(1.9f,.4f,2f));
 		}
 		Box(g,"stone",p+new Vector3(0,7.3f,2),new Vector3(8f,.7f,1.9f));
-		for (int i = 0; i < 9; i++) Rock(g, "stoneLight", p + new Vector3(Range(-8f, 8f), .3f, Range(-5f, 6f)), Range(.4f,BossApproachLineWidth), Range(.25f,1.3f), 6);
+		for (int i = 0; i < 9; i++) Rock(g, "stoneLight", p + new Vector3(Range(-8f, 8f), .3f, Range(-5f, 6f)), Range(.4f,1.1f), Range(.25f,1.3f), 6);
 	}
 	void Landmarks(Group g)
 	{
@@ -165,7 +165,7 @@ public sealed partial class CanyonTerrain : MonoBehaviour
 		cemeteryGraves.Clear(); cemeteryPlots = null;
 		Vector3 c=new Vector3(-102,0,-19); c.y=GroundHeight(c);
 		Box(g,"stoneDark",c+Vector3.up*.25f,new Vector3(14,.5f,11));
-		for(int side=-1;side<=1;side+=2){Box(g,"stone",c+new Vector3(side*4.7f,3.3f,0),new Vector3(3.7f,6.6f,8));Box(g,"stoneLight",c+new Vector3(side*2.65f,2.65f,3.45f),new Vector3(BossApproachLineWidth,5.3f,1.3f));}
+		for(int side=-1;side<=1;side+=2){Box(g,"stone",c+new Vector3(side*4.7f,3.3f,0),new Vector3(3.7f,6.6f,8));Box(g,"stoneLight",c+new Vector3(side*2.65f,2.65f,3.45f),new Vector3(1.1f,5.3f,1.3f));}
 		Box(g,"stoneDark",c+new Vector3(0,3.2f,-3.7f),new Vector3(12,6.4f,.8f));Box(g,"stoneLight",c+new Vector3(0,6.45f,0),new Vector3(13,.9f,9.3f));Box(g,"stone",c+new Vector3(0,7.3f,0),new Vector3(10,.8f,7.5f));
 		Box(g,"caveShadow",c+new Vector3(0,2.3f,3.9f),new Vector3(4.2f,4.6f,.12f));Box(g,"oldBone",c+new Vector3(0,5.25f,4.6f),new Vector3(1.8f,1.2f,.35f));
 		for(int side=-1;side<=1;side+=2)Box(g,"deep",c+new Vector3(side*.45f,5.35f,4.81f),new Vector3(.38f,.3f,.1f));Box(g,"blightCrack",c+new Vector3(0,2.2f,4.01f),new Vector3(.1f,3.1f,.04f));
@@ -197,7 +197,7 @@ public sealed partial class CanyonTerrain : MonoBehaviour
 			}
 		}
 		Vector3 anvil=w+new Vector3(-17,0,-19);anvil.y=GroundHeight(anvil);
-		Box(g,"wood",anvil+Vector3.up*4,new Vector3(1.4f,8,1.4f));Box(g,"enemyRust",anvil+new Vector3(0,6,0),new Vector3(6.5f,BossApproachLineWidth,1.3f));
+		Box(g,"wood",anvil+Vector3.up*4,new Vector3(1.4f,8,1.4f));Box(g,"enemyRust",anvil+new Vector3(0,6,0),new Vector3(6.5f,1.1f,1.3f));
 		Box(g,"oldBone",anvil+new Vector3(0,7.6f,-.85f),new Vector3(3.2f,2.5f,1.8f));
 		for(int side=-1;side<=1;side+=2){Box(g,"deep",anvil+new Vector3(side*.83f,7.9f,-1.8f),new Vector3(.75f,.55f,.15f));Cone(g,"oldBone",anvil+new Vector3(side*1.55f,7.7f,-.6f),.35f,2.1f,5);}
 		obstacles.Add(new PlacementObstacle{Position=anvil,Radius=3.5f,Top=anvil.y+10,Tree=true});

@@ -18,7 +18,7 @@ namespace Pritanor
                             lateralCenter == 0f ? 0.19f : 0.09f, 0.12f);
                         if (lateralCenter == 0f && index % 3 == 1)
                             FlowArrow(group["airRoute"], path[index] + Vector3.up * 0.12f,
-                                (path[index] - path[index - 1]).normalized, CreatureMaximumGrade);
+                                (path[index] - path[index - 1]).normalized, 0.7f);
                     }
             }
 

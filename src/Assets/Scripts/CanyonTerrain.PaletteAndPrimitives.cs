@@ -17,7 +17,7 @@ namespace Pritanor
             AddMaterial("trailEarth", "978263"); AddMaterial("trailDust", "92926b"); AddMaterial("trailVerge", "6f8354"); AddMaterial("trailJunction", "b29c72"); AddMaterial("trailJunctionSoft", "9d996d"); AddMaterial("trailSupport", "574536");
             AddMaterial("pad", "394d53"); AddMaterial("gold", "d7b35e"); AddMaterial("goldStone", "a89261"); AddMaterial("roof", "216967");
             AddMaterial("roofLight", "368784"); AddMaterial("banner", "24a79c"); AddMaterial("wood", "574536"); AddMaterial("pine", "19473e"); AddMaterial("pineLight", "326150");
-            AddMaterial("grass", "8b9a60"); AddMaterial("metal", "667678"); AddMaterial("cyan", "6ce7d7", CreatureMaximumGrade);
+            AddMaterial("grass", "8b9a60"); AddMaterial("metal", "667678"); AddMaterial("cyan", "6ce7d7", 0.7f);
             AddMaterial("routeDim", "31887c", .30f); AddMaterial("goldGlow", "ffd16b", .6f); AddMaterial("airRoute", "c3a0f5", .3f);
             AddMaterial("airBossRoute", "a8d8ef", .30f); AddMaterial("bossRoute", "ff4b50", .30f); AddMaterial("contractRoute", "ff4b50", .3f); AddMaterial("window", "ffc675", 1.3f); AddMaterial("fire", "ffd27b", 1.7f);
             AddMaterial("groundLight", "6d874d"); AddMaterial("meadow", "859754");

@@ -512,7 +512,7 @@ namespace Pritanor
                     for (int pair = 0; pair + 1 < count; pair += 2) {
                         Vector3 start = crossings[pair], end = crossings[pair + 1];
                         Ribbon(g["deployBoundaryShade"], new[] { start, end },
-                            CreatureMaximumGrade, 0.05f);
+                            0.7f, 0.05f);
                         Ribbon(g["deployBoundary"], new[] { start, end }, 0.25f, 0.08f);
                         if (contours++ % 7 == 0)
                             Cylinder(g, "deployBoundary", (start + end) * 0.5f, 0.12f, 1.15f, 6);

@@ -126,7 +126,7 @@ public sealed partial class CanyonTerrain : MonoBehaviour
 			CityHouse(g, hall, new Vector3(8f,3.7f,6f), 1); Box(g,"wood",hall+new Vector3(0,1.4f,-3.08f),new Vector3(1.5f,2.8f,.22f));
 			for (int i = 0;i < 4;i++) Box(g,"woodLight",hall+new Vector3(-3+i*2,.18f,-4.2f),new Vector3(1.8f,.36f,2f));
 			for (int side = -1; side <= 1; side += 2) Box(g,"wood",hall+new Vector3(side*3.3f,1.5f,-4.8f),new Vector3(.3f,3f,.3f));
-			Standard(g,hall+new Vector3(3.4f,2.1f,-3.15f), CreatureMaximumGrade, 1.4f, -1);
+			Standard(g,hall+new Vector3(3.4f,2.1f,-3.15f), 0.7f, 1.4f, -1);
 			obstacles.Add(new PlacementObstacle { Position = hall, Radius = 6.5f, Top = hall.y + 7f, Tree = true });
 		}
 		Vector3 shrine = LandmarkPosition(new Vector3(106, 0, -155), 7f);

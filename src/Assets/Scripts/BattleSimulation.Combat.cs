@@ -177,7 +177,7 @@ namespace Pritanor
                                 definition.HeavySplash)
                             : Hit(target, damage, d, member, definition.HeavySplash);
                     if (d.Squad.Kind == UnitKind.WindrunnerSentinel && member.Attacks % 5 == 0)
-                        ArrowTorrent(d, member, target.Position, damage * 0.6f, ShadowDetectionRadius, 6);
+                        ArrowTorrent(d, member, target.Position, damage * 0.6f, 3.2f, 6);
                     if (hitTarget) GrantBasicMana(d, member);
                 }
             }

@@ -227,7 +227,7 @@ public sealed partial class BattleSimulation
             {
                 MarkEnemyAttack(e, target.Member.Position, 0.6f);
                 e.Cooldown = ParasiteContactRange;
-                DamageSoldier(target.Squad, target.Member, ShadowDetectionRadius * CouncilModel.StarScale(e.Star), true);
+                DamageSoldier(target.Squad, target.Member, 3.2f * CouncilModel.StarScale(e.Star), true);
             }
             return;
         }

@@ -241,7 +241,7 @@ namespace Pritanor
             away.y = 0f;
             if (away.sqrMagnitude < .01f) away = Vector3.forward;
             Vector3 destination = active ? member.BodyPosition + away.normalized * 3f : member.Post;
-            float speed = IsFriendlyFlying(squad.Squad.Kind) ? 7f : ShadowDetectionRadius;
+            float speed = IsFriendlyFlying(squad.Squad.Kind) ? 7f : 3.2f;
             Vector3 next = Vector3.MoveTowards(member.BodyPosition, destination, speed * dt);
             float height = map.GroundHeight(next) + (IsFriendlyFlying(squad.Squad.Kind) ? 7f : 0.02f);
             if (IsFriendlyFlying(squad.Squad.Kind) || Mathf.Abs(height - member.BodyPosition.y) <= .4f) { next.y = height; member.BodyPosition = next; }

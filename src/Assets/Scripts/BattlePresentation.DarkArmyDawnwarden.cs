@@ -494,8 +494,8 @@ namespace Pritanor
             HolyHalo(center, 1.06f * scale, true, level);
             for (int i = 0; i < 28; i++)
             {
-                float angle = i * Mathf.PI / AirshipCrashLifetime;
-                float next = (i + 1) * Mathf.PI / AirshipCrashLifetime;
+                float angle = i * Mathf.PI / 14f;
+                float next = (i + 1) * Mathf.PI / 14f;
                 Vector3 a = center + turn * new Vector3(
                     Mathf.Cos(angle) * 0.415f, Mathf.Sin(angle) * 0.415f, -0.02f) * scale;
                 Vector3 b = center + turn * new Vector3(

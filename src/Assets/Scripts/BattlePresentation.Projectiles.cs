@@ -58,7 +58,7 @@ namespace Pritanor
                     Quaternion.Euler(t * 300, t * 180, 45));
                 for (var wisp = 0; wisp < 8; wisp++)
                 {
-                    var angle = t * AirshipCrashLifetime + wisp * 0.86f;
+                    var angle = t * 14f + wisp * 0.86f;
                     Vector3 local = airRot * new Vector3(
                         Mathf.Cos(angle) * 0.18f, Mathf.Sin(angle) * 0.18f, -wisp * 0.13f);
                     Particle(elite ? 13 : 9, airPos + local,

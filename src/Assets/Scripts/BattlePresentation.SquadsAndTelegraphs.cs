@@ -43,7 +43,7 @@ public sealed partial class BattlePresentation {
         }
     }
     private void BossFallingChunk(Vector3 ground,float progress,bool ice){
-        Vector3 p=ground+Vector3.up*((1f-progress)*AirshipCrashLifetime+.6f);
+        Vector3 p=ground+Vector3.up*((1f-progress)*14f+.6f);
         if(!Visible(p,3f)) return;
         Quaternion rot=Quaternion.Euler(progress*180f,progress*240f,25f);
         Particle(ice?4:11,p,new Vector3(ice?.65f:1.05f,ice?1.55f:1.15f,ice?.65f:1.05f),rot);

@@ -226,7 +226,7 @@ namespace Pritanor
             ship.Segment=segment+1;ship.CreatureTo=road[segment];ship.CreatureTo.y=map.GroundHeight(ship.CreatureTo);
             ship.TelegraphPosition=ship.CreatureTo;
             float x=ship.Route<2?-1:1;
-            ship.Position=new Vector3(x*218f,ship.Position.y,Mathf.Clamp(ship.CreatureTo.z-GyroFiringHalfAngle-(ship.Id%3)*18,-260f,50f));
+            ship.Position=new Vector3(x*218f,ship.Position.y,Mathf.Clamp(ship.CreatureTo.z-65f-(ship.Id%3)*18,-260f,50f));
             ship.CreatureFrom=ship.Position;Face(ship,ship.CreatureTo);
         }
         private static bool NearAirshipRoad(Vector3[] road,Vector3 p)

@@ -40,7 +40,7 @@ namespace Pritanor
                 enemy.Cooldown = OrcCatapultReload;
                 if (catapultStones.Count >= IronrootRootTargets) return;
                 float scale = EnemyVisualScale(enemy.Star) * Mathf.Max(1f, enemy.ContractScale);
-                Vector3 cup = OrcCatapultCup(enemy.Position, enemy.Facing, scale, GyroFiringHalfAngle);
+                Vector3 cup = OrcCatapultCup(enemy.Position, enemy.Facing, scale, 65f);
                 Vector3 impact = enemy.TelegraphPosition;
                 float flight = OrcCatapultFlightSeconds(cup, impact);
                 int effectCount = Effects.Count;
@@ -102,9 +102,9 @@ namespace Pritanor
             {
                 float elapsed = Mathf.Clamp(OrcCatapultWindup - (enemy.CreaturePhaseUntil - clock), 0f, OrcCatapultWindup);
                 float pullEnd = OrcCatapultWindup - OrcCatapultRelease;
-                return elapsed < pullEnd ? Mathf.Lerp(0f, -35f, Mathf.SmoothStep(0f, 1f, elapsed / pullEnd)) : Mathf.Lerp(-35f, GyroFiringHalfAngle, Mathf.SmoothStep(0f, 1f, (elapsed - pullEnd) / OrcCatapultRelease));
+                return elapsed < pullEnd ? Mathf.Lerp(0f, -35f, Mathf.SmoothStep(0f, 1f, elapsed / pullEnd)) : Mathf.Lerp(-35f, 65f, Mathf.SmoothStep(0f, 1f, (elapsed - pullEnd) / OrcCatapultRelease));
             }
-            if (enemy.CreaturePhase != 2) return 0f; return Mathf.Lerp(GyroFiringHalfAngle, 0f, Mathf.SmoothStep(0f, 1f, 1f - (enemy.CreaturePhaseUntil - clock) / .7f));
+            if (enemy.CreaturePhase != 2) return 0f; return Mathf.Lerp(65f, 0f, Mathf.SmoothStep(0f, 1f, 1f - (enemy.CreaturePhaseUntil - clock) / .7f));
         }
         public static Vector3 OrcCatapultCup(Vector3 position, float facing, float scale, float angle) => position + Quaternion.Euler(0f, facing, 0f) * (new Vector3(0, MarchColumnSpacing, 0) + Quaternion.Euler(angle, 0, 0) * new Vector3(0, 1.48f, -1.5f)) * scale;
         public static float OrcCatapultFlightSeconds(Vector3 from, Vector3 to) => Mathf.Clamp(FlatDistance(from, to) / 12f, 1.1f, 2.9f);

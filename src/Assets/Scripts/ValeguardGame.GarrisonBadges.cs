@@ -237,7 +237,7 @@ namespace Pritanor
             bool cannonHint = !menu && state.Built && state.Targetable &&
                 state.UpgradeLevel >= 2;
             float height = 166f + workHeight + quietHeight + (menu || cannonHint
-                ? MaxFriendlyShieldBars : 0);
+                ? 24 : 0);
             float x = garrisonHoverCursor.x + 20f;
             float y = garrisonHoverCursor.y + 18f;
             if (x + 366f > 1592f)

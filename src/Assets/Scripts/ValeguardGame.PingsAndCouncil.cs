@@ -45,9 +45,9 @@ namespace Pritanor
                     groundWorld.y = Map.GroundHeight(groundWorld) + 0.15f;
                     Vector2 previous = default;
                     bool havePrevious = false;
-                    for (int point = 0; point <= MaxFriendlyShieldBars; point++)
+                    for (int point = 0; point <= 24; point++)
                     {
-                        float angle = point * Mathf.PI * 2f / MaxFriendlyShieldBars;
+                        float angle = point * Mathf.PI * 2f / 24;
                         Vector3 ringWorld = groundWorld + new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * (2.7f * pulse);
                         ringWorld.y = Map.GroundHeight(ringWorld) + 0.15f;
                         Vector3 projectedRingPoint = view.WorldToScreenPoint(ringWorld);

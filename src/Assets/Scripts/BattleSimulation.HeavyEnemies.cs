@@ -203,7 +203,7 @@ namespace Pritanor
                 ? map.GarrisonApproach(troll.GarrisonSiteId, WaveNumber) : map.Routes[troll.Route];
             int start = troll.GarrisonSiteId >= 0 ? troll.GarrisonSegment : troll.Segment;
             int join = Mathf.Clamp(start, 0, lane.Length - 1); float best = float.MaxValue;
-            for (int i = Mathf.Max(0, start - 4); i < Mathf.Min(lane.Length, start + WarAirshipWave); i++)
+            for (int i = Mathf.Max(0, start - 4); i < Mathf.Min(lane.Length, start + 13); i++)
             {
                 float d = FlatSqr(troll.Position, lane[i]); if (d >= best) continue;
                 best = d; join = i;

@@ -488,7 +488,7 @@ public sealed partial class BattlePresentation
             if(effect.Type!=2||!IsAirship((EnemyKind)effect.VictimKind)
                 || !seenAirshipDeaths.Add(effect.Id)) continue;
             recentAirshipDeaths.Enqueue(effect.Id);
-            if(recentAirshipDeaths.Count>MaxFriendlyTorchBearers)
+            if(recentAirshipDeaths.Count>128)
                 seenAirshipDeaths.Remove(recentAirshipDeaths.Dequeue());
             if(airshipCrashes.Count>=MaxAirshipCrashes)
                 airshipCrashes.RemoveAt(0);

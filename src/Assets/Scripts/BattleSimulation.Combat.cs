@@ -220,7 +220,7 @@ namespace Pritanor
             if (best != null)
             {
                 member.AttackTargetId = best.Id;
-                member.TargetCommitUntil = Elapsed + ParasiteContactRange;
+                member.TargetCommitUntil = Elapsed + .85f;
             }
             return best;
         }
@@ -241,7 +241,7 @@ namespace Pritanor
             if (target != null)
             {
                 m.AttackTargetId = target.Id;
-                m.TargetCommitUntil = Elapsed + ParasiteContactRange;
+                m.TargetCommitUntil = Elapsed + .85f;
             }
             else
                 m.AttackTargetId = -1;
@@ -457,7 +457,7 @@ namespace Pritanor
         {
             if (m.Mana >= m.MaxMana && m.MaxMana > 0f && CastAbility(d, m, null))
             {
-                m.Mana = 0f; ++m.Casts; m.CastUntil = Elapsed + ParasiteContactRange;
+                m.Mana = 0f; ++m.Casts; m.CastUntil = Elapsed + .85f;
                 m.AttackUntil = Elapsed + 0.6f; m.AttackTimer = Mathf.Max(0.6f, m.AttackTimer);
                 return;
             }

@@ -84,9 +84,9 @@ namespace Pritanor
             {
                 member.Mana = 0f;
                 member.Casts++;
-                member.CastUntil = Elapsed + ParasiteContactRange;
-                member.AttackUntil = Elapsed + ParasiteContactRange;
-                member.AttackTimer = Mathf.Max(member.AttackTimer, ParasiteContactRange);
+                member.CastUntil = Elapsed + .85f;
+                member.AttackUntil = Elapsed + .85f;
+                member.AttackTimer = Mathf.Max(member.AttackTimer, .85f);
                 return;
             }
             if (member.AttackTimer > 0f)
@@ -238,7 +238,7 @@ namespace Pritanor
                     position + Vector3.up * (source.Squad.Star >= 3 ? 11 : 8),
                     position,
                     Amber,
-                    ParasiteContactRange,
+                    .85f,
                     1f,
                     0,
                     false,

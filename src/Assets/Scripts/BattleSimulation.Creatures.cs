@@ -226,7 +226,7 @@ public sealed partial class BattleSimulation
             if (e.Cooldown <= 0f)
             {
                 MarkEnemyAttack(e, target.Member.Position, 0.6f);
-                e.Cooldown = ParasiteContactRange;
+                e.Cooldown = .85f;
                 DamageSoldier(target.Squad, target.Member, 3.2f * CouncilModel.StarScale(e.Star), true);
             }
             return;
@@ -287,7 +287,7 @@ public sealed partial class BattleSimulation
                 Amber, 0.4f, 0.8f, 1, false, -1, Vector3.zero, 1, CouncilModel.Definitions.Length + 1, true, 1f, landed ? 1 : 0);
             e.CreaturePhase = 3;
             e.CreaturePhaseUntil = Elapsed + 0.55f;
-            e.Cooldown = ParasiteContactRange;
+            e.Cooldown = .85f;
         }
         if (e.CreaturePhase == 3 && Elapsed >= e.CreaturePhaseUntil) { e.CreaturePhase = 0; e.ChannelUntil = 0f; }
     }
@@ -322,7 +322,7 @@ public sealed partial class BattleSimulation
             e.Health = 0f;
             e.CreaturePhase = 0;
             SelfDestructed++;
-            AddEffect(e.Position, e.Position, Corrosion, ParasiteContactRange, 0.65f, 2, true,
+            AddEffect(e.Position, e.Position, Corrosion, .85f, 0.65f, 2, true,
                 (int)e.Kind, Vector3.up * MarchRowSpacing, e.Star, CouncilModel.Definitions.Length + (int)e.Kind, false);
             return;
         }
@@ -390,7 +390,7 @@ public sealed partial class BattleSimulation
             for (int slot = 0; slot < 6; slot++)
             {
                 float angle = slot * Mathf.PI * 2f / 6f;
-                Vector3 point = projectile.Landing + new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * ParasiteContactRange;
+                Vector3 point = projectile.Landing + new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * .85f;
                 point.y = map.GroundHeight(point);
                 ReleaseParasite(projectile.Carrier, point);
             }

@@ -507,7 +507,7 @@ public sealed partial class BattleSimulation
             float burst = kind == UnitKind.MortarBattery ? shot.IsAbility ? 3.3f : definition.SplashRadius
                 : kind == UnitKind.DwarfGyrocopter && shot.IsAbility ? WarbossCleaveCooldown : definition.SplashRadius;
             if (shot.SourceStar >= 3) burst *= 1.3f;
-            float burstRadius = Mathf.Max(ParasiteContactRange, burst);
+            float burstRadius = Mathf.Max(.85f, burst);
             float detection = burstRadius + MarchRowSpacing;
             float guardRadius = 5.5f + detection;
             if (FlatSqr(guard.Position, shot.To) > guardRadius * guardRadius

@@ -342,7 +342,7 @@ namespace Pritanor
             bool skeletonGiant = enemy.Kind == EnemyKind.SkeletonGiant;
             bool deathKnight = enemy.Kind == EnemyKind.DeathKnight;
             float windup = skeletonGiant ? 1.2f : deathKnight ? 0.55f : (ram ? WurmEruptionStun : (timber ? 1.6f : (blight ? WurmEruptionStun : (enemy.Kind == EnemyKind.Troll
-                ? ParasiteContactRange : enemy.Kind == EnemyKind.OrcBrute ? 0.6f : 0.36f))));
+                ? .85f : enemy.Kind == EnemyKind.OrcBrute ? 0.6f : 0.36f))));
             float damage = skeletonGiant ? 65f : deathKnight ? 32f : (ram ? 92f : (timber ? 110f : (blight ? 48f : (enemy.Kind == EnemyKind.Troll ? 45f : (enemy.Kind == EnemyKind.OrcBrute ? 30f
                 : (enemy.Kind == EnemyKind.Charger ? 24f : (ranged ? 16f : 8f)))))));
             enemy.Cooldown = skeletonGiant ? 4.4f : deathKnight ? WarbossCleaveCooldown : (ram ? 3.6f : (timber ? TimberSiegeReload : (blight ? 4f

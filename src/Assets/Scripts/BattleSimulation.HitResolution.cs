@@ -236,7 +236,7 @@ namespace Pritanor
                         }
                     }
                     QueueArea(volley.Source, member, shot.Landing,
-                        shot.Radius * ParasiteContactRange,
+                        shot.Radius * .85f,
                         shot.Damage * (volley.Source.Squad.Star == 3 ?
                             HarpyLaunchStagger :
                             RangerBurnFraction),
@@ -299,7 +299,7 @@ namespace Pritanor
                         leadVelocity = Vector3.ClampMagnitude(leadVelocity,
                             Mathf.Max(1f, aimedTarget.Speed * HuskBurstRadius));
                         bomb.Landing = aimedTarget.Position + leadVelocity *
-                            (aimedTime * ParasiteContactRange);
+                            (aimedTime * .85f);
                     }
                     bomb.Landing.y = map.GroundHeight(bomb.Landing) + 0.05f;
                     float flight = SapperFlightTime(bomb.From, bomb.Landing);
@@ -340,7 +340,7 @@ namespace Pritanor
                 return 1f;
             }
             return Mathf.Lerp(1f, 0.55f,
-                Mathf.InverseLerp(ParasiteContactRange, 1f, distance / radius));
+                Mathf.InverseLerp(.85f, 1f, distance / radius));
         }
         private bool DamageArea(DefenderState source, MemberCombatState member,
             Vector3 center, float radius, float damage, bool heavy,

@@ -80,7 +80,7 @@ public sealed partial class BattleSimulation
             site.DamageDealt += amount;
             enemy.Health = Mathf.Max(0f, enemy.Health - hit);
             InterruptTrollRegeneration(enemy, amount);
-            AddEffect(bolt.Origin, enemy.Position + Vector3.up, new Color(ParasiteContactRange, .72f, .43f), .4f, .7f, 1,
+            AddEffect(bolt.Origin, enemy.Position + Vector3.up, new Color(.85f, .72f, .43f), .4f, .7f, 1,
                       effectIndex: 6, effectSpriteOrdinal: GarrisonBoltImpactSequence);
             if (!enemy.Alive) { site.Kills++; CompleteEnemyDeath(enemy, hit, hit, null, null, false, false, bolt.Origin); }
             else if (amount > 0f) BreakMarch(enemy);
@@ -325,7 +325,7 @@ public sealed partial class BattleSimulation
             AddEffect(boss.Position + Vector3.up * 3f, site.Position + Vector3.up * HuskBurstRadius,
                       crackle, .5f, .7f, 0,
                       effectIndex: effectIndex, effectSpriteControlsTiming: true);
-            AddEffect(site.Position, site.Position, crackle, ParasiteContactRange, 4.6f, 1, true, effectIndex: effectIndex,
+            AddEffect(site.Position, site.Position, crackle, .85f, 4.6f, 1, true, effectIndex: effectIndex,
                       effectSpriteControlsTiming: true);
             OnImpact?.Invoke(3);
             EventMessage = destroyed ? site.Name.ToUpperInvariant() + " FALLS TO THE IRON CHALLENGER."

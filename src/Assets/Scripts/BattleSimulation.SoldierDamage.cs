@@ -24,7 +24,7 @@ namespace Pritanor
             ExpireShield(m);
             if(melee&&d.Squad.Kind==UnitKind.Clanspear)damage*=.7f;
             if(melee&&d.Squad.Kind==UnitKind.Ironbound)damage*=.75f;
-            if(melee&&d.Squad.Kind==UnitKind.DawnKnight)damage*=ParasiteContactRange;
+            if(melee&&d.Squad.Kind==UnitKind.DawnKnight)damage*=.85f;
             if(melee)damage*=(1f-d.Bonuses.MeleeDamageReduction);
             float soldierAbsorbed=Mathf.Min(m.ShieldHealth,damage);m.ShieldHealth-=soldierAbsorbed;damage-=soldierAbsorbed;
             if(soldierAbsorbed>0f)WaveStats(d).ShieldAbsorbed+=soldierAbsorbed;

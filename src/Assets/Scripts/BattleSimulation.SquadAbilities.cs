@@ -176,7 +176,7 @@ namespace Pritanor
                 && d.Squad.Kind != UnitKind.WyrmBane && d.Squad.Kind != UnitKind.Ranger
                 && d.Squad.Kind != UnitKind.IronrootAncient && d.Squad.Kind != UnitKind.TempestArchon
                 && d.Squad.Kind != UnitKind.Ironbound && d.Squad.Kind != UnitKind.Dawnwarden)
-                AddEffect(center, center, color, ParasiteContactRange, 1.25f, 1, false, -1, default, 1, (int)d.Squad.Kind, false, 1f, 0, d.Squad.Star);
+                AddEffect(center, center, color, .85f, 1.25f, 1, false, -1, default, 1, (int)d.Squad.Kind, false, 1f, 0, d.Squad.Star);
             EventMessage = def.Name + " — " + (d.Squad.Kind == UnitKind.FrostMage && d.Squad.Star >= 2 && m.Casts % 2 == 0 ? "Blizzard" : def.AbilityName);
             return true;
         }
@@ -222,7 +222,7 @@ namespace Pritanor
                 Hit(enemy, damage * (LargeEnemy(enemy) ? 1.75f : 1f), d, m, false, true, true);
                 if (enemy.Alive && LargeEnemy(enemy)) ApplyControl(enemy, 0.65f, 0f);
             }
-            AddEffect(m.Position + Vector3.up, m.Position + lane * 4.2f + Vector3.up, Amber, 0.6f, ParasiteContactRange, 0, false, -1, default, 1, (int)d.Squad.Kind);
+            AddEffect(m.Position + Vector3.up, m.Position + lane * 4.2f + Vector3.up, Amber, 0.6f, .85f, 0, false, -1, default, 1, (int)d.Squad.Kind);
         }
 
         private bool ScoutFlank(DefenderState d, MemberCombatState m, EnemyState target, float damage)
@@ -381,8 +381,8 @@ namespace Pritanor
             }
         }
 
-        public static float SapperFlightTime(Vector3 from, Vector3 to) => Mathf.Clamp(FlatDistance(from, to) / 14f, 0.55f, ParasiteContactRange);
-        public static float SiegeFlightTime(UnitKind kind, Vector3 from, Vector3 to) => kind == UnitKind.DwarfGyrocopter ? Mathf.Clamp(FlatDistance(from, to) / WarAirshipOrbitRadius, 0.45f, ParasiteContactRange)
+        public static float SapperFlightTime(Vector3 from, Vector3 to) => Mathf.Clamp(FlatDistance(from, to) / 14f, 0.55f, .85f);
+        public static float SiegeFlightTime(UnitKind kind, Vector3 from, Vector3 to) => kind == UnitKind.DwarfGyrocopter ? Mathf.Clamp(FlatDistance(from, to) / WarAirshipOrbitRadius, 0.45f, .85f)
             : kind == UnitKind.MortarBattery ? Mathf.Clamp(FlatDistance(from, to) / DeathRaiseRadius, 0.65f, 1.3f) : Mathf.Clamp(FlatDistance(from, to) / 24f, 0.3f, 0.8f);
         private bool QueueSiege(DefenderState source, MemberCombatState member, EnemyState target, float damage, bool ability = false)
         {

@@ -227,7 +227,7 @@ namespace Pritanor
                 * Mathf.Max(1f, ship.ContractScale);
             Vector3 local = WarAirshipBombard(ship)
                 ? new Vector3(0f, 1.15f, 4.84f)
-                : new Vector3(ship.Lane * 3.51f, ParasiteContactRange, 2 - index * 2);
+                : new Vector3(ship.Lane * 3.51f, .85f, 2 - index * 2);
             return ship.Position + Quaternion.Euler(0f, ship.Facing, 0f)
                 * local * scale;
         }

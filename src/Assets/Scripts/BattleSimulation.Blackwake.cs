@@ -93,7 +93,7 @@ namespace Pritanor
         }
         void TickBlackwake()
         {
-            if (blackwakeMeteors < BlackwakeMeteorCount(WaveNumber) && Elapsed >= nextBlackwakeMeteor && blackwakeShots.Count < IronrootShieldTargets)
+            if (blackwakeMeteors < BlackwakeMeteorCount(WaveNumber) && Elapsed >= nextBlackwakeMeteor && blackwakeShots.Count < 24)
             {
                 Vector3 aim = MapMeteorAim(blackwakeMeteors);
                 int before = Effects.Count;

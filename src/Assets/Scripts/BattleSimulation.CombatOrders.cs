@@ -116,7 +116,7 @@ namespace Pritanor
             EnemyState target = CommittedAttackTarget(source, member, Range(source));
             if (friend == null && target == null)
                 return;
-            member.AttackTimer = CouncilModel.Definitions[IronrootShieldTargets].AttackInterval;
+            member.AttackTimer = CouncilModel.Definitions[24].AttackInterval;
             member.AttackUntil = Elapsed + 1.25f;
             member.CastUntil = friend != null && target == null ? member.AttackUntil : 0f;
             Vector3 direction = (target != null ? target.Position : friend.Position) - member.Position;
@@ -156,7 +156,7 @@ namespace Pritanor
                     && FlatSqr(caster.Position, target.Position)
                     <= Range(invocation.Source) * Range(invocation.Source))
                 {
-                    float damage = CouncilModel.Definitions[IronrootShieldTargets].Damage * invocation.Source.DamageScale;
+                    float damage = CouncilModel.Definitions[24].Damage * invocation.Source.DamageScale;
                     if (Hit(target, damage, invocation.Source, caster))
                     {
                         invoked = true;
@@ -174,7 +174,7 @@ namespace Pritanor
                             -1,
                             default(Vector3),
                             1,
-                            IronrootShieldTargets,
+                            24,
                             false,
                             1f,
                             3,
@@ -245,7 +245,7 @@ namespace Pritanor
                     -1,
                     default(Vector3),
                     1,
-                    IronrootShieldTargets,
+                    24,
                     false,
                     1f,
                     2,
@@ -295,7 +295,7 @@ namespace Pritanor
                 friend.ShieldwallHealth = target;
                 friend.ShieldUntil = Mathf.Max(friend.ShieldUntil, Elapsed + 6f);
                 AddEffect(friend.Position, friend.Position, Amber,
-                    6f, 1f, 1, false, -1, default(Vector3), 1, IronrootShieldTargets, false, 1f, 1,
+                    6f, 1f, 1, false, -1, default(Vector3), 1, 24, false, 1f, 1,
                     source.Squad.Star, null);
             }
             championReady[member] = Elapsed + 12f;

@@ -447,7 +447,7 @@ public sealed partial class BattleSimulation
                 map.CombatGroundSegment(member.Position, enemy.Position, 0.2f)) { threatened = true; break; }
         if (!threatened) return false;
         member.WingBuffetUntil = member.AttackUntil = Elapsed + WingBuffetPoseSeconds;
-            member.AttackTimer = CouncilModel.Definitions[IronrootShieldTargets].AttackInterval;
+            member.AttackTimer = CouncilModel.Definitions[24].AttackInterval;
         dawnBuffets.Add(new DawnBuffet { Source = source, Caster = member, Origin = member.Position, At = Elapsed + 0.4f });
         return true;
     }

@@ -24,7 +24,7 @@ namespace Pritanor
                 foreach (EnemyState target in Enemies)
                 {
                     if (!WingBuffetTarget(target) || FlatSqr(caster.Position, target.Position) > 4.5f * 4.5f || !map.CombatGroundSegment(caster.Position, target.Position, 0.2f)) continue;
-                    float shove = CouncilModel.Definitions[IronrootShieldTargets].Damage * buffet.Source.DamageScale * 0.05f;
+                    float shove = CouncilModel.Definitions[24].Damage * buffet.Source.DamageScale * 0.05f;
                     if (Hit(target, shove, buffet.Source, caster, false, false, false, -1f))
                     {
                         StartGroundRecoil(target, caster.Position, 1f, LargeEnemy(target) ? 0.6f : target.Kind == EnemyKind.Phalanx ? 1.3f : 2.4f);
@@ -36,7 +36,7 @@ namespace Pritanor
                     caster.Attacks++;
                     GrantBasicMana(buffet.Source, caster);
                 }
-                AddEffect(caster.Position, caster.Position + Quaternion.Euler(0f, caster.Facing, 0f) * Vector3.forward, Amber, 0.65f, 4.5f, 1, false, -1, default, 1, IronrootShieldTargets, false, 1f, 6, buffet.Source.Squad.Star);
+                AddEffect(caster.Position, caster.Position + Quaternion.Euler(0f, caster.Facing, 0f) * Vector3.forward, Amber, 0.65f, 4.5f, 1, false, -1, default, 1, 24, false, 1f, 6, buffet.Source.Squad.Star);
             }
         }
         void ResetDaybreak()
@@ -78,13 +78,13 @@ namespace Pritanor
 
         bool TryStartDaybreak(DefenderState source, MemberCombatState caster)
         {
-            if (source.Squad.Kind != UnitKind.Dawnwarden || source.Squad.Star < 3 || !caster.Alive || caster.FrozenForWave || caster.StunnedUntil > Elapsed || caster.FearUntil > Elapsed || caster.DaybreakUntil > Elapsed || caster.Mana < CouncilModel.Definitions[IronrootShieldTargets].ManaCostAtRank(3) || (daybreakRetryAt.TryGetValue(caster, out float retryAt) && Elapsed < retryAt)) return false;
+            if (source.Squad.Kind != UnitKind.Dawnwarden || source.Squad.Star < 3 || !caster.Alive || caster.FrozenForWave || caster.StunnedUntil > Elapsed || caster.FearUntil > Elapsed || caster.DaybreakUntil > Elapsed || caster.Mana < CouncilModel.Definitions[24].ManaCostAtRank(3) || (daybreakRetryAt.TryGetValue(caster, out float retryAt) && Elapsed < retryAt)) return false;
             FindDaybreakFallen(caster.Position);
             if (dawnFallen.Count < 3) return false;
-            caster.Mana -= CouncilModel.Definitions[IronrootShieldTargets].ManaCostAtRank(3);
+            caster.Mana -= CouncilModel.Definitions[24].ManaCostAtRank(3);
             caster.DaybreakUntil = caster.CastUntil = caster.AttackUntil = Elapsed + 3f;
             caster.AttackTimer = Mathf.Max(caster.AttackTimer, 3f);
-            AddEffect(caster.Position, caster.Position, Amber, 3f, 30f, 1, false, -1, default, 1, IronrootShieldTargets, true, 1f, 5, 3);
+            AddEffect(caster.Position, caster.Position, Amber, 3f, 30f, 1, false, -1, default, 1, 24, true, 1f, 5, 3);
             daybreakPrayers.Add(new DaybreakPrayer { Source = source, Caster = caster, At = caster.DaybreakUntil, Origin = caster.Position, EffectId = Effects[^1].Id });
             return true;
         }
@@ -118,7 +118,7 @@ namespace Pritanor
                     revived++;
                     WaveStats(prayer.Source).Healing += member.Health;
                     WaveStats(prayer.Source).RestoredSoldiers++;
-                    AddEffect(prayer.Origin, member.Position, Amber, WarbossCleaveWindup, WarbossCleaveCooldown, 1, false, -1, default, 1, IronrootShieldTargets, true, 1f, 4, 3);
+                    AddEffect(prayer.Origin, member.Position, Amber, WarbossCleaveWindup, WarbossCleaveCooldown, 1, false, -1, default, 1, 24, true, 1f, 4, 3);
                 }
                 if (revived > 0) caster.Casts++;
                 else daybreakRetryAt[caster] = Elapsed + 6f;
@@ -390,7 +390,7 @@ namespace Pritanor
             // When two harpies drift close together, each biases sideways
             // away from the other.
             float separation = 0f; int scanned = 0; int cellX = Mathf.FloorToInt(enemy.Position.x / 5f), cellZ = Mathf.FloorToInt(enemy.Position.z / 5f);
-            for (int x = cellX - 1; x <= cellX + 1 && scanned < IronrootShieldTargets; x++) for (int z = cellZ - 1; z <= cellZ + 1 && scanned < IronrootShieldTargets; z++) if (grid.TryGetValue(Key(x, z), out List<EnemyState> list)) foreach (EnemyState other in list) if (other != enemy && other.Alive && other.Kind == EnemyKind.Harpy) { if (++scanned > IronrootShieldTargets) break; Vector3 away = enemy.Position - other.Position; away.y = 0f; float distance = away.magnitude; if (distance > 2.6f) continue; float direction = Vector3.Dot(away, side); if (Mathf.Abs(direction) < .05f) direction = enemy.Id > other.Id ? 1f : -1f; separation += Mathf.Sign(direction) * (1f - distance / 2.6f) * .75f; }
+            for (int x = cellX - 1; x <= cellX + 1 && scanned < 24; x++) for (int z = cellZ - 1; z <= cellZ + 1 && scanned < 24; z++) if (grid.TryGetValue(Key(x, z), out List<EnemyState> list)) foreach (EnemyState other in list) if (other != enemy && other.Alive && other.Kind == EnemyKind.Harpy) { if (++scanned > 24) break; Vector3 away = enemy.Position - other.Position; away.y = 0f; float distance = away.magnitude; if (distance > 2.6f) continue; float direction = Vector3.Dot(away, side); if (Mathf.Abs(direction) < .05f) direction = enemy.Id > other.Id ? 1f : -1f; separation += Mathf.Sign(direction) * (1f - distance / 2.6f) * .75f; }
             float speed = EffectiveSpeed(enemy); flight.Progress = Mathf.Min(1f, flight.Progress + speed * dt / Mathf.Max(1f, lineLength * 1.3f));
             float lane = Mathf.Clamp(flight.Lane + Mathf.Sin(Elapsed * .65f + flight.Phase) * SkittererLeapSeconds + Mathf.Clamp(separation, -.55f, .55f), -5.5f, 5.5f);
             Vector3 commit = map.AirCorridorPoint(enemy.Route, WaveNumber, flight.Progress, lane, flight.Altitude + Mathf.Sin(Elapsed * .8f + flight.Phase) * OrcCatapultRelease), next = Vector3.MoveTowards(enemy.Position, commit, speed * dt);

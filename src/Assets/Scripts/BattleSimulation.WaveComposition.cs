@@ -115,7 +115,7 @@ namespace Pritanor
         }
         private static Entry[] WaveEntries(int wave)
         {
-            if (wave == TimberBossWave) return new[] { E(EnemyKind.Orc, 100), E(EnemyKind.Phalanx, 65), E(EnemyKind.OrcBrute, 12), E(EnemyKind.OrcShaman, (int)IronrootShieldTargets), E(EnemyKind.Warboss, 5), E(EnemyKind.Charger, 18) };
+            if (wave == TimberBossWave) return new[] { E(EnemyKind.Orc, 100), E(EnemyKind.Phalanx, 65), E(EnemyKind.OrcBrute, 12), E(EnemyKind.OrcShaman, (int)24), E(EnemyKind.Warboss, 5), E(EnemyKind.Charger, 18) };
             Entry[] entries = Waves[wave - 1];
             if (wave >= 5 && wave != 12)
             {

@@ -430,7 +430,7 @@ namespace Pritanor
             orcCommandCharges[orc] = new OrcCommandCharge { Commander = commander, Target = target };
             orcCommandReadyAt[orc] = Elapsed + 10f;
             orcCommandStunReadyAt[target.Member] = Elapsed + 5f;
-            orc.OrcTrail ??= new List<Vector3>(IronrootRootTargets);
+            orc.OrcTrail ??= new List<Vector3>(16);
             if (orc.OrcTrail.Count == 0 || FlatSqr(orc.OrcTrail[orc.OrcTrail.Count - 1], orc.Position) > 0.01f)
             {
                 if (orc.OrcTrail.Count >= 64)

@@ -648,9 +648,9 @@ namespace Pritanor
             // shared random state.
             uint bits = unchecked((uint)(victim.Id * -1640531527 ^
                 nextEffectId * -2048144789 ^ WaveNumber * -1028477387));
-            bits ^= bits >> IronrootRootTargets; bits *= 2146121005u;
+            bits ^= bits >> 16; bits *= 2146121005u;
             bits ^= bits >> 15; bits *= 2221713035u;
-            bits ^= bits >> IronrootRootTargets;
+            bits ^= bits >> 16;
             Vector3 axis = victim.Position - origin;
             axis.y = 0f;
             if (axis.sqrMagnitude < 0.0001f)

@@ -38,7 +38,7 @@ namespace Pritanor
                 enemy.ChannelUntil = 0f;
                 enemy.CreaturePhase = 2; enemy.CreaturePhaseUntil = Elapsed + 0.7f;
                 enemy.Cooldown = OrcCatapultReload;
-                if (catapultStones.Count >= IronrootRootTargets) return;
+                if (catapultStones.Count >= 16) return;
                 float scale = EnemyVisualScale(enemy.Star) * Mathf.Max(1f, enemy.ContractScale);
                 Vector3 cup = OrcCatapultCup(enemy.Position, enemy.Facing, scale, 65f);
                 Vector3 impact = enemy.TelegraphPosition;
@@ -67,7 +67,7 @@ namespace Pritanor
             }
             Face(enemy, target);
             if (enemy.Cooldown > 0f) return;
-            if (catapultSites.Count >= IronrootRootTargets) return;
+            if (catapultSites.Count >= 16) return;
             enemy.TelegraphPosition = target; enemy.CreatureFrom = enemy.Position; enemy.CreatureTo = target;
             enemy.CreaturePhase = 1; enemy.ChannelUntil = enemy.CreaturePhaseUntil = Elapsed + OrcCatapultWindup;
             catapultSites[enemy] = siteId;
@@ -151,7 +151,7 @@ namespace Pritanor
             if (!attackReady && !ranged)
             {
                 if (FlatSqr(contact, orc.Position) < 1e-7f) return true;
-                orc.OrcTrail ??= new List<Vector3>(IronrootRootTargets);
+                orc.OrcTrail ??= new List<Vector3>(16);
                 var approach = orc.OrcTrail;
                 if (approach.Count == 0) approach.Add(orc.Position);
                 else if (FlatSqr(approach[approach.Count - 1], contact) > 1.2f * 1.2f

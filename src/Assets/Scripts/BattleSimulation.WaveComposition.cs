@@ -94,7 +94,7 @@ namespace Pritanor
                 counts[best]++;
                 remainders[best] = -1f;
             }
-            if (wave == 2) ExactIntroCount(entries, counts, EnemyKind.Orc, (int)IronrootRootTargets);
+            if (wave == 2) ExactIntroCount(entries, counts, EnemyKind.Orc, (int)16);
             if (wave == 4)
             {
                 ExactIntroCount(entries, counts, EnemyKind.BlightHurler, 2);
@@ -102,7 +102,7 @@ namespace Pritanor
             }
             if (wave == 5)
             {
-                ExactIntroCount(entries, counts, EnemyKind.Phalanx, (int)IronrootRootTargets);
+                ExactIntroCount(entries, counts, EnemyKind.Phalanx, (int)16);
                 ExactIntroCount(entries, counts, EnemyKind.OrcShaman, 3);
             }
             if (wave == 6) ExactIntroCount(entries, counts, EnemyKind.Wurm, 2);

@@ -43,7 +43,7 @@ namespace Pritanor
             FaceSoldier(member, way, dt);
             next.y = map.GroundHeight(next) + (flying ? 7f : 0.02f);
             member.Post = member.BodyPosition = next;
-            member.Displacement = Vector3.MoveTowards(member.Displacement, Vector3.zero, dt * OrcCatapultWindup);
+            member.Displacement = Vector3.MoveTowards(member.Displacement, Vector3.zero, dt * 2.2f);
             member.Position = member.BodyPosition + member.Displacement;
             if (!flying) UpdateFriendlyCell(squad, member);
             return true;
@@ -178,14 +178,14 @@ namespace Pritanor
                 Face(enemy, range.Member.Position);
                 if (enemy.Cooldown <= 0f)
                 {
-                    enemy.Cooldown = OrcCatapultWindup; MarkEnemyAttack(enemy, range.Member.Position, 1.2f);
+                    enemy.Cooldown = 2.2f; MarkEnemyAttack(enemy, range.Member.Position, 1.2f);
                     QueueEnemyProjectile(enemy, range, 14f * CouncilModel.StarScale(enemy.Star), 0f, .65f);
                 }
                 return;
             }
             var trollRoad = TrollTarget(enemy);
             if (trollRoad.Member == null) { if (!ReturnTrollToRoad(enemy, dt)) MoveGround(enemy, dt, 1f, null); return; }
-            if (trollRoad.Distance > OrcCatapultWindup)
+            if (trollRoad.Distance > 2.2f)
             {
                 if (!MoveTrollPursuit(enemy, trollRoad, dt) && !ReturnTrollToRoad(enemy, dt)) MoveGround(enemy, dt, 1f, null);
                 return;
@@ -301,7 +301,7 @@ namespace Pritanor
             if (boss.ContractWave != 5 || bridgebreakerPath == null) return false;
             DefenderTarget target = TrollTarget(boss);
             if (boss.ChannelUntil > 0f) { TickTroll(boss, dt); return true; }
-            bool nearFront = target.Member != null && target.Distance <= OrcCatapultWindup;
+            bool nearFront = target.Member != null && target.Distance <= 2.2f;
             if (!bridgebreakerReturning && target.Member != null)
             {
                 if (!bridgebreakerPursuing) { bridgebreakerPursuitOrigin = boss.Position; bridgebreakerPursuing = true; }

@@ -393,7 +393,7 @@ namespace Pritanor
             d.RallyProgress = 0f;
             UpdateHealth(d);
             var shelterCenter = scout ? center / count : d.Anchor;
-            AddEffect(shelterCenter, shelterCenter, new Color(0.64f, 0.87f, 0.53f), 1f, OrcCatapultWindup, 1, false, -1, default, 1, 18, true);
+            AddEffect(shelterCenter, shelterCenter, new Color(0.64f, 0.87f, 0.53f), 1f, 2.2f, 1, false, -1, default, 1, 18, true);
         }
         private bool HelpRouted(DefenderState d)
         {

@@ -52,7 +52,7 @@ public sealed partial class BattleSimulation
         if (!flyer) FaceSoldier(m, goal, dt);
         next.y = map.GroundHeight(next) + (flyer ? 7f : 0.02f);
         m.BodyPosition = next;
-        m.Displacement = Vector3.MoveTowards(m.Displacement, Vector3.zero, dt * OrcCatapultWindup);
+        m.Displacement = Vector3.MoveTowards(m.Displacement, Vector3.zero, dt * 2.2f);
         m.Position = m.BodyPosition + m.Displacement;
         if (!flyer)
             UpdateFriendlyCell(d, m);

@@ -180,7 +180,7 @@ namespace Pritanor
                         if (travel.sqrMagnitude > 0.01f)
                         {
                             shot.Landing += travel.normalized *
-                                ((shot.Sequence - 1) * OrcCatapultWindup);
+                                ((shot.Sequence - 1) * 2.2f);
                         }
                     }
                     shot.Landing.y = map.GroundHeight(shot.Landing) + 0.05f;
@@ -585,7 +585,7 @@ namespace Pritanor
                 e.HuskBrood = 0;
                 // Show the falling hull.
                 AddEffect(e.Position, e.Position, Amber,
-                    OrcCatapultWindup, 5f, 1, true,
+                    2.2f, 5f, 1, true,
                     sourceKind: CouncilModel.Definitions.Length + (int)e.Kind);
             }
             UnitDef def = source == null ? null : CouncilModel.Definitions[(int)source.Squad.Kind];
@@ -705,7 +705,7 @@ namespace Pritanor
                     kind == EnemyKind.SkeletonGiant ? 4f :
                     kind == EnemyKind.HuskCarrier || kind == EnemyKind.Warboss ||
                     kind == EnemyKind.Wurm ? 3f :
-                    kind == EnemyKind.DeathKnight ? OrcCatapultWindup :
+                    kind == EnemyKind.DeathKnight ? 2.2f :
                     kind == EnemyKind.OrcBrute ? 2.6f :
                     kind == EnemyKind.Charger ? 2f :
                     kind == EnemyKind.Parasite ? 0.4f :

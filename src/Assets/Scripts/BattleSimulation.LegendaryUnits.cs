@@ -108,7 +108,7 @@ public sealed partial class BattleSimulation
                 // Every ballista fires from its own mounting. Upgraded paired
                 // posts fire from the second tower rather than doubling the same bolt.
                 var mounting = site.UpgradeLevel > 0
-                    ? new Vector3(fired % 2 == 0 ? -2.2f : OrcCatapultWindup, 6.3f,
+                    ? new Vector3(fired % 2 == 0 ? -2.2f : 2.2f, 6.3f,
                                   fired < 2 ? -1.9f : OrcMeleeRange)
                     : new Vector3(fired == 0 ? -1.9f : OrcMeleeRange, 6.08f, -1.25f);
                 var origin = site.Position + mounting

@@ -160,10 +160,10 @@ namespace Pritanor
                 ? ScoutTarget(d, m, ScoutRifleRange(d)) : null;
             if (engaged == null || engaged.Id != m.ContactEnemyId) ReleaseContact(d, m);
             m.TargetEnemyId = engaged == null ? -1 : engaged.Id;
-            if (engaged != null) m.EngagementHoldUntil = Elapsed + OrcCatapultWindup;
+            if (engaged != null) m.EngagementHoldUntil = Elapsed + 2.2f;
             if (m.LungeUntil <= Elapsed)
             {
-                m.Displacement = Vector3.MoveTowards(m.Displacement, Vector3.zero, dt * OrcCatapultWindup);
+                m.Displacement = Vector3.MoveTowards(m.Displacement, Vector3.zero, dt * 2.2f);
                 bool awaiting = stats.IsMelee && (skirmish != null || m.AttackUntil > Elapsed || (engaged == null && m.EngagementHoldUntil > Elapsed));
                 Vector3 destination = awaiting ? m.BodyPosition : m.Post;
                 if (engaged != null && !awaiting) destination = ContactDestination(d, m, engaged);

@@ -139,7 +139,7 @@ namespace Pritanor
                 if (member.StunnedUntil <= Elapsed) recoil.Returning = true;
                 point = !recoil.Returning ? recoil.Destination
                     : member.StunnedUntil > Elapsed ? member.Position
-                    : Vector3.MoveTowards(member.Position, recoil.Origin, OrcCatapultWindup * Mathf.Max(0f, dt));
+                    : Vector3.MoveTowards(member.Position, recoil.Origin, 2.2f * Mathf.Max(0f, dt));
             }
             point.y = map.GroundHeight(point) + .02f;
             member.Displacement = point - member.BodyPosition;

@@ -282,7 +282,7 @@ namespace Pritanor
                 Vector3 from = WarAirshipMuzzle(ship, index);
                 Vector3 to = WarAirshipMark(ship, index, map);
                 float arc = Mathf.Clamp(FlatDistance(from, to) / 16.0f,
-                    1.2f, OrcCatapultWindup);
+                    1.2f, 2.2f);
                 float impactRadius = bombard ? 5.5f : 3.3f;
                 int before = Effects.Count;
                 if (warAirshipShells.Count < 12)

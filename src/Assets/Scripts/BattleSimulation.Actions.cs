@@ -15,7 +15,7 @@ namespace Pritanor
             BossDefinition b=CouncilModel.Definitions[22];
             int count=SelectLegendaryTargets(area.Position,area.Radius,b,12,false,null,null,float.PositiveInfinity);
             for(int k=0;k<count;k++){EnemyState target=legendaryTargets[k];Vector3 at=target.Position+Vector3.up*.6f;
-                AddEffect(at+Vector3.up*5f,at,TempestColor,.6f,OrcCatapultRelease,0,false,-1,default,1,area.SourceKind,true,1f,
+                AddEffect(at+Vector3.up*5f,at,TempestColor,.6f,.18f,0,false,-1,default,1,area.SourceKind,true,1f,
                     TempestStrikeSequence,source.Squad.Star);
                 if(Hit(target,area.Damage,source,member,false,false,false,-1f,area.Position)&&target.Alive)
                     ApplyControlCore(target,area.PulsesLeft==6?area.Stun:0f,area.Slow,area.SlowFraction);

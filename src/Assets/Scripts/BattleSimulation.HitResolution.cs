@@ -38,7 +38,7 @@ namespace Pritanor
                     Vector3 target = enemy.Position + Vector3.up * 0.8f;
                     float travel = Mathf.Clamp(
                         FlatDistance(origin, target) / 32f,
-                        OrcCatapultRelease,
+                        .18f,
                         0.65f);
                     AddEffect(origin, target, Amber, travel,
                         bolt.Ability ? 0.34f : 0.25f, abilityEffects: bolt.Ability,
@@ -83,7 +83,7 @@ namespace Pritanor
                 }
                 if (hit && bolt.Ability && enemy.Alive)
                 {
-                    float weakpoint = OrcCatapultRelease +
+                    float weakpoint = .18f +
                         0.04f * (Mathf.Clamp(bolt.Source.Squad.Star, 1, 3) - 1);
                     if (enemy.WeakpointUntil <= Elapsed)
                     {
@@ -798,7 +798,7 @@ namespace Pritanor
         {
             if (e.Flying || e.Enraged || e.Burrowed) return;
             // Knockback also applies a brief stun.
-            if (!ApplyControl(e, OrcCatapultRelease, 0f)) return;
+            if (!ApplyControl(e, .18f, 0f)) return;
             // Heavier bodies are pushed less.
             int mass = e.Kind == EnemyKind.Ram || e.Kind == EnemyKind.Warboss ||
                 e.Kind == EnemyKind.TimberSiegeTank ? 10 :

@@ -440,8 +440,8 @@ namespace Pritanor
         // range, but they do not roam after distant targets.
         public static bool IsMelee(UnitKind kind) { return CouncilModel.Definitions[(int)kind].IsMelee; }
         public static bool IsFriendlyFlying(UnitKind kind) { return kind == UnitKind.DwarfGyrocopter; }
-        public static float AggroRadius(UnitKind kind, int wave = 1) { return IsMelee(kind) ? Mathf.Max(OrcCatapultReload, CouncilModel.Definitions[(int)kind].AggroRadius + 3f) : (IsFriendlyFlying(kind) ? 32f : CouncilModel.Definitions[(int)kind].Range) * WaveCatalog.FriendlyRangeMultiplier(wave); }
-        public static float LeashRadius(UnitKind kind) { return kind == UnitKind.DwarfGyrocopter ? 40f : kind == UnitKind.ScoutBrigade ? OrcCatapultDamage : AggroRadius(kind) + 5f; }
+        public static float AggroRadius(UnitKind kind, int wave = 1) { return IsMelee(kind) ? Mathf.Max(7.5f, CouncilModel.Definitions[(int)kind].AggroRadius + 3f) : (IsFriendlyFlying(kind) ? 32f : CouncilModel.Definitions[(int)kind].Range) * WaveCatalog.FriendlyRangeMultiplier(wave); }
+        public static float LeashRadius(UnitKind kind) { return kind == UnitKind.DwarfGyrocopter ? 40f : kind == UnitKind.ScoutBrigade ? 38f : AggroRadius(kind) + 5f; }
         public static float EffectiveRange(UnitKind kind, int wave, bool highGround = false, float bonus = 0f) { var definition = CouncilModel.Definitions[(int)kind]; return (definition.Range + bonus + (!definition.IsMelee && highGround ? 4f : 0f)) * (definition.IsMelee ? 1f : WaveCatalog.FriendlyRangeMultiplier(wave)); }
         public static int MemberCount(UnitKind kind, int star) { return CouncilModel.MemberCount(kind, star); }
         public static float FlatDistance(Vector3 a, Vector3 b) { return Mathf.Sqrt(FlatSqr(a, b)); }

@@ -360,7 +360,7 @@ public sealed partial class BattleSimulation
             float flight = Mathf.Clamp(FlatDistance(e.Position, e.CreatureTo) / 12f, 0.65f, 1.05f);
             broodProjectiles.Add(new BroodProjectile { Carrier = e, Landing = e.CreatureTo, ArrivesAt = Elapsed + flight });
             MarkEnemyAttack(e, e.CreatureTo, 0.7f);
-            AddEffect(e.Position + Vector3.up * HuskBurstRadius, e.CreatureTo + Vector3.up * 0.2f, Corrosion, flight, 0.6f, 0, false, -1, Vector3.zero, 1, CouncilModel.Definitions.Length + (int)e.Kind, true, 1f, 1);
+            AddEffect(e.Position + Vector3.up * 1.5f, e.CreatureTo + Vector3.up * 0.2f, Corrosion, flight, 0.6f, 0, false, -1, Vector3.zero, 1, CouncilModel.Definitions.Length + (int)e.Kind, true, 1f, 1);
             return true;
         }
         if (e.HuskPayloads <= 0 || e.HuskBrood < 6) return false;

@@ -34,7 +34,7 @@ namespace Pritanor
                         continue;
                     }
                     Vector3 origin = bolt.Member.Position +
-                        Vector3.up * HuskBurstRadius;
+                        Vector3.up * 1.5f;
                     Vector3 target = enemy.Position + Vector3.up * 0.8f;
                     float travel = Mathf.Clamp(
                         FlatDistance(origin, target) / 32f,
@@ -163,7 +163,7 @@ namespace Pritanor
                         Vector3 leadVelocity = aimedTarget.MovementVelocity;
                         leadVelocity.y = 0f;
                         leadVelocity = Vector3.ClampMagnitude(leadVelocity,
-                            Mathf.Max(1f, aimedTarget.Speed * HuskBurstRadius));
+                            Mathf.Max(1f, aimedTarget.Speed * 1.5f));
                         float aimedTime = SiegeFlightTime(
                             sourceKind, shot.From, aimedTarget.Position);
                         shot.Landing = aimedTarget.Position + leadVelocity *
@@ -297,7 +297,7 @@ namespace Pritanor
                         Vector3 leadVelocity = aimedTarget.MovementVelocity;
                         leadVelocity.y = 0f;
                         leadVelocity = Vector3.ClampMagnitude(leadVelocity,
-                            Mathf.Max(1f, aimedTarget.Speed * HuskBurstRadius));
+                            Mathf.Max(1f, aimedTarget.Speed * 1.5f));
                         bomb.Landing = aimedTarget.Position + leadVelocity *
                             (aimedTime * .85f);
                     }
@@ -604,7 +604,7 @@ namespace Pritanor
             }
             Vector3 launch = DeathLaunch(e, appliedDamage, heavy, origin);
             AddEffect(e.Position, e.Position, heavy ? Amber :
-                new Color(0.65f, 0.65f, 0.4f), HuskBurstRadius, 1f,
+                new Color(0.65f, 0.65f, 0.4f), 1.5f, 1f,
                 2, heavy, (int)e.Kind, launch,
                 e.Star, source != null
                 ? (int)source.Squad.Kind : heavy ? 2 : 6,
@@ -680,7 +680,7 @@ namespace Pritanor
             }
             // Explosive kills launch harder the greater the overkill.
             float overkill = Mathf.Clamp01(damageFraction /
-                HuskBurstRadius);
+                1.5f);
             float flight = WurmEruptionStun +
                 (bits >> 1 & 127u) * 0.0015748031f;
             return (axis * Mathf.Lerp(
@@ -768,7 +768,7 @@ namespace Pritanor
                 e.AttackUntil = Elapsed;
                 e.ShadowReturning = false;
                 e.Cooldown = Mathf.Max(e.Cooldown, 0.8f);
-                e.AbilityClock = Mathf.Max(e.AbilityClock, Elapsed + HuskBurstRadius);
+                e.AbilityClock = Mathf.Max(e.AbilityClock, Elapsed + 1.5f);
             }
             e.StunnedUntil = Mathf.Max(e.StunnedUntil, Elapsed + stun);
             if (slow > 0f)

@@ -322,7 +322,7 @@ public sealed partial class BattleSimulation
                 AddEffect(point, point, crackle, .6f, 1.6f, 1, true, effectIndex: effectIndex,
                           effectSpriteControlsTiming: true);
             }
-            AddEffect(boss.Position + Vector3.up * 3f, site.Position + Vector3.up * HuskBurstRadius,
+            AddEffect(boss.Position + Vector3.up * 3f, site.Position + Vector3.up * 1.5f,
                       crackle, .5f, .7f, 0,
                       effectIndex: effectIndex, effectSpriteControlsTiming: true);
             AddEffect(site.Position, site.Position, crackle, .85f, 4.6f, 1, true, effectIndex: effectIndex,

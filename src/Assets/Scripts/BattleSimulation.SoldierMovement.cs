@@ -55,7 +55,7 @@ namespace Pritanor
             if (selected < 0) return enemy.Position + toFrom.normalized * (reach + 1.25f);
             Vector3 toTarget = bestPoint - enemy.Position; toTarget.y = 0f;
             float sideSwing = Vector3.SignedAngle(toFrom, toTarget, Vector3.up);
-            if (current < contactDistance + HuskBurstRadius && Mathf.Abs(sideSwing) > 45f) { Vector3 turnDirection = Quaternion.Euler(0f, Mathf.Sign(sideSwing) * 40f, 0f) * toFrom.normalized; bestPoint = enemy.Position + turnDirection * Mathf.Max(contactDistance, current - HarpyLaunchStagger); }
+            if (current < contactDistance + 1.5f && Mathf.Abs(sideSwing) > 45f) { Vector3 turnDirection = Quaternion.Euler(0f, Mathf.Sign(sideSwing) * 40f, 0f) * toFrom.normalized; bestPoint = enemy.Position + turnDirection * Mathf.Max(contactDistance, current - HarpyLaunchStagger); }
             return bestPoint;
         }
         private bool ClearMeleeStep(DefenderState d, MemberCombatState m, Vector3 point)
@@ -167,7 +167,7 @@ namespace Pritanor
                 bool awaiting = stats.IsMelee && (skirmish != null || m.AttackUntil > Elapsed || (engaged == null && m.EngagementHoldUntil > Elapsed));
                 Vector3 destination = awaiting ? m.BodyPosition : m.Post;
                 if (engaged != null && !awaiting) destination = ContactDestination(d, m, engaged);
-                float reach = Range(d), move = stats.MoveSpeed * (d.Squad.Kind != UnitKind.ScoutBrigade && engaged != null && FlatDistance(m.Position, engaged.Position) > reach * HuskBurstRadius ? DeathFearSeconds : 1f) * dt;
+                float reach = Range(d), move = stats.MoveSpeed * (d.Squad.Kind != UnitKind.ScoutBrigade && engaged != null && FlatDistance(m.Position, engaged.Position) > reach * 1.5f ? DeathFearSeconds : 1f) * dt;
                 Vector3 next = !stats.IsMelee ? m.Post : awaiting ? m.BodyPosition : SteerMelee(d, m, destination, move);
                 if (stats.IsMelee && engaged != null && !awaiting && FlatSqr(m.Position, engaged.Position) > reach * reach)
                 {

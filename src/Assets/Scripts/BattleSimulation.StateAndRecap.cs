@@ -184,7 +184,7 @@ namespace Pritanor
         }
         public float ScoutRifleRange(DefenderState d)
         {
-            return ScoutRifleRange(council.Wave, map.GroundHeight(d.Position) > HuskBurstRadius, d.RangeBonus);
+            return ScoutRifleRange(council.Wave, map.GroundHeight(d.Position) > 1.5f, d.RangeBonus);
         }
         public static float RecoveryFraction(DefenderState d)
         {

@@ -446,6 +446,6 @@ namespace Pritanor
         public static int MemberCount(UnitKind kind, int star) { return CouncilModel.MemberCount(kind, star); }
         public static float FlatDistance(Vector3 a, Vector3 b) { return Mathf.Sqrt(FlatSqr(a, b)); }
         private static float FlatSqr(Vector3 a, Vector3 b) { float dx = a.x - b.x, dz = a.z - b.z; return dx * dx + dz * dz; }
-        public float Range(DefenderState d) { return EffectiveRange(d.Squad.Kind, council.Wave, map.GroundHeight(d.Position) > HuskBurstRadius, d.RangeBonus); }
+        public float Range(DefenderState d) { return EffectiveRange(d.Squad.Kind, council.Wave, map.GroundHeight(d.Position) > 1.5f, d.RangeBonus); }
     }
 }

@@ -294,7 +294,7 @@ namespace Pritanor
                 if(!stalled&&!lostTarget&&FlatSqr(path.Target,response.Threat.Position)<2.25f)return;
             }
             if(Elapsed<response.NextPlanAt||Elapsed<nextAutoResponsePlanAt)return;
-            response.NextPlanAt=Elapsed+HuskBurstRadius;nextAutoResponsePlanAt=Elapsed+.15f;
+            response.NextPlanAt=Elapsed+1.5f;nextAutoResponsePlanAt=Elapsed+.15f;
             response.Navigation=BuildAutoResponseNavigation(squad,response,stalled);
             squad.HasCombatStation=true;
         }

@@ -218,7 +218,7 @@ namespace Pritanor
                     // Cannonballs, mortar rounds, and a sapper's explosive charge share a
                     // spinning black-iron round trailed by a puff of dark smoke.
                     var radius = source == UnitKind.MortarBattery
-                        ? AlliedOpacity
+                        ? 0.38f
                         : source == UnitKind.BombardCannon ? 0.3f : 0.24f;
                     Particle(11, pos, Vector3.one * radius,
                         Quaternion.Euler(t * 600, t * 180, 15));
@@ -290,7 +290,7 @@ namespace Pritanor
                     for (var fragment = 0; fragment < 4; fragment++)
                     {
                         var angle = fragment * Mathf.PI * 0.5f + t * 9;
-                        Vector3 rockLocal = new Vector3(Mathf.Sin(angle) * AlliedOpacity,
+                        Vector3 rockLocal = new Vector3(Mathf.Sin(angle) * 0.38f,
                             Mathf.Cos(angle) * 0.25f, 0);
                         Vector3 fragmentPosition = pos + rockLocal;
                         Particle(6, fragmentPosition,

@@ -137,7 +137,7 @@ namespace Pritanor
                 {
                     float angle = shard * Mathf.PI / 3f + 0.24f;
                     Vector3 direction = new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle));
-                    Vector3 p = origin + direction * (size * (0.1f + shieldLift * AlliedOpacity))
+                    Vector3 p = origin + direction * (size * (0.1f + shieldLift * 0.38f))
                         + Vector3.up * (0.34f + shieldLift * (shard % 2 == 0 ? 1.2f : 0.83f)) * scale;
                     float shieldScale = (0.66f + shieldLift * 0.74f) * scale * shieldFade;
                     Quaternion rotation = Quaternion.Euler(

@@ -42,7 +42,7 @@ namespace Pritanor
             for(int i=enemyProjectiles.Count-1;i>=0;i--)
             {
                 EnemyProjectile p=enemyProjectiles[i];EnemyKind kind=p.Source.Kind;
-                Color c=kind==EnemyKind.SkeletonArcher||kind==EnemyKind.FallenRanger?new Color(.8f,.76f,AetherReleaseDelay):kind==EnemyKind.OrcShaman?new Color(.55f,.22f,.88f):kind==EnemyKind.BlightHurler?Corrosion:new Color(WingBuffetPoseSeconds,.48f,.21f);
+                Color c=kind==EnemyKind.SkeletonArcher||kind==EnemyKind.FallenRanger?new Color(.8f,.76f,.62f):kind==EnemyKind.OrcShaman?new Color(.55f,.22f,.88f):kind==EnemyKind.BlightHurler?Corrosion:new Color(WingBuffetPoseSeconds,.48f,.21f);
                 int effectKind=CouncilModel.Definitions.Length+(int)kind;
                 if(!p.Released)
                 {

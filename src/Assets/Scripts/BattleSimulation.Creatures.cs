@@ -354,7 +354,7 @@ public sealed partial class BattleSimulation
             e.CreaturePhase = 0;
             e.ChannelUntil = 0f;
             e.AbilityClock = Elapsed + 5f;
-            if (e.HuskPayloads <= 0 || e.HuskBrood < 6 || broodProjectiles.Count >= MaxPendingAetherShots) return false;
+            if (e.HuskPayloads <= 0 || e.HuskBrood < 6 || broodProjectiles.Count >= 128) return false;
             e.HuskPayloads--;
             e.HuskBrood -= 6;
             float flight = Mathf.Clamp(FlatDistance(e.Position, e.CreatureTo) / 12f, 0.65f, 1.05f);
@@ -366,7 +366,7 @@ public sealed partial class BattleSimulation
         if (e.HuskPayloads <= 0 || e.HuskBrood < 6) return false;
         DefenderTarget target = FindDefender(e.Position, 11f, false);
         if (target.Member == null || !CreatureGroundLine(e.Position, target.Member.Position)) return false;
-        if (Elapsed < e.AbilityClock || broodProjectiles.Count >= MaxPendingAetherShots) return true;
+        if (Elapsed < e.AbilityClock || broodProjectiles.Count >= 128) return true;
         e.CreatureFrom = e.Position;
         e.CreatureTo = target.Member.Position;
         e.CreatureTo.y = map.GroundHeight(e.CreatureTo);

@@ -411,7 +411,7 @@ namespace Pritanor
                     if (!entry.Key.Alive || entry.Value.Finished && Elapsed >= entry.Value.ReadyAt) expiredGarrisonRecoils.Add(entry.Key);
                 foreach (EnemyState expired in expiredGarrisonRecoils) garrisonRecoils.Remove(expired);
             }
-            if (garrisonRecoils.Count >= MaxPendingAetherShots && !garrisonRecoils.ContainsKey(enemy)) return;
+            if (garrisonRecoils.Count >= 128 && !garrisonRecoils.ContainsKey(enemy)) return;
             Vector3 direction = enemy.Position - cannon;
             direction.y = 0f;
             if (direction.sqrMagnitude < 0.001f) return;

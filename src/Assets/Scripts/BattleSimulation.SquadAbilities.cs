@@ -164,7 +164,7 @@ namespace Pritanor
                     DamageArea(d, m, m.Position, 4.5f, normalDamage * 2.4f, false, 0f, 0f); HealFormation(d, d.MaxHealth * 0.2f / d.Members.Length, 6f, true);
                     break;
                 case UnitKind.Sapper:
-                    if (Mines.Count >= MaxPendingAetherShots) Mines.RemoveAt(0);
+                    if (Mines.Count >= 128) Mines.RemoveAt(0);
                     Vector3 minePoint = target == null ? ClosestRoadPoint(m.Position) : target.Position;
                     Mines.Add(new BlastMine { Id = nextMineId++, OwnerSquad = d.Squad.Id, Position = minePoint, Radius = 3.8f, Damage = normalDamage * 4f, CreatedAt = Elapsed });
                     center = minePoint;

@@ -95,7 +95,7 @@ namespace Pritanor
 
         private void StartWurmRecoil(DefenderState squad, MemberCombatState member, Vector3 center)
         {
-            if (wurmRecoils.ContainsKey(member) || wurmRecoils.Count >= MaxPendingAetherShots ||
+            if (wurmRecoils.ContainsKey(member) || wurmRecoils.Count >= 128 ||
                 member.Displacement.sqrMagnitude > .01f) return;
             Vector3 body = member.Position;
             body.y = map.GroundHeight(body) + .02f;

@@ -238,7 +238,7 @@ namespace Pritanor
                 ship.Position=Vector3.MoveTowards(ship.Position,brake,EffectiveSpeed(ship)*dt);
                 if(FlatDistance(ship.Position,brake)>.2f)return;ship.CreaturePhase=1;ship.CreaturePhaseUntil=Elapsed+4f;
                 EventMessage="ORC AIRSHIP — raiders preparing to drop behind the line. Bring anti-air to the marked landing zone!";
-                AddEffect(ship.Position,ship.TelegraphPosition,Amber,.8f,4f,1,true,-1,default,1,CouncilModel.Definitions.Length+RiftBossWave);return;
+                AddEffect(ship.Position,ship.TelegraphPosition,Amber,.8f,4f,1,true,-1,default,1,CouncilModel.Definitions.Length+23);return;
             }
             if(ship.CreaturePhase==1){if(Elapsed<ship.CreaturePhaseUntil)return;ship.CreaturePhase=2;ship.AbilityClock=Elapsed;
                 ship.CreaturePhaseUntil=Elapsed+14f;}

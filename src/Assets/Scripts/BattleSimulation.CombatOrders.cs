@@ -25,7 +25,7 @@ namespace Pritanor
                     continue;
 
                 ironboundSlams.RemoveAt(i);
-                int count = SelectLegendaryTargets(slam.Origin, 6f, CouncilModel.Definitions[RiftBossWave], 16, true, null, null, MarchRowSpacing);
+                int count = SelectLegendaryTargets(slam.Origin, 6f, CouncilModel.Definitions[23], 16, true, null, null, MarchRowSpacing);
                 int hits = 0;
                 for (int candidate = 0; candidate < count && hits < 8; candidate++)
                 {
@@ -60,7 +60,7 @@ namespace Pritanor
                     -1,
                     default(Vector3),
                     1,
-                    RiftBossWave,
+                    23,
                     true,
                     1f,
                     1,

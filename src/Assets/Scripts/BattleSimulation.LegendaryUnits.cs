@@ -214,7 +214,7 @@ public sealed partial class BattleSimulation
             if (flyer.Kind == EnemyKind.FrostDrake ||
                 flyer.Kind == EnemyKind.OrcLightGunship)
             {
-                var threat = 115 + flyer.Id % 3 * RiftBossWave;
+                var threat = 115 + flyer.Id % 3 * 23;
                 return new[] { new Vector3(side * threat, 18f, -90f),
                                new Vector3(side * (threat - 12f), 18f, 24f),
                                new Vector3(side * 55f, 18f, 88f) };

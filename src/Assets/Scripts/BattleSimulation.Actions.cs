@@ -269,7 +269,7 @@ namespace Pritanor
             troop.Position=Vector3.Lerp(troop.CreatureFrom,troop.CreatureTo,t);if(t<1f)return;
             troop.CreaturePhase=0;troop.CreaturePhaseUntil=0f;troop.Position=troop.CreatureTo;
             troop.Cooldown=Mathf.Max(troop.Cooldown,.35f);
-            AddEffect(troop.Position,troop.Position,new Color(.6f,.51f,DawnwardenReleaseDelay),.35f,.8f,1,false,-1);
+            AddEffect(troop.Position,troop.Position,new Color(.6f,.51f,.32f),.35f,.8f,1,false,-1);
         }
         public int PendingOrcCatapultStones => catapultStones.Count;
         private void ResetOrcCatapults()

@@ -14,10 +14,10 @@ namespace Pritanor
                 double chance=d.Squad.Star==3?.25:.2;
                 if(random.NextDouble()<chance)
                 {
-                    m.ParryUntil=Elapsed+DawnwardenReleaseDelay;m.AttackUntil=Mathf.Max(m.AttackUntil,m.ParryUntil);
+                    m.ParryUntil=Elapsed+.32f;m.AttackUntil=Mathf.Max(m.AttackUntil,m.ParryUntil);
                     if(Elapsed>=m.DamageManaUntil){m.Mana=Mathf.Min(m.MaxMana,m.Mana+5);m.DamageManaUntil=Elapsed+.25f;}
                     Vector3 deflect=m.Position+Quaternion.Euler(0,m.Facing,0)*new Vector3(0,WarbossCleaveWindup,.65f);
-                    AddEffect(deflect,deflect,new Color(.75f,.88f,1),DawnwardenReleaseDelay,.45f,3,false,-1,default,1,15);
+                    AddEffect(deflect,deflect,new Color(.75f,.88f,1),.32f,.45f,3,false,-1,default,1,15);
                     return;
                 }
             }

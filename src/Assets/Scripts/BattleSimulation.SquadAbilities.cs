@@ -394,7 +394,7 @@ namespace Pritanor
             float radius = (gyro ? 2.8f : ability ? (mortar ? 3.3f : 3.6f) : def.SplashRadius) * source.Bonuses.SplashMultiplier * (source.Squad.Star == 3 ? 1.3f : 1f);
             for (int i = 0; i < shots; ++i)
                 siegeRounds.Add(new SiegeRound { Volley = volley, TargetEnemy = target.Id, Sequence = i, Landing = target.Position,
-                    ReleaseAt = Elapsed + (mortar ? 0.2f + i * DawnwardenReleaseDelay : gyro ? 0.1f + i * 0.2f : .18f), Damage = damage / shots, Radius = radius });
+                    ReleaseAt = Elapsed + (mortar ? 0.2f + i * .32f : gyro ? 0.1f + i * 0.2f : .18f), Damage = damage / shots, Radius = radius });
             member.AttackUntil = Mathf.Max(member.AttackUntil, Elapsed + (mortar ? WarbossCleaveWindup : 0.5f));
             return true;
         }

@@ -101,7 +101,7 @@ namespace Pritanor
                 if (Elapsed < tank.ChannelUntil) return;
                 tank.ChannelUntil = 0f;
                 tank.Cooldown = TimberSiegeReload;
-                if (timberShells.Count >= MaxColumnCoverMembers) return;
+                if (timberShells.Count >= 32) return;
                 Vector3 d = tank.TelegraphPosition - tank.Position; d.y = 0f;
                 if (d.sqrMagnitude < 0.01f) d = Vector3.forward; d.Normalize();
                 float scale = 1.45f * EnemyVisualScale(tank.Star) * Mathf.Max(1f, tank.ContractScale);

@@ -392,7 +392,7 @@ namespace Pritanor
             float separation = 0f; int scanned = 0; int cellX = Mathf.FloorToInt(enemy.Position.x / 5f), cellZ = Mathf.FloorToInt(enemy.Position.z / 5f);
             for (int x = cellX - 1; x <= cellX + 1 && scanned < 24; x++) for (int z = cellZ - 1; z <= cellZ + 1 && scanned < 24; z++) if (grid.TryGetValue(Key(x, z), out List<EnemyState> list)) foreach (EnemyState other in list) if (other != enemy && other.Alive && other.Kind == EnemyKind.Harpy) { if (++scanned > 24) break; Vector3 away = enemy.Position - other.Position; away.y = 0f; float distance = away.magnitude; if (distance > 2.6f) continue; float direction = Vector3.Dot(away, side); if (Mathf.Abs(direction) < .05f) direction = enemy.Id > other.Id ? 1f : -1f; separation += Mathf.Sign(direction) * (1f - distance / 2.6f) * .75f; }
             float speed = EffectiveSpeed(enemy); flight.Progress = Mathf.Min(1f, flight.Progress + speed * dt / Mathf.Max(1f, lineLength * 1.3f));
-            float lane = Mathf.Clamp(flight.Lane + Mathf.Sin(Elapsed * .65f + flight.Phase) * SkittererLeapSeconds + Mathf.Clamp(separation, -.55f, .55f), -5.5f, 5.5f);
+            float lane = Mathf.Clamp(flight.Lane + Mathf.Sin(Elapsed * .65f + flight.Phase) * .42f + Mathf.Clamp(separation, -.55f, .55f), -5.5f, 5.5f);
             Vector3 commit = map.AirCorridorPoint(enemy.Route, WaveNumber, flight.Progress, lane, flight.Altitude + Mathf.Sin(Elapsed * .8f + flight.Phase) * .18f), next = Vector3.MoveTowards(enemy.Position, commit, speed * dt);
             if ((next - enemy.Position).sqrMagnitude > .000001f) Face(enemy, next); enemy.Position = next; if (flight.Progress >= 1f && FlatDistance(enemy.Position, end) < .35f) Leak(enemy);
         }

@@ -240,12 +240,12 @@ namespace Pritanor
                 if (Mathf.Abs(ground - reached.y) > 0.55f || FlatSqr(sample, d.Anchor) > LeashRadius(d.Squad.Kind) * LeashRadius(d.Squad.Kind)) break;
                 sample.y = ground + 0.02f; reached = sample;
             }
-            m.LungeFrom = start; m.LungeTo = reached; m.LungeUntil = Elapsed + SkittererLeapSeconds;
+            m.LungeFrom = start; m.LungeTo = reached; m.LungeUntil = Elapsed + .42f;
             m.Position = m.BodyPosition = reached; m.Displacement = Vector3.zero;
             m.Facing = Mathf.Atan2(target.Position.x - reached.x, target.Position.z - reached.z) * Mathf.Rad2Deg;
             if (FlatSqr(reached, target.Position) <= DeathRaiseRadius && Mathf.Abs(reached.y - target.Position.y) <= 1.6f)
                 Hit(target, damage, d, m, false, true, true);
-            AddEffect(start + Vector3.up, reached + Vector3.up, Ice, SkittererLeapSeconds, WarbossCleaveWindup, 0, false, -1, default, 1, (int)d.Squad.Kind);
+            AddEffect(start + Vector3.up, reached + Vector3.up, Ice, .42f, WarbossCleaveWindup, 0, false, -1, default, 1, (int)d.Squad.Kind);
             return true;
         }
 

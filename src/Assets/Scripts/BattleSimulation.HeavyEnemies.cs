@@ -192,7 +192,7 @@ namespace Pritanor
             Vector3 goal = target.Member.Position + heading.normalized * 2.05f; goal.y = map.GroundHeight(goal);
             if (!trollWalks.TryGetValue(troll.Id, out var walk)) { walk = new TrollWalk(); trollWalks.Add(troll.Id, walk); }
             if (MoveTrollOnGround(troll, goal, dt, walk,
-                    troll.Kind == EnemyKind.SkeletonGiant ? WingBuffetPoseSeconds : 0.65f)) { walk.OffRoad = true; return true; }
+                    troll.Kind == EnemyKind.SkeletonGiant ? .95f : 0.65f)) { walk.OffRoad = true; return true; }
             walk.BlockedTarget = target.Member.Id; walk.BlockedUntil = Elapsed + 1.2f; return false;
         }
 
@@ -215,7 +215,7 @@ namespace Pritanor
                 return false;
             }
             MoveTrollOnGround(troll, lane[join], dt, walk,
-                troll.Kind == EnemyKind.SkeletonGiant ? WingBuffetPoseSeconds : 0.65f); return true;
+                troll.Kind == EnemyKind.SkeletonGiant ? .95f : 0.65f); return true;
         }
 
         bool MoveTrollOnGround(EnemyState troll, Vector3 goal, float dt, TrollWalk walk, float clearance = 0.65f)

@@ -666,7 +666,7 @@ namespace Pritanor
             // mass, scale the tumble.
             float damageFraction = Mathf.Max(0f, appliedDamage) /
                 Mathf.Max(1f, victim.MaxHealth);
-            float tumble = Mathf.Min(WingBuffetPoseSeconds,
+            float tumble = Mathf.Min(.95f,
                 Mathf.Lerp(0.08f,
                     0.92f,
                     Mathf.Clamp01(damageFraction /

@@ -114,7 +114,7 @@ public sealed partial class BattleSimulation
                 var origin = site.Position + mounting
                     + Quaternion.Euler(0f, site.AttackFacing, 0f) * new Vector3(0f, 0.33f, 1.56f);
                 var flight = Mathf.Clamp(Vector3.Distance(origin, target) / 29f,
-                                         .22f, WingBuffetPoseSeconds);
+                                         .22f, .95f);
                 var damage = GarrisonBallistaDamage(site.Id);
                 AddEffect(origin, target, new Color(.84f, .78f, .57f), flight, .58f,
                           effectIndex: 6,

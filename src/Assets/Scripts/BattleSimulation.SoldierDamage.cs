@@ -42,7 +42,7 @@ namespace Pritanor
             for(int i=enemyProjectiles.Count-1;i>=0;i--)
             {
                 EnemyProjectile p=enemyProjectiles[i];EnemyKind kind=p.Source.Kind;
-                Color c=kind==EnemyKind.SkeletonArcher||kind==EnemyKind.FallenRanger?new Color(.8f,.76f,.62f):kind==EnemyKind.OrcShaman?new Color(.55f,.22f,.88f):kind==EnemyKind.BlightHurler?Corrosion:new Color(WingBuffetPoseSeconds,.48f,.21f);
+                Color c=kind==EnemyKind.SkeletonArcher||kind==EnemyKind.FallenRanger?new Color(.8f,.76f,.62f):kind==EnemyKind.OrcShaman?new Color(.55f,.22f,.88f):kind==EnemyKind.BlightHurler?Corrosion:new Color(.95f,.48f,.21f);
                 int effectKind=CouncilModel.Definitions.Length+(int)kind;
                 if(!p.Released)
                 {
@@ -50,7 +50,7 @@ namespace Pritanor
                     if(Elapsed+1e-4f<p.ReleaseAt)continue;
                     if(kind==EnemyKind.OrcShaman&&!ReserveCreatureEffect())continue;
                     p.From=p.Source.Position+Vector3.up*(kind==EnemyKind.Orc?1.3f:1.8f);
-                    if(kind==EnemyKind.SkeletonArcher||kind==EnemyKind.FallenRanger)p.From=p.Source.Position+Quaternion.Euler(0,p.Source.Facing,0)*new Vector3(-.52f,1.05f,WurmEruptionStun)*(WingBuffetPoseSeconds*EnemyVisualScale(p.Source.Star)*Mathf.Max(1,p.Source.ContractScale));
+                    if(kind==EnemyKind.SkeletonArcher||kind==EnemyKind.FallenRanger)p.From=p.Source.Position+Quaternion.Euler(0,p.Source.Facing,0)*new Vector3(-.52f,1.05f,WurmEruptionStun)*(.95f*EnemyVisualScale(p.Source.Star)*Mathf.Max(1,p.Source.ContractScale));
                     if(p.Member.Alive)p.Landing=p.Member.Position+Vector3.up;
                     float distance=FlatDistance(p.From,p.Landing);float flightTime=kind==EnemyKind.SkeletonArcher||kind==EnemyKind.FallenRanger?Mathf.Clamp(distance/WarAirshipOrbitRadius,.35f,WarbossCleaveWindup):kind==EnemyKind.OrcShaman?Mathf.Clamp(distance/RallySeconds,.45f,1.35f):kind==EnemyKind.BlightHurler?Mathf.Clamp(distance/18f,.7f,1.15f):Mathf.Clamp(distance/RallySeconds,.35f,.75f);
                     p.Released=true;p.ImpactAt=Elapsed+flightTime;ObserveIncomingFire(p.Squad,p.Source);

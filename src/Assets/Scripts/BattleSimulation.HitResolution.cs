@@ -546,7 +546,7 @@ namespace Pritanor
             // Basic Frost Mage hits slow the target.
             if (basicControl && source.Squad.Kind == UnitKind.FrostMage && e.Alive)
             {
-                ApplyControlCore(e, 0f, DeathFearSeconds, 0.25f);
+                ApplyControlCore(e, 0f, 1.4f, 0.25f);
             }
             if (e.Alive)
             {

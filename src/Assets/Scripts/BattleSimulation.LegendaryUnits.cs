@@ -46,7 +46,7 @@ public sealed partial class BattleSimulation
             var siege = IsGarrisonSiegeWeapon(strike.Enemy.Kind);
             AddEffect(impact, impact,
                       destroyed ? Amber : siege ? new Color(.94f, .51f, .2f) : new Color(.66f, .49f, .29f),
-                      destroyed ? DeathFearSeconds : (siege || harpy) ? .8f : .35f,
+                      destroyed ? 1.4f : (siege || harpy) ? .8f : .35f,
                       destroyed ? 5f : harpy ? 3.6f : siege ? MarchRowSpacing : 1f,
                       1, destroyed || siege || harpy,
                       effectIndex: CouncilModel.Definitions.Length + (int)strike.Enemy.Kind,
@@ -424,7 +424,7 @@ public sealed partial class BattleSimulation
                                             target, null, MarchRowSpacing);
         for (var i = 0; i < splash; i++)
             hitCenter |= Hit(legendaryTargets[i], damage * .5f, source, member);
-        AddEffect(member.Position + Vector3.up * DeathFearSeconds, center + Vector3.up * .7f,
+        AddEffect(member.Position + Vector3.up * 1.4f, center + Vector3.up * .7f,
                   IronrootColor, .6f, def.SplashRadius,
                   effectSpriteOrdinal: IronrootCleaveSequence,
                   effectIndex: (int)source.Squad.Kind, star: source.Squad.Star);

@@ -167,7 +167,7 @@ namespace Pritanor
                 bool awaiting = stats.IsMelee && (skirmish != null || m.AttackUntil > Elapsed || (engaged == null && m.EngagementHoldUntil > Elapsed));
                 Vector3 destination = awaiting ? m.BodyPosition : m.Post;
                 if (engaged != null && !awaiting) destination = ContactDestination(d, m, engaged);
-                float reach = Range(d), move = stats.MoveSpeed * (d.Squad.Kind != UnitKind.ScoutBrigade && engaged != null && FlatDistance(m.Position, engaged.Position) > reach * 1.5f ? DeathFearSeconds : 1f) * dt;
+                float reach = Range(d), move = stats.MoveSpeed * (d.Squad.Kind != UnitKind.ScoutBrigade && engaged != null && FlatDistance(m.Position, engaged.Position) > reach * 1.5f ? 1.4f : 1f) * dt;
                 Vector3 next = !stats.IsMelee ? m.Post : awaiting ? m.BodyPosition : SteerMelee(d, m, destination, move);
                 if (stats.IsMelee && engaged != null && !awaiting && FlatSqr(m.Position, engaged.Position) > reach * reach)
                 {

@@ -113,7 +113,7 @@ namespace Pritanor
                     var muzzle = member.Position + Quaternion.Euler(0f, member.Facing, 0f)
                         * new Vector3(-0.37f, 1.73f, 1.09f) * elite;
                     AddEffect(muzzle, target.Position + Vector3.up * 0.6f, Amber, 0.18f,
-                        HarpyLaunchStagger, 0, false, -1, default, 1, (int)d.Squad.Kind, false, 1f, 1);
+                        .12f, 0, false, -1, default, 1, (int)d.Squad.Kind, false, 1f, 1);
                     if (Hit(target, damage * 1.6f, d, member, false, true, true, -1))
                         GrantBasicMana(d, member);
                 }

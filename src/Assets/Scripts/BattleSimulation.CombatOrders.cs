@@ -511,7 +511,7 @@ namespace Pritanor
                     }
                 }
                 score += temporal
-                    ? HarpyLaunchStagger
+                    ? .12f
                     : 1f + 0.04f * (1f - Mathf.Sqrt(separation) / 5.5f);
             }
             return score;

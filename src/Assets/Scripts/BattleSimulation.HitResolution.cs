@@ -238,7 +238,7 @@ namespace Pritanor
                     QueueArea(volley.Source, member, shot.Landing,
                         shot.Radius * .85f,
                         shot.Damage * (volley.Source.Squad.Star == 3 ?
-                            HarpyLaunchStagger :
+                            .12f :
                             RangerBurnFraction),
                         0f, Elapsed + 0.5f, 0.5f,
                         6, 0f,
@@ -507,7 +507,7 @@ namespace Pritanor
                     e.ArmorShred = 0f;
                 }
                 e.ArmorShred = Mathf.Max(e.ArmorShred,
-                    HarpyLaunchStagger);
+                    .12f);
                 e.ShredUntil = Elapsed + 4f;
             }
             if (source.Squad.Kind == UnitKind.DawnKnight && member.Alive &&

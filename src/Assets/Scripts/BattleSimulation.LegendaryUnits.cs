@@ -172,7 +172,7 @@ public sealed partial class BattleSimulation
         enemy.Position = Vector3.MoveTowards(enemy.Position, target,
             EffectiveSpeed(enemy) * factor * dt);
         enemy.Position.y = map.GroundHeight(enemy.Position);
-        if (FlatDistance(enemy.Position, target) < HarpyLaunchStagger) enemy.GraveWalkoutIndex++;
+        if (FlatDistance(enemy.Position, target) < .12f) enemy.GraveWalkoutIndex++;
         return true;
     }
     private static bool InvasionVehicle(EnemyKind kind) =>
@@ -297,7 +297,7 @@ public sealed partial class BattleSimulation
     {
         if (boss.ContractWave != 10 || !boss.Alive) return false;
         var effectIndex = CouncilModel.Definitions.Length + (int)boss.Kind;
-        var crackle = new Color(1f, .34f, HarpyLaunchStagger);
+        var crackle = new Color(1f, .34f, .12f);
         if (ironCounterAt > 0f)
         {
             if (boss.ChannelUntil <= 0f || boss.StunnedUntil > Elapsed ||

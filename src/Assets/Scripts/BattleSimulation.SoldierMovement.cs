@@ -55,7 +55,7 @@ namespace Pritanor
             if (selected < 0) return enemy.Position + toFrom.normalized * (reach + 1.25f);
             Vector3 toTarget = bestPoint - enemy.Position; toTarget.y = 0f;
             float sideSwing = Vector3.SignedAngle(toFrom, toTarget, Vector3.up);
-            if (current < contactDistance + 1.5f && Mathf.Abs(sideSwing) > 45f) { Vector3 turnDirection = Quaternion.Euler(0f, Mathf.Sign(sideSwing) * 40f, 0f) * toFrom.normalized; bestPoint = enemy.Position + turnDirection * Mathf.Max(contactDistance, current - HarpyLaunchStagger); }
+            if (current < contactDistance + 1.5f && Mathf.Abs(sideSwing) > 45f) { Vector3 turnDirection = Quaternion.Euler(0f, Mathf.Sign(sideSwing) * 40f, 0f) * toFrom.normalized; bestPoint = enemy.Position + turnDirection * Mathf.Max(contactDistance, current - .12f); }
             return bestPoint;
         }
         private bool ClearMeleeStep(DefenderState d, MemberCombatState m, Vector3 point)

@@ -85,7 +85,7 @@ namespace Pritanor
                         {
                             if (!member.Alive || member.FrozenForWave) continue;
                             ExpireShield(member);
-                            float shield = Mathf.Max(member.OverclockShield, member.MaxHealth * HarpyLaunchStagger);
+                            float shield = Mathf.Max(member.OverclockShield, member.MaxHealth * .12f);
                             member.ShieldHealth += shield - member.OverclockShield;
                             member.OverclockShield = shield;
                             member.OverclockUntil = Elapsed + 6f;

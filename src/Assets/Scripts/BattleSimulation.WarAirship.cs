@@ -217,7 +217,7 @@ namespace Pritanor
             Vector3 mark = ship.TelegraphPosition;
             if (!WarAirshipBombard(ship))
                 mark += ship.CreatureTo * (index - 1) * 7f;
-            mark.y = terrain.GroundHeight(mark) + HarpyLaunchStagger;
+            mark.y = terrain.GroundHeight(mark) + .12f;
             return mark;
         }
         public static Vector3 WarAirshipMuzzle(EnemyState ship, int index)

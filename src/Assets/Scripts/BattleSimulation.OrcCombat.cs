@@ -106,7 +106,7 @@ namespace Pritanor
             }
             if (enemy.CreaturePhase != 2) return 0f; return Mathf.Lerp(65f, 0f, Mathf.SmoothStep(0f, 1f, 1f - (enemy.CreaturePhaseUntil - clock) / .7f));
         }
-        public static Vector3 OrcCatapultCup(Vector3 position, float facing, float scale, float angle) => position + Quaternion.Euler(0f, facing, 0f) * (new Vector3(0, MarchColumnSpacing, 0) + Quaternion.Euler(angle, 0, 0) * new Vector3(0, 1.48f, -1.5f)) * scale;
+        public static Vector3 OrcCatapultCup(Vector3 position, float facing, float scale, float angle) => position + Quaternion.Euler(0f, facing, 0f) * (new Vector3(0, 1.55f, 0) + Quaternion.Euler(angle, 0, 0) * new Vector3(0, 1.48f, -1.5f)) * scale;
         public static float OrcCatapultFlightSeconds(Vector3 from, Vector3 to) => Mathf.Clamp(FlatDistance(from, to) / 12f, 1.1f, 2.9f);
         public static Vector3 OrcCatapultStonePosition(Vector3 from, Vector3 to, float progress)
         {

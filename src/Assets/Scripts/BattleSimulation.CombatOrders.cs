@@ -25,7 +25,7 @@ namespace Pritanor
                     continue;
 
                 ironboundSlams.RemoveAt(i);
-                int count = SelectLegendaryTargets(slam.Origin, 6f, CouncilModel.Definitions[23], 16, true, null, null, MarchRowSpacing);
+                int count = SelectLegendaryTargets(slam.Origin, 6f, CouncilModel.Definitions[23], 16, true, null, null, 2.5f);
                 int hits = 0;
                 for (int candidate = 0; candidate < count && hits < 8; candidate++)
                 {

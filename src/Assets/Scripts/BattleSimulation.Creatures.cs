@@ -323,7 +323,7 @@ public sealed partial class BattleSimulation
             e.CreaturePhase = 0;
             SelfDestructed++;
             AddEffect(e.Position, e.Position, Corrosion, .85f, 0.65f, 2, true,
-                (int)e.Kind, Vector3.up * MarchRowSpacing, e.Star, CouncilModel.Definitions.Length + (int)e.Kind, false);
+                (int)e.Kind, Vector3.up * 2.5f, e.Star, CouncilModel.Definitions.Length + (int)e.Kind, false);
             return;
         }
         if (e.Position.y > map.GroundHeight(e.Position) + DawnKnightMeleeReduction)

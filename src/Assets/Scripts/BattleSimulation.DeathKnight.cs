@@ -148,7 +148,7 @@ namespace Pritanor
                     {
                         if (!member.Alive || Mathf.Abs(member.Position.y - knight.Position.y) > 1.6f || FlatSqr(member.Position, knight.Position) > 25f) continue;
                         float before = member.Health;
-                        DamageSoldier(defender, member, MarchRowSpacing * CouncilModel.StarScale(knight.Star));
+                        DamageSoldier(defender, member, 2.5f * CouncilModel.StarScale(knight.Star));
                         drained += Mathf.Max(0f, before - member.Health);
                         AddEffect(member.Position + Vector3.up * .8f, knight.Position + Vector3.up * 1.6f, DeathViolet, .55f, .12f, 0, false, -1, default, 1, mod, true, 1f, 2, 1);
                         if (++linkedSoldiers >= 6) break;

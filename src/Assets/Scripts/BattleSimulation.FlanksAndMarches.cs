@@ -478,13 +478,13 @@ public sealed partial class BattleSimulation
         if (e.EnemyShieldUntil <= Elapsed || interrupted) e.EnemyShieldHealth = 0f;
         if (interrupted) return;
         if (e.EnemyShieldHealth > 0) {
-            if (FindDefender(e.Position, MarchRowSpacing, false, false).Member != null)
+            if (FindDefender(e.Position, 2.5f, false, false).Member != null)
                 e.EnemyShieldHealth = 0f;
             return;
         }
         if (Elapsed < e.AbilityClock || Elapsed < e.NextShieldSearch) return;
         e.NextShieldSearch = Elapsed + 0.1f;
-        if (FindDefender(e.Position, MarchRowSpacing, false, false).Member != null) return;
+        if (FindDefender(e.Position, 2.5f, false, false).Member != null) return;
         if (!IncomingPhalanxFire(e)) return;
         e.EnemyShieldHealth = PhalanxShieldHp * CouncilModel.StarScale(e.Star);
         e.EnemyShieldUntil = Elapsed + 5f;
@@ -508,7 +508,7 @@ public sealed partial class BattleSimulation
                 : kind == UnitKind.DwarfGyrocopter && shot.IsAbility ? WarbossCleaveCooldown : definition.SplashRadius;
             if (shot.SourceStar >= 3) burst *= 1.3f;
             float burstRadius = Mathf.Max(.85f, burst);
-            float detection = burstRadius + MarchRowSpacing;
+            float detection = burstRadius + 2.5f;
             float guardRadius = 5.5f + detection;
             if (FlatSqr(guard.Position, shot.To) > guardRadius * guardRadius
                 || Mathf.Abs(guard.Position.y - shot.To.y) > 5f) continue;

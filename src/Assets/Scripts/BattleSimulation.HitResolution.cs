@@ -675,7 +675,7 @@ namespace Pritanor
             float bodySide = (bits >> 8) * 5.9604645E-08f;
             if (!explosive || bodySide >= tumble)
             {
-                return axis * MarchRowSpacing +
+                return axis * 2.5f +
                     Vector3.up * 2f;
             }
             // Explosive kills launch harder the greater the overkill.

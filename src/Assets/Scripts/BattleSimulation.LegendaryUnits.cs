@@ -47,7 +47,7 @@ public sealed partial class BattleSimulation
             AddEffect(impact, impact,
                       destroyed ? Amber : siege ? new Color(.94f, .51f, .2f) : new Color(.66f, .49f, .29f),
                       destroyed ? 1.4f : (siege || harpy) ? .8f : .35f,
-                      destroyed ? 5f : harpy ? 3.6f : siege ? MarchRowSpacing : 1f,
+                      destroyed ? 5f : harpy ? 3.6f : siege ? 2.5f : 1f,
                       1, destroyed || siege || harpy,
                       effectIndex: CouncilModel.Definitions.Length + (int)strike.Enemy.Kind,
                       effectSpriteControlsTiming: harpy);
@@ -421,7 +421,7 @@ public sealed partial class BattleSimulation
         var center = target.Position;
         var hitCenter = Hit(target, damage, source, member, false, true);
         var splash = SelectLegendaryTargets(center, def.SplashRadius, def, 2, true,
-                                            target, null, MarchRowSpacing);
+                                            target, null, 2.5f);
         for (var i = 0; i < splash; i++)
             hitCenter |= Hit(legendaryTargets[i], damage * .5f, source, member);
         AddEffect(member.Position + Vector3.up * 1.4f, center + Vector3.up * .7f,
@@ -435,7 +435,7 @@ public sealed partial class BattleSimulation
         if (replica || !member.Alive || member.FrozenForWave) return false;
         var rootDef = CouncilModel.Definitions[(int)UnitKind.IronrootAncient];
         for (int i = SelectLegendaryTargets(member.Position, 6f, rootDef,
-            IronrootRootTargets, true, null, null, MarchRowSpacing), j = 0; j < i; j++)
+            IronrootRootTargets, true, null, null, 2.5f), j = 0; j < i; j++)
             ApplyControlCore(legendaryTargets[j], 0f, 3f, 1f);
         ironrootFriends.Clear(); ironrootFriends.Add(member);
         foreach (var unit in Defenders)

@@ -13,7 +13,7 @@ namespace Pritanor
             catapultSites.Remove(enemy);
             if (enemy.CreaturePhase == 0) return;
             enemy.CreaturePhase = 0; enemy.CreaturePhaseUntil = enemy.ChannelUntil = 0f;
-            enemy.AttackUntil = Elapsed; enemy.Cooldown = Mathf.Max(enemy.Cooldown, MarchRowSpacing);
+            enemy.AttackUntil = Elapsed; enemy.Cooldown = Mathf.Max(enemy.Cooldown, 2.5f);
         }
         private bool CatapultMeleePressure(EnemyState enemy)
         {

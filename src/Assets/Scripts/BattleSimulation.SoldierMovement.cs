@@ -125,7 +125,7 @@ namespace Pritanor
                 {
                     float distance = FlatSqr(persistent.Position, m.Position);
                     bool reachable = distance <= reach * reach;
-                    bool reserved = m.ContactEnemyId == persistent.Id && m.ContactSlot >= 0 && distance <= (reach + MarchRowSpacing) * (reach + MarchRowSpacing);
+                    bool reserved = m.ContactEnemyId == persistent.Id && m.ContactSlot >= 0 && distance <= (reach + 2.5f) * (reach + 2.5f);
                     if ((reachable || reserved) && map.CombatGroundSegment(m.BodyPosition, persistent.Position, 0.25f)) return persistent;
                 }
             }

@@ -357,7 +357,7 @@ namespace Pritanor
         public static Vector3 WarAirshipDeckMuzzle(EnemyState ship, int side)
         {
             return ship.Position + Quaternion.Euler(0, ship.Facing, 0)
-                * new Vector3(side * 3.4f, 2.9f, MarchRowSpacing) * (
+                * new Vector3(side * 3.4f, 2.9f, 2.5f) * (
                 1.35f * EnemyVisualScale(ship.Star)
                 * Mathf.Max(1f, ship.ContractScale));
         }

@@ -235,7 +235,7 @@ namespace Pritanor
                 for(int i=0;i<squad.Members.Length;i++)response.RetreatOrigins[i]=squad.Members[i].BodyPosition;
                 autoResponses.Add(squad.Squad.Id,response);
             }
-            if(response.Threat!=null&&response.Threat!=attacker&&response.Threat.Alive&&Elapsed-response.LastFireAt<MarchRowSpacing)return;
+            if(response.Threat!=null&&response.Threat!=attacker&&response.Threat.Alive&&Elapsed-response.LastFireAt<2.5f)return;
             if(response.Threat!=attacker)
             {
                 response.Threat=attacker;response.Navigation=null;response.NextPlanAt=0f;
@@ -289,7 +289,7 @@ namespace Pritanor
                     if(member.Alive&&response.Engaging[i]&&path.Paths[i]!=null&&path.Next[i]>=path.Paths[i].Length&&!CanReturnFire(squad,member.Position,response.Threat,rifle?ScoutRifleRange(squad):Range(squad),rifle))
                     {lostTarget=true;break;}
                 }
-                if(Elapsed-path.LastProgressAt>MarchRowSpacing)
+                if(Elapsed-path.LastProgressAt>2.5f)
                     for(int i=0;i<squad.Members.Length;i++)if(squad.Members[i].Alive&&path.Paths[i]!=null&&path.Next[i]<path.Paths[i].Length){stalled=true;break;}
                 if(!stalled&&!lostTarget&&FlatSqr(path.Target,response.Threat.Position)<2.25f)return;
             }

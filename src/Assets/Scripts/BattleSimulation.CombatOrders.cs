@@ -523,7 +523,7 @@ namespace Pritanor
             float floor = kind switch
             {
                 UnitKind.ScoutBrigade => 42f,
-                UnitKind.DwarfGyrocopter => OrcChargeImpactSequence,
+                UnitKind.DwarfGyrocopter => 44,
                 _ when IsMelee(kind) => 28f,
                 _ when IsSiege(kind) => 14f,
                 _ => 22f,

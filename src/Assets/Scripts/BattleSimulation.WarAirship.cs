@@ -418,7 +418,7 @@ namespace Pritanor
             float tangent = speed * Mathf.Sqrt(Mathf.Max(
                 0f, 1f - radiusWeight * radiusWeight));
             float targetRadius = Mathf.MoveTowards(distance,
-                bombard ? RangerArrowSpeed : WarAirshipOrbitRadius,
+                bombard ? 28f : WarAirshipOrbitRadius,
                 tangent * dt);
             float angle = ship.Lane * speed * radiusWeight * dt
                 / Mathf.Max(.5f, (distance + targetRadius) * .5f);

@@ -34,7 +34,7 @@ namespace Pritanor
                     offset.y = 0f;
                     if (offset.sqrMagnitude > 0.01f && Vector3.Dot(offset.normalized, slam.Direction) < 0.5f)
                         continue;
-                    if (!map.CombatGroundSegment(slam.Origin, enemy.Position, DawnKnightMeleeReduction))
+                    if (!map.CombatGroundSegment(slam.Origin, enemy.Position, .15f))
                         continue;
                     if (!Hit(enemy, slam.Damage, slam.Source, slam.Member))
                         continue;

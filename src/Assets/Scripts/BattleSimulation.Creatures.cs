@@ -326,7 +326,7 @@ public sealed partial class BattleSimulation
                 (int)e.Kind, Vector3.up * 2.5f, e.Star, CouncilModel.Definitions.Length + (int)e.Kind, false);
             return;
         }
-        if (e.Position.y > map.GroundHeight(e.Position) + DawnKnightMeleeReduction)
+        if (e.Position.y > map.GroundHeight(e.Position) + .15f)
             e.Position = new Vector3(e.Position.x, Mathf.MoveTowards(e.Position.y, map.GroundHeight(e.Position), 7f * dt), e.Position.z);
         if (Elapsed >= e.AbilityClock)
         {

@@ -149,7 +149,7 @@ namespace Pritanor
                         shot.From = member.Position +
                             Quaternion.Euler(0f, member.Facing, 0f) *
                             new Vector3((shot.Sequence - 1) * 0.33f,
-                                DawnKnightMeleeReduction,
+                                .15f,
                                 -0.33f) *
                                 starScale;
                     }

@@ -95,7 +95,7 @@ namespace Pritanor
                     }
                     break;
                 case UnitKind.Paladin:
-                    HealFormation(d, m.MaxHealth * DawnKnightMeleeReduction, 7f, true);
+                    HealFormation(d, m.MaxHealth * .15f, 7f, true);
                     foreach (DefenderState nearbyDefender in Defenders)
                     {
                         if (!nearbyDefender.Alive || FlatSqr(nearbyDefender.Position, d.Position) >= 49f) continue;
@@ -103,7 +103,7 @@ namespace Pritanor
                         {
                             if (!member.Alive || member.FrozenForWave) continue;
                             ExpireShield(member);
-                            float bulwark = Mathf.Max(member.ShieldwallHealth, member.MaxHealth * DawnKnightMeleeReduction);
+                            float bulwark = Mathf.Max(member.ShieldwallHealth, member.MaxHealth * .15f);
                             member.ShieldHealth += bulwark - member.ShieldwallHealth;
                             member.ShieldwallHealth = bulwark;
                             member.ShieldUntil = Mathf.Max(member.ShieldUntil, Elapsed + 4f);

@@ -16,7 +16,7 @@ namespace Pritanor
                 if (Elapsed < orc.CreaturePhaseUntil) return true;
                 orc.CreaturePhase = 2;
                 orc.Charging = true;
-                orc.CreaturePhaseUntil = Elapsed + FlatDistance(orc.Position, orc.CreatureTo) / 9f + DawnKnightMeleeReduction;
+                orc.CreaturePhaseUntil = Elapsed + FlatDistance(orc.Position, orc.CreatureTo) / 9f + .15f;
             }
             Vector3 point = Vector3.MoveTowards(orc.Position, orc.CreatureTo, 9f * Mathf.Max(0f, dt));
             point.y = map.GroundHeight(point);

@@ -56,7 +56,7 @@ namespace Pritanor
         public static float OutpostPressure(int wave) { return wave < 4 ? 1f : wave < 7 ? 1.1f : wave < 10 ? 1.22f : 1.36f; }
         private static float CampaignScale(int wave) { return (1f + 2.4f * Mathf.Pow((Mathf.Clamp(wave, 1, 25) - 1) / 24f, 2f)) * ArmyPressure(wave) * OutpostPressure(wave); }
         private static float PartyPressure(int wave, int players) { return Mathf.Clamp01((Mathf.Clamp(players, 1, 4) - 2) / 2f) * Mathf.Clamp01((wave - 4) / 6f); }
-        public static float EnemyPressureDamageMultiplier(int wave, int players) { return 1f + DawnKnightMeleeReduction * PartyPressure(wave, players); }
+        public static float EnemyPressureDamageMultiplier(int wave, int players) { return 1f + .15f * PartyPressure(wave, players); }
         public static float EnemyPressureHealthMultiplier(EnemyKind kind, int wave, int players) { bool armored = CombatMatchups.EnemyDefense(kind) == DefenseClass.Armored || kind == EnemyKind.FrostDrake; return 1f + (armored ? 0.45f : 0.3f) * PartyPressure(wave, players); }
         public float WeakpointMultiplier(EnemyState enemy) { return enemy != null && enemy.WeakpointUntil > Elapsed ? 1f + Mathf.Clamp(enemy.WeakpointDamageBonus, 0f, 0.26f) : 1f; }
         private static int[] SoloCounts(int wave, int players)

@@ -262,7 +262,7 @@ namespace Pritanor
                 if(FlatDistance(ship.Position,ship.CreatureTo)<.3f||Elapsed>=ship.CreaturePhaseUntil){ship.Health=0f;SelfDestructed++;}}
         }
         private void DepartOrcAirship(EnemyState ship)
-        {ship.HuskBrood=ship.HuskPayloads=0;ship.CreaturePhase=3;ship.CreaturePhaseUntil=Elapsed+ScoutRecoverySeconds;
+        {ship.HuskBrood=ship.HuskPayloads=0;ship.CreaturePhase=3;ship.CreaturePhaseUntil=Elapsed+35f;
             ship.CreatureTo=new Vector3(ship.Position.x<0?-174f:174f,ship.Position.y,ship.Position.z-10f);}
         private void TickAirDrop(EnemyState troop)
         {float t=Mathf.Clamp01(1f-(troop.CreaturePhaseUntil-Elapsed)/3f);

@@ -345,7 +345,7 @@ public sealed partial class BattleSimulation
         ironCounterReadyAt = Elapsed + 10f;
         boss.ChannelUntil = ironCounterAt;
         boss.TelegraphPosition = occupied.Position;
-        MarkEnemyAttack(boss, occupied.Position, SkeletonGiantAttackDuration);
+        MarkEnemyAttack(boss, occupied.Position, 1.95f);
         AddEffect(occupied.Position, occupied.Position, crackle, 1.6f, 4.6f, 1,
                   effectSpriteControlsTiming: true, effectIndex: effectIndex);
         EventMessage = "SIEGE QUAKE — the Iron Challenger targets " +

@@ -115,7 +115,7 @@ namespace Pritanor
                     {if(++inspected>96)return best;EnemyState enemy=actor.State;
                         bool deathMatch=deathKind<0?actor.DeathEffect==0:actor.DeathEffect==0||actor.DeathEffect==deathEffect;
                         if(deathKind>=0?enemy.Kind!=(EnemyKind)deathKind||!deathMatch:!deathMatch||enemy.Burrowed)continue;
-                        float radius=deathKind>=0?4f:Mathf.Max(WarbossCleaveWindup,RangerTargetRadius(enemy));
+                        float radius=deathKind>=0?4f:Mathf.Max(1.1f,RangerTargetRadius(enemy));
                         float distance=FlatSqr(point,enemy.Position);if(distance>radius*radius||
                             Mathf.Abs(point.y-enemy.Position.y)>Mathf.Max(3f,radius)||distance>=bestDistance)continue;
                         bestDistance=distance;best=actor;}

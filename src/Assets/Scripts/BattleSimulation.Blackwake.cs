@@ -159,8 +159,8 @@ namespace Pritanor
             if (trollAbility)
             {
                 if (blackwakeShots.Count >= 24) return;
-                blackwakeShots.Add(new BlackwakeShot { Source = enemy, Aim = at, At = Elapsed + WarbossCleaveWindup, Radius = 1.5f, Damage = 12f * CouncilModel.StarScale(enemy.Star) });
-                AddEffect(from, at, new Color(0.11f, .02f, .17f), WarbossCleaveWindup, 1.5f, 0, false, -1, new Vector3(), 1,
+                blackwakeShots.Add(new BlackwakeShot { Source = enemy, Aim = at, At = Elapsed + 1.1f, Radius = 1.5f, Damage = 12f * CouncilModel.StarScale(enemy.Star) });
+                AddEffect(from, at, new Color(0.11f, .02f, .17f), 1.1f, 1.5f, 0, false, -1, new Vector3(), 1,
                     CouncilModel.Definitions.Length + (int)enemy.Kind, false, 1f, 96, 1, null);
                 return;
             }

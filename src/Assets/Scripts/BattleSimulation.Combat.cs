@@ -86,7 +86,7 @@ namespace Pritanor
                     Elapsed + (rifle ? 0.45f
                         : definition.IsMelee ? 0.6f
                         : d.Squad.Kind == UnitKind.Sapper ? 0.75f
-                        : d.Squad.Kind == UnitKind.MortarBattery ? WarbossCleaveWindup
+                        : d.Squad.Kind == UnitKind.MortarBattery ? 1.1f
                         : 0.26f));
                 if (!IsFriendlyFlying(d.Squad.Kind))
                     member.Facing = Mathf.Atan2(target.Position.x - member.Position.x, target.Position.z - member.Position.z) * Mathf.Rad2Deg;

@@ -152,7 +152,7 @@ namespace Pritanor
             var right = Quaternion.Euler(0f, tank.Facing, 0f);
             for (int side = -1; side <= 1; side += 2)
             {
-                Vector3 from = tank.Position + right * new Vector3(side * 1.15f, 1.05f, WarbossCleaveWindup) * scale;
+                Vector3 from = tank.Position + right * new Vector3(side * 1.15f, 1.05f, 1.1f) * scale;
                 Vector3 to = target.Member.Position;
                 int existing = Effects.Count; AddEffect(from, to, Amber, 0.55f, 1f, 0, false, -1,
                     default, 1, CouncilModel.Definitions.Length + 18, false, 1f, 8);

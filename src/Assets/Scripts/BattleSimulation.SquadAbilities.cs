@@ -245,7 +245,7 @@ namespace Pritanor
             m.Facing = Mathf.Atan2(target.Position.x - reached.x, target.Position.z - reached.z) * Mathf.Rad2Deg;
             if (FlatSqr(reached, target.Position) <= DeathRaiseRadius && Mathf.Abs(reached.y - target.Position.y) <= 1.6f)
                 Hit(target, damage, d, m, false, true, true);
-            AddEffect(start + Vector3.up, reached + Vector3.up, Ice, .42f, WarbossCleaveWindup, 0, false, -1, default, 1, (int)d.Squad.Kind);
+            AddEffect(start + Vector3.up, reached + Vector3.up, Ice, .42f, 1.1f, 0, false, -1, default, 1, (int)d.Squad.Kind);
             return true;
         }
 
@@ -395,7 +395,7 @@ namespace Pritanor
             for (int i = 0; i < shots; ++i)
                 siegeRounds.Add(new SiegeRound { Volley = volley, TargetEnemy = target.Id, Sequence = i, Landing = target.Position,
                     ReleaseAt = Elapsed + (mortar ? 0.2f + i * .32f : gyro ? 0.1f + i * 0.2f : .18f), Damage = damage / shots, Radius = radius });
-            member.AttackUntil = Mathf.Max(member.AttackUntil, Elapsed + (mortar ? WarbossCleaveWindup : 0.5f));
+            member.AttackUntil = Mathf.Max(member.AttackUntil, Elapsed + (mortar ? 1.1f : 0.5f));
             return true;
         }
 

@@ -33,7 +33,7 @@ namespace Pritanor
                     body.Member.StunnedUntil = Mathf.Max(body.Member.StunnedUntil, Elapsed + 1f);
                     orcCommandStunReadyAt[body.Member] = Elapsed + 5f;
                 }
-                AddEffect(orc.Position, body.Member.Position, Amber, .4f, WarbossCleaveWindup, 1, false, -1,
+                AddEffect(orc.Position, body.Member.Position, Amber, .4f, 1.1f, 1, false, -1,
                     default(Vector3), 1, CouncilModel.Definitions.Length, true, 1f, OrcChargeImpactSequence, 1, null);
                 CancelWarbossAction(orc);
                 return true;

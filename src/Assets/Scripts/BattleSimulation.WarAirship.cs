@@ -529,7 +529,7 @@ namespace Pritanor
                         Outposts.Damage(fort.Id, shell.FortDamage,
                             Elapsed, WaveNumber);
                 }
-                AddEffect(shell.To, shell.To, Amber, WarbossCleaveWindup,
+                AddEffect(shell.To, shell.To, Amber, 1.1f,
                     shell.Radius, 1, true, -1, default(Vector3), 1,
                     CouncilModel.Definitions.Length + (int)shell.Source.Kind);
                 OnImpact?.Invoke(2); warAirshipShells.RemoveAt(index);

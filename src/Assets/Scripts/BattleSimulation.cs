@@ -211,7 +211,7 @@ namespace Pritanor
             if(Mathf.Clamp(players,1,4)==1)
             {
                 if(wave<=2)return 1.08f;
-                if(wave<=4)return BattleSimulation.WarbossCleaveWindup;
+                if(wave<=4)return 1.1f;
                 switch(wave)
                 {
                     case 5:return 1.12f;case 6:return 1.08f;case 7:return 1.04f;
@@ -222,7 +222,7 @@ namespace Pritanor
         public static float CannonStageArrivalMultiplier(int wave)
         {
             if(wave<10)return 1f;
-            if(wave<=12)return BattleSimulation.WarbossCleaveWindup+(wave-10)*.05f;
+            if(wave<=12)return 1.1f+(wave-10)*.05f;
             return 1.2f+.3f*Mathf.Clamp01((wave-12)/8f);
         }
         void ObserveIncomingFire(DefenderState squad,EnemyState attacker)

@@ -538,7 +538,7 @@ namespace Pritanor
         public static float CombatMoveSpeed(UnitKind kind)
         {
             float authored = CouncilModel.Definitions[(int)kind].MoveSpeed;
-            return authored > 0f ? authored : (IsSiege(kind) ? 1.8f : WarbossCleaveCooldown);
+            return authored > 0f ? authored : (IsSiege(kind) ? 1.8f : 2.8f);
         }
 
         public DefenderState CombatDefender(int id)

@@ -118,7 +118,7 @@ namespace Pritanor
                     revived++;
                     WaveStats(prayer.Source).Healing += member.Health;
                     WaveStats(prayer.Source).RestoredSoldiers++;
-                    AddEffect(prayer.Origin, member.Position, Amber, 1.1f, WarbossCleaveCooldown, 1, false, -1, default, 1, 24, true, 1f, 4, 3);
+                    AddEffect(prayer.Origin, member.Position, Amber, 1.1f, 2.8f, 1, false, -1, default, 1, 24, true, 1f, 4, 3);
                 }
                 if (revived > 0) caster.Casts++;
                 else daybreakRetryAt[caster] = Elapsed + 6f;

@@ -505,7 +505,7 @@ public sealed partial class BattleSimulation
                 || CombatMatchups.FriendlySchool(kind, shot.IsAbility, scoutBlaster) == DamageSchool.Magic
                 || kind == UnitKind.Sapper && shot.IsAbility) continue;
             float burst = kind == UnitKind.MortarBattery ? shot.IsAbility ? 3.3f : definition.SplashRadius
-                : kind == UnitKind.DwarfGyrocopter && shot.IsAbility ? WarbossCleaveCooldown : definition.SplashRadius;
+                : kind == UnitKind.DwarfGyrocopter && shot.IsAbility ? 2.8f : definition.SplashRadius;
             if (shot.SourceStar >= 3) burst *= 1.3f;
             float burstRadius = Mathf.Max(.85f, burst);
             float detection = burstRadius + 2.5f;

@@ -345,8 +345,8 @@ namespace Pritanor
                 ? .85f : enemy.Kind == EnemyKind.OrcBrute ? 0.6f : 0.36f))));
             float damage = skeletonGiant ? 65f : deathKnight ? 32f : (ram ? 92f : (timber ? 110f : (blight ? 48f : (enemy.Kind == EnemyKind.Troll ? 45f : (enemy.Kind == EnemyKind.OrcBrute ? 30f
                 : (enemy.Kind == EnemyKind.Charger ? 24f : (ranged ? 16f : 8f)))))));
-            enemy.Cooldown = skeletonGiant ? 4.4f : deathKnight ? WarbossCleaveCooldown : (ram ? 3.6f : (timber ? TimberSiegeReload : (blight ? 4f
-                : (enemy.Kind == EnemyKind.Troll ? WarbossCleaveCooldown : (ranged ? 2.4f : 1.6f)))));
+            enemy.Cooldown = skeletonGiant ? 4.4f : deathKnight ? 2.8f : (ram ? 3.6f : (timber ? TimberSiegeReload : (blight ? 4f
+                : (enemy.Kind == EnemyKind.Troll ? 2.8f : (ranged ? 2.4f : 1.6f)))));
             if (skeletonGiant || deathKnight)
             {
                 Vector3 direction = enemy.Position - site.Position;

@@ -147,7 +147,7 @@ namespace Pritanor
             tank.NextDeckShot = Elapsed + 0.5f;
             var target = FindDefender(tank.Position, 12f, false);
             if (target.Member == null || timberShells.Count >= 30) return;
-            tank.NextDeckShot = Elapsed + WarbossCleaveCooldown;
+            tank.NextDeckShot = Elapsed + 2.8f;
             float scale = 1.45f * EnemyVisualScale(tank.Star) * Mathf.Max(1f, tank.ContractScale);
             var right = Quaternion.Euler(0f, tank.Facing, 0f);
             for (int side = -1; side <= 1; side += 2)

@@ -574,7 +574,7 @@ namespace Pritanor
                 CancelWarAirshipSalvo(e);
                 // Leave the wreck effect in place after the airship falls.
                 AddEffect(e.Position, e.Position, Amber,
-                    WarbossCleaveCooldown, 9f, 1, true,
+                    2.8f, 9f, 1, true,
                     sourceKind: CouncilModel.Definitions.Length +
                         (int)EnemyKind.OrcWarAirship, sequence: 9, star: 1);
             }

@@ -165,7 +165,7 @@ namespace Pritanor
                             * new Vector3(0.6f, 2.16f, 0.29f) * stageScale;
                         AddEffect(
                             hand,
-                            target.Position + Vector3.up * WurmEruptionStun,
+                            target.Position + Vector3.up * .9f,
                             Amber,
                             0.72f,
                             1f,

@@ -341,7 +341,7 @@ namespace Pritanor
             bool blight = enemy.Kind == EnemyKind.BlightHurler;
             bool skeletonGiant = enemy.Kind == EnemyKind.SkeletonGiant;
             bool deathKnight = enemy.Kind == EnemyKind.DeathKnight;
-            float windup = skeletonGiant ? 1.2f : deathKnight ? 0.55f : (ram ? WurmEruptionStun : (timber ? 1.6f : (blight ? WurmEruptionStun : (enemy.Kind == EnemyKind.Troll
+            float windup = skeletonGiant ? 1.2f : deathKnight ? 0.55f : (ram ? .9f : (timber ? 1.6f : (blight ? .9f : (enemy.Kind == EnemyKind.Troll
                 ? .85f : enemy.Kind == EnemyKind.OrcBrute ? 0.6f : 0.36f))));
             float damage = skeletonGiant ? 65f : deathKnight ? 32f : (ram ? 92f : (timber ? 110f : (blight ? 48f : (enemy.Kind == EnemyKind.Troll ? 45f : (enemy.Kind == EnemyKind.OrcBrute ? 30f
                 : (enemy.Kind == EnemyKind.Charger ? 24f : (ranged ? 16f : 8f)))))));

@@ -99,7 +99,7 @@ namespace Pritanor
                     GrantBasicMana(bolt.Source, bolt.Member);
                 }
                 Vector3 center = enemy.Position + Vector3.up * 0.8f;
-                AddEffect(center, center, Amber, 0.5f, WurmEruptionStun, 1,
+                AddEffect(center, center, Amber, 0.5f, .9f, 1,
                     sourceKind: (int)UnitKind.HunterLodge,
                     abilityEffects: bolt.Ability);
                 hunterBolts.RemoveAt(index);
@@ -167,7 +167,7 @@ namespace Pritanor
                         float aimedTime = SiegeFlightTime(
                             sourceKind, shot.From, aimedTarget.Position);
                         shot.Landing = aimedTarget.Position + leadVelocity *
-                            (aimedTime * WurmEruptionStun);
+                            (aimedTime * .9f);
                         if (leadVelocity.sqrMagnitude > 0.25f)
                         {
                             travel = leadVelocity;
@@ -681,7 +681,7 @@ namespace Pritanor
             // Explosive kills launch harder the greater the overkill.
             float overkill = Mathf.Clamp01(damageFraction /
                 1.5f);
-            float flight = WurmEruptionStun +
+            float flight = .9f +
                 (bits >> 1 & 127u) * 0.0015748031f;
             return (axis * Mathf.Lerp(
                 4f,

@@ -50,7 +50,7 @@ namespace Pritanor
                     if(Elapsed+1e-4f<p.ReleaseAt)continue;
                     if(kind==EnemyKind.OrcShaman&&!ReserveCreatureEffect())continue;
                     p.From=p.Source.Position+Vector3.up*(kind==EnemyKind.Orc?1.3f:1.8f);
-                    if(kind==EnemyKind.SkeletonArcher||kind==EnemyKind.FallenRanger)p.From=p.Source.Position+Quaternion.Euler(0,p.Source.Facing,0)*new Vector3(-.52f,1.05f,WurmEruptionStun)*(.95f*EnemyVisualScale(p.Source.Star)*Mathf.Max(1,p.Source.ContractScale));
+                    if(kind==EnemyKind.SkeletonArcher||kind==EnemyKind.FallenRanger)p.From=p.Source.Position+Quaternion.Euler(0,p.Source.Facing,0)*new Vector3(-.52f,1.05f,.9f)*(.95f*EnemyVisualScale(p.Source.Star)*Mathf.Max(1,p.Source.ContractScale));
                     if(p.Member.Alive)p.Landing=p.Member.Position+Vector3.up;
                     float distance=FlatDistance(p.From,p.Landing);float flightTime=kind==EnemyKind.SkeletonArcher||kind==EnemyKind.FallenRanger?Mathf.Clamp(distance/WarAirshipOrbitRadius,.35f,1.1f):kind==EnemyKind.OrcShaman?Mathf.Clamp(distance/RallySeconds,.45f,1.35f):kind==EnemyKind.BlightHurler?Mathf.Clamp(distance/18f,.7f,1.15f):Mathf.Clamp(distance/RallySeconds,.35f,.75f);
                     p.Released=true;p.ImpactAt=Elapsed+flightTime;ObserveIncomingFire(p.Squad,p.Source);

@@ -42,7 +42,7 @@ namespace Pritanor
                 {
                     if (other.Member == m) continue;
                     float limitDistance = SoldierRadius(d) + other.Radius;
-                    if (FlatSqr(candidate, other.Member.Position) < limitDistance * limitDistance * WurmEruptionStun) { friendlyLockout = true; break; }
+                    if (FlatSqr(candidate, other.Member.Position) < limitDistance * limitDistance * .9f) { friendlyLockout = true; break; }
                 }
                 if (friendlyLockout) continue;
                 float score = m.ContactEnemyId == enemy.Id && m.ContactSlot == slot ? -10000f : FlatSqr(candidate, m.Position);

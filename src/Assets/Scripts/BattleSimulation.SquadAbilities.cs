@@ -34,11 +34,11 @@ namespace Pritanor
                     break;
                 case UnitKind.DawnKnight:
                     HealFormation(d, m.MaxHealth * 0.20f, 7f, true); m.HolyEmpowerUntil = Elapsed + 5f; center = m.Position;
-                    AddEffect(center, center, Amber, WurmEruptionStun, 7f, 1, false, -1, default, 1, (int)d.Squad.Kind);
+                    AddEffect(center, center, Amber, .9f, 7f, 1, false, -1, default, 1, (int)d.Squad.Kind);
                     break;
                 case UnitKind.BattleCleric:
                     HealFormation(d, normalDamage * 3.5f, 7f, true); center = m.Position;
-                    AddEffect(center, center, new Color(0.65f, 0.95f, 0.58f), WurmEruptionStun, 7f, 1, false, -1, default, 1, (int)d.Squad.Kind);
+                    AddEffect(center, center, new Color(0.65f, 0.95f, 0.58f), .9f, 7f, 1, false, -1, default, 1, (int)d.Squad.Kind);
                     break;
                 case UnitKind.Pikeman:
                     PikeThrust(d, m, target, normalDamage * 2.2f);
@@ -310,7 +310,7 @@ namespace Pritanor
                 if (along < 0f || along > funnel || across.sqrMagnitude > 1.15f * 1.15f || Mathf.Abs(offset.y) > 1.6f) continue;
                 if (Hit(enemy, damage, d, m, false, true, true) && enemy.Alive) ApplyControl(enemy, 0.7f, 0f);
             }
-            AddEffect(start + Vector3.up * WurmEruptionStun, start + direction * funnel + Vector3.up * WurmEruptionStun, Amber, 0.4f, 1.15f, 0, false, -1, default, 1, (int)d.Squad.Kind);
+            AddEffect(start + Vector3.up * .9f, start + direction * funnel + Vector3.up * .9f, Amber, 0.4f, 1.15f, 0, false, -1, default, 1, (int)d.Squad.Kind);
             return true;
         }
 

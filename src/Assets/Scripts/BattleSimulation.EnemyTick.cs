@@ -464,7 +464,7 @@ namespace Pritanor
             Vector3 side = new Vector3(along.z, 0f, -along.x);
             if (c.Wave == 5)
             {
-                c.BossAim = c.BossOrigin + along * DeathRaiseRadius;
+                c.BossAim = c.BossOrigin + along * 16f;
                 c.BossAim.y = map.GroundHeight(c.BossAim) + 0.08f;
             }
             if (c.Wave == 10)

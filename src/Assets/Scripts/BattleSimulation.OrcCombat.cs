@@ -21,7 +21,7 @@ namespace Pritanor
             {
                 if (!squad.Alive || !IsMelee(squad.Squad.Kind) || IsFriendlyFlying(squad.Squad.Kind)) continue;
                 foreach (MemberCombatState member in squad.Members)
-                    if (member.Alive && !member.FrozenForWave && member.StunnedUntil <= Elapsed && Mathf.Abs(member.Position.y - enemy.Position.y) < 1.6f && FlatSqr(member.Position, enemy.Position) <= DeathRaiseRadius && map.CombatGroundSegment(enemy.Position, member.Position, 0.25f))
+                    if (member.Alive && !member.FrozenForWave && member.StunnedUntil <= Elapsed && Mathf.Abs(member.Position.y - enemy.Position.y) < 1.6f && FlatSqr(member.Position, enemy.Position) <= 16f && map.CombatGroundSegment(enemy.Position, member.Position, 0.25f))
                         return true;
             }
             return false;
@@ -125,9 +125,9 @@ namespace Pritanor
                 {
                     if (!squad.Alive || IsFriendlyFlying(squad.Squad.Kind)) continue;
                     foreach (MemberCombatState member in squad.Members)
-                        if (member.Alive && !member.FrozenForWave && FlatSqr(member.Position, stone.To) <= DeathRaiseRadius && Mathf.Abs(member.Position.y - stone.To.y) < 2f) DamageSoldier(squad, member, stone.Damage, false);
+                        if (member.Alive && !member.FrozenForWave && FlatSqr(member.Position, stone.To) <= 16f && Mathf.Abs(member.Position.y - stone.To.y) < 2f) DamageSoldier(squad, member, stone.Damage, false);
                 }
-                if (stone.Site >= 0 && stone.Site < Outposts.States.Length) { var site = Outposts.States[stone.Site]; if (site.Targetable && FlatSqr(site.Position, stone.To) <= DeathRaiseRadius) Outposts.Damage(site.Id, stone.FortDamage, Elapsed, WaveNumber); }
+                if (stone.Site >= 0 && stone.Site < Outposts.States.Length) { var site = Outposts.States[stone.Site]; if (site.Targetable && FlatSqr(site.Position, stone.To) <= 16f) Outposts.Damage(site.Id, stone.FortDamage, Elapsed, WaveNumber); }
                 AddEffect(stone.To, stone.To, new Color(.67f, .57f, .39f), 1f, 4f, 1, true, -1, default, 1, 22 + CouncilModel.Definitions.Length, false, 1f, 0, 1, null); OnImpact?.Invoke(2);
                 catapultStones.RemoveAt(i);
             }

@@ -243,7 +243,7 @@ namespace Pritanor
             m.LungeFrom = start; m.LungeTo = reached; m.LungeUntil = Elapsed + .42f;
             m.Position = m.BodyPosition = reached; m.Displacement = Vector3.zero;
             m.Facing = Mathf.Atan2(target.Position.x - reached.x, target.Position.z - reached.z) * Mathf.Rad2Deg;
-            if (FlatSqr(reached, target.Position) <= DeathRaiseRadius && Mathf.Abs(reached.y - target.Position.y) <= 1.6f)
+            if (FlatSqr(reached, target.Position) <= 16f && Mathf.Abs(reached.y - target.Position.y) <= 1.6f)
                 Hit(target, damage, d, m, false, true, true);
             AddEffect(start + Vector3.up, reached + Vector3.up, Ice, .42f, 1.1f, 0, false, -1, default, 1, (int)d.Squad.Kind);
             return true;
@@ -383,7 +383,7 @@ namespace Pritanor
 
         public static float SapperFlightTime(Vector3 from, Vector3 to) => Mathf.Clamp(FlatDistance(from, to) / 14f, 0.55f, .85f);
         public static float SiegeFlightTime(UnitKind kind, Vector3 from, Vector3 to) => kind == UnitKind.DwarfGyrocopter ? Mathf.Clamp(FlatDistance(from, to) / WarAirshipOrbitRadius, 0.45f, .85f)
-            : kind == UnitKind.MortarBattery ? Mathf.Clamp(FlatDistance(from, to) / DeathRaiseRadius, 0.65f, 1.3f) : Mathf.Clamp(FlatDistance(from, to) / 24f, 0.3f, 0.8f);
+            : kind == UnitKind.MortarBattery ? Mathf.Clamp(FlatDistance(from, to) / 16f, 0.65f, 1.3f) : Mathf.Clamp(FlatDistance(from, to) / 24f, 0.3f, 0.8f);
         private bool QueueSiege(DefenderState source, MemberCombatState member, EnemyState target, float damage, bool ability = false)
         {
             bool mortar = source.Squad.Kind == UnitKind.MortarBattery, gyro = source.Squad.Kind == UnitKind.DwarfGyrocopter;

@@ -109,8 +109,8 @@ public sealed partial class BattleSimulation
                 // posts fire from the second tower rather than doubling the same bolt.
                 var mounting = site.UpgradeLevel > 0
                     ? new Vector3(fired % 2 == 0 ? -2.2f : 2.2f, 6.3f,
-                                  fired < 2 ? -1.9f : OrcMeleeRange)
-                    : new Vector3(fired == 0 ? -1.9f : OrcMeleeRange, 6.08f, -1.25f);
+                                  fired < 2 ? -1.9f : 1.9f)
+                    : new Vector3(fired == 0 ? -1.9f : 1.9f, 6.08f, -1.25f);
                 var origin = site.Position + mounting
                     + Quaternion.Euler(0f, site.AttackFacing, 0f) * new Vector3(0f, 0.33f, 1.56f);
                 var flight = Mathf.Clamp(Vector3.Distance(origin, target) / 29f,

@@ -43,7 +43,7 @@ namespace Pritanor
             int targetLine=CouncilModel.Definitions.Length+(int)ship.Kind;
             for(int side=-1;side<=1;side+=2)
             {if(warAirshipShells.Count>=28)break;Vector3 from=ship.Position+Quaternion.Euler(0,ship.Facing,0)*new Vector3(side*1.5f,.8f,1.6f);
-                Vector3 to=target.Member.Position+Vector3.right*side*.8f;to.y=map.GroundHeight(to)+RangerBurnFraction;int before=Effects.Count;
+                Vector3 to=target.Member.Position+Vector3.right*side*.8f;to.y=map.GroundHeight(to)+.10f;int before=Effects.Count;
                 AddEffect(from,to,Amber,1.25f,1.7f,0,false,-1,default,1,targetLine,false,1f,8);
                 if(Effects.Count!=before){warAirshipShells.Add(new WarAirshipShell{Source=ship,To=to,At=Elapsed+1.25f,Radius=1.7f,Damage=10f*CouncilModel.StarScale(ship.Star)});
                     ObserveIncomingAreaFire(ship,to,1.7f);}}

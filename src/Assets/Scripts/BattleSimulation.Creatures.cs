@@ -214,7 +214,7 @@ public sealed partial class BattleSimulation
             return;
         }
         float ground = map.GroundHeight(e.Position) + 0.02f;
-        if (e.Position.y > ground + RangerBurnFraction)
+        if (e.Position.y > ground + .10f)
             e.Position = new Vector3(e.Position.x, Mathf.MoveTowards(e.Position.y, ground, 7f * dt), e.Position.z);
         if (TickWolfFlank(e, dt)) return;
         DefenderTarget target = CreaturePrey(e, 4.5f);

@@ -239,7 +239,7 @@ namespace Pritanor
                         shot.Radius * .85f,
                         shot.Damage * (volley.Source.Squad.Star == 3 ?
                             .12f :
-                            RangerBurnFraction),
+                            .10f),
                         0f, Elapsed + 0.5f, 0.5f,
                         6, 0f,
                         0.35f);

@@ -158,7 +158,7 @@ public sealed partial class BattleSimulation
             enemy.Facing = enemy.AttackFacing = bootstrap.sqrMagnitude > .001f
                 ? Mathf.Atan2(bootstrap.x, bootstrap.z) * Mathf.Rad2Deg : 0f;
             graveSlotsFreeAt[index0] = enemy.GraveRiseUntil
-                + plot.WalkoutLength / Mathf.Max(RangerBurnFraction, enemy.Speed) + 1f;
+                + plot.WalkoutLength / Mathf.Max(.10f, enemy.Speed) + 1f;
             return;
         }
     }
@@ -318,7 +318,7 @@ public sealed partial class BattleSimulation
             for (var step = 1; step <= 6; step++)
             {
                 var point = Vector3.Lerp(boss.Position, site.Position, step / 6f);
-                point.y = map.GroundHeight(point) + RangerBurnFraction;
+                point.y = map.GroundHeight(point) + .10f;
                 AddEffect(point, point, crackle, .6f, 1.6f, 1, true, effectIndex: effectIndex,
                           effectSpriteControlsTiming: true);
             }

@@ -94,7 +94,7 @@ namespace Pritanor
             aim = default; siteId = -1; float best = float.NegativeInfinity;
             foreach (var site in Outposts.States) if (site.Targetable && site.UnlockWave <= WaveNumber) { float distance = FlatDistance(site.Position, enemy.Position); if (distance > 34f) continue; float score = 150f - distance; if (score > best) { best = score; aim = site.Position; siteId = site.Id; } }
             foreach (DefenderState squad in Defenders) { if (!squad.Alive || IsFriendlyFlying(squad.Squad.Kind) || FlatSqr(squad.Position, enemy.Position) > (34f + squad.MemberReach) * (34f + squad.MemberReach)) continue; foreach (MemberCombatState member in squad.Members) { if (!member.Alive || member.FrozenForWave) continue; float distance = FlatDistance(member.Position, enemy.Position); if (distance > 34f) continue; float score = (IsMelee(squad.Squad.Kind) ? 0f : 100f) - distance; if (score > best) { best = score; aim = member.Position; siteId = -1; } } }
-            if (float.IsNegativeInfinity(best)) return false; aim.y = map.GroundHeight(aim) + RangerBurnFraction; return true;
+            if (float.IsNegativeInfinity(best)) return false; aim.y = map.GroundHeight(aim) + .10f; return true;
         }
         public static float OrcCatapultArmAngle(EnemyState enemy, float clock)
         {

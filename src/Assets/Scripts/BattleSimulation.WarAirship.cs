@@ -135,7 +135,7 @@ namespace Pritanor
                 Vector3 direction =
                     Quaternion.Euler(0f, turn, 0f) * heading.normalized;
                 float probe = Mathf.Min(
-                    travel, Mathf.Max(RangerBurnFraction, heading.magnitude));
+                    travel, Mathf.Max(.10f, heading.magnitude));
                 Vector3 candidate = orc.Position;
                 for (int adjustment = 0; adjustment < 5; adjustment++)
                 {
@@ -384,7 +384,7 @@ namespace Pritanor
                 }
                 if (target == null || warAirshipShells.Count >= 20) continue;
                 Vector3 to = target.Position;
-                to.y = map.GroundHeight(to) + RangerBurnFraction;
+                to.y = map.GroundHeight(to) + .10f;
                 Vector3 from = WarAirshipDeckMuzzle(ship, side);
                 int before = Effects.Count;
                 AddEffect(from, to, Amber, 1.8f, 2.6f, 0, false, -1,

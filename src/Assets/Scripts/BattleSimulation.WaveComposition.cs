@@ -233,7 +233,7 @@ namespace Pritanor
         public static int WaveSize(int wave, int players = 2) { int total = 0; foreach (int c in SoloCounts(wave, players)) total += c; return total * Mathf.Clamp(players, 1, 4); }
         private static float VeteranShare(int wave)
         {
-            return wave < 6 ? 0f : wave < 10 ? 0.04f + (wave - 6) * 0.015f : Mathf.Lerp(RangerBurnFraction, .32f, (Mathf.Clamp(wave, 10, 25) - 10) / 15f);
+            return wave < 6 ? 0f : wave < 10 ? 0.04f + (wave - 6) * 0.015f : Mathf.Lerp(.10f, .32f, (Mathf.Clamp(wave, 10, 25) - 10) / 15f);
         }
         private static float ChampionShare(int wave)
         {

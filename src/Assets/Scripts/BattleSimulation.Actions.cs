@@ -161,7 +161,7 @@ namespace Pritanor
             {foreach(BoneRemnant bone in raise.Bones)bone.Claimed=false;
                 foreach(int id in raise.Effects)Effects.RemoveAll(e=>e.Id==id);return false;}
             knight.CreaturePhase=DeathRaisePhase;knight.ChannelUntil=raise.At;
-            knight.NextDeathRaise=Elapsed+WarAirshipOrbitRadius;
+            knight.NextDeathRaise=Elapsed+22f;
             knight.TelegraphPosition=knight.Position;
             MarkEnemyAttack(knight,knight.Position,4f);deathRaises.Add(raise);
             EventMessage="BONES STIRRING — kill or stun the Death Knight before its resurrection finishes.";
@@ -214,7 +214,7 @@ namespace Pritanor
                 defender.Position.z<zLimit&&NearAirshipRoad(road,defender.Position))zLimit=defender.Position.z;
             foreach(var outpost in Outposts.States)if(outpost.Built&&outpost.Targetable&&outpost.UnlockWave<=WaveNumber&&
                 outpost.Position.z<zLimit&&NearAirshipRoad(road,outpost.Position))zLimit=outpost.Position.z;
-            float target=Mathf.Clamp(zLimit+WarAirshipOrbitRadius,-155f,105f);
+            float target=Mathf.Clamp(zLimit+22f,-155f,105f);
             float best=float.MaxValue;int segment=-1;
             for(int i=1;i<road.Length-1;i++)
             {Vector3 point=road[i];if(point.z<-180f||point.z>108f)continue;

@@ -256,7 +256,7 @@ public sealed partial class BattleSimulation
             var facing = target - flyer.Position;
             flyer.Facing = Mathf.MoveTowardsAngle(flyer.Facing,
                 Mathf.Atan2(facing.x, facing.z) * Mathf.Rad2Deg,
-                WarAirshipOrbitRadius * dt);
+                22f * dt);
         }
         else Face(flyer, target);
         flyer.Position = Vector3.MoveTowards(flyer.Position, target, EffectiveSpeed(flyer) * dt);

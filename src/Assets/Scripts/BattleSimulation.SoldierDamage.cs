@@ -52,7 +52,7 @@ namespace Pritanor
                     p.From=p.Source.Position+Vector3.up*(kind==EnemyKind.Orc?1.3f:1.8f);
                     if(kind==EnemyKind.SkeletonArcher||kind==EnemyKind.FallenRanger)p.From=p.Source.Position+Quaternion.Euler(0,p.Source.Facing,0)*new Vector3(-.52f,1.05f,.9f)*(.95f*EnemyVisualScale(p.Source.Star)*Mathf.Max(1,p.Source.ContractScale));
                     if(p.Member.Alive)p.Landing=p.Member.Position+Vector3.up;
-                    float distance=FlatDistance(p.From,p.Landing);float flightTime=kind==EnemyKind.SkeletonArcher||kind==EnemyKind.FallenRanger?Mathf.Clamp(distance/WarAirshipOrbitRadius,.35f,1.1f):kind==EnemyKind.OrcShaman?Mathf.Clamp(distance/20f,.45f,1.35f):kind==EnemyKind.BlightHurler?Mathf.Clamp(distance/18f,.7f,1.15f):Mathf.Clamp(distance/20f,.35f,.75f);
+                    float distance=FlatDistance(p.From,p.Landing);float flightTime=kind==EnemyKind.SkeletonArcher||kind==EnemyKind.FallenRanger?Mathf.Clamp(distance/22f,.35f,1.1f):kind==EnemyKind.OrcShaman?Mathf.Clamp(distance/20f,.45f,1.35f):kind==EnemyKind.BlightHurler?Mathf.Clamp(distance/18f,.7f,1.15f):Mathf.Clamp(distance/20f,.35f,.75f);
                     p.Released=true;p.ImpactAt=Elapsed+flightTime;ObserveIncomingFire(p.Squad,p.Source);
                     AddEffect(p.From,p.Landing,c,flightTime,kind==EnemyKind.BlightHurler?.55f:.25f,0,false,-1,default,1,effectKind,false,1,kind==EnemyKind.Orc?1:0);p.EffectId=Effects.Count>0?Effects[Effects.Count-1].Id:-1;enemyProjectiles[i]=p;
                     continue;

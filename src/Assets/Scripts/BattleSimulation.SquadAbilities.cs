@@ -382,7 +382,7 @@ namespace Pritanor
         }
 
         public static float SapperFlightTime(Vector3 from, Vector3 to) => Mathf.Clamp(FlatDistance(from, to) / 14f, 0.55f, .85f);
-        public static float SiegeFlightTime(UnitKind kind, Vector3 from, Vector3 to) => kind == UnitKind.DwarfGyrocopter ? Mathf.Clamp(FlatDistance(from, to) / WarAirshipOrbitRadius, 0.45f, .85f)
+        public static float SiegeFlightTime(UnitKind kind, Vector3 from, Vector3 to) => kind == UnitKind.DwarfGyrocopter ? Mathf.Clamp(FlatDistance(from, to) / 22f, 0.45f, .85f)
             : kind == UnitKind.MortarBattery ? Mathf.Clamp(FlatDistance(from, to) / 16f, 0.65f, 1.3f) : Mathf.Clamp(FlatDistance(from, to) / 24f, 0.3f, 0.8f);
         private bool QueueSiege(DefenderState source, MemberCombatState member, EnemyState target, float damage, bool ability = false)
         {

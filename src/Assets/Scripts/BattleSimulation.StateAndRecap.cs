@@ -180,7 +180,7 @@ namespace Pritanor
         public int PendingSapperBombs { get { return sapperBombs.Count; } }
         public static float ScoutRifleRange(int wave, bool highGround = false, float bonus = 0f)
         {
-            return (WarAirshipOrbitRadius + bonus + (highGround ? 4f : 0f)) * WaveCatalog.FriendlyRangeMultiplier(wave);
+            return (22f + bonus + (highGround ? 4f : 0f)) * WaveCatalog.FriendlyRangeMultiplier(wave);
         }
         public float ScoutRifleRange(DefenderState d)
         {

@@ -346,7 +346,7 @@ namespace Pritanor
             if (toBarrier.sqrMagnitude > .01f)
                 ship.Facing = Mathf.MoveTowardsAngle(ship.Facing,
                     Mathf.Atan2(toBarrier.x, toBarrier.z) * Mathf.Rad2Deg,
-                    WarAirshipOrbitRadius * dt);
+                    22f * dt);
             ship.Position = Vector3.MoveTowards(
                 ship.Position, barrier, EffectiveSpeed(ship) * dt);
             ship.Position.y = Mathf.Max(
@@ -432,7 +432,7 @@ namespace Pritanor
             if (gaze.sqrMagnitude > .000001f)
                 ship.Facing = Mathf.MoveTowardsAngle(ship.Facing,
                     Mathf.Atan2(gaze.x, gaze.z) * Mathf.Rad2Deg,
-                    WarAirshipOrbitRadius * dt);
+                    22f * dt);
             ship.Position = next;
         }
 

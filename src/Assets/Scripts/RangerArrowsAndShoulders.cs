@@ -459,7 +459,7 @@ namespace Pritanor
             ShoulderWalker walker;
             if (!shoulderWalkers.TryGetValue(enemy, out walker))
             {
-                if (shoulderWalkers.Count >= MaxScheduledEnemies)
+                if (shoulderWalkers.Count >= 6000)
                     return false;
                 walker = new ShoulderWalker
                 {

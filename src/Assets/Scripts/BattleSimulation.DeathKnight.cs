@@ -185,7 +185,7 @@ namespace Pritanor
             DefenderTarget target = TrollTarget(knight);
             if (target.Member == null) { MoveGround(knight, dt); return; }
             Face(knight, target.Member.Position);
-            if (target.Distance > WhirlwindRadius) { Vector3 approach = Vector3.MoveTowards(knight.Position, target.Member.Position, EffectiveSpeed(knight) * dt); float g = map.GroundHeight(approach); if (Mathf.Abs(g - knight.Position.y) <= .45f) { approach.y = g; knight.Position = approach; } else { knight.MeleeTargetMemberId = -1; MoveGround(knight, dt); } return; }
+            if (target.Distance > 2.35f) { Vector3 approach = Vector3.MoveTowards(knight.Position, target.Member.Position, EffectiveSpeed(knight) * dt); float g = map.GroundHeight(approach); if (Mathf.Abs(g - knight.Position.y) <= .45f) { approach.y = g; knight.Position = approach; } else { knight.MeleeTargetMemberId = -1; MoveGround(knight, dt); } return; }
             if (knight.Cooldown > 0f) return;
             knight.Cooldown = 2.2f; knight.TelegraphPosition = target.Member.Position; knight.ChannelUntil = Elapsed + .55f; MarkEnemyAttack(knight, knight.TelegraphPosition);
         }

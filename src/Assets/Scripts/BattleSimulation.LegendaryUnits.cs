@@ -445,7 +445,7 @@ public sealed partial class BattleSimulation
             {
                 if (ReferenceEquals(friend, member) || !friend.Alive || friend.FrozenForWave) continue;
                 var distance = FlatSqr(friend.Position, member.Position);
-                if (distance > WarAirshipRange) continue;
+                if (distance > 36f) continue;
                 var index = 1; while (index < ironrootFriends.Count)
                 {
                     var other = ironrootFriends[index];

@@ -299,7 +299,7 @@ namespace Pritanor
                             At = Elapsed + arc,
                             Radius = impactRadius,
                             Damage = (bombard ? 30 : 14) * CouncilModel.StarScale(ship.Star),
-                            FortDamage = (bombard ? 210 : IronrootCleaveSequence)
+                            FortDamage = (bombard ? 210 : 85)
                                 * CouncilModel.StarScale(ship.Star)
                         });
                         ObserveIncomingAreaFire(ship, to, impactRadius);

@@ -81,7 +81,7 @@ namespace Pritanor
                 DamageSoldier(target.Squad, member, 8f * CouncilModel.StarScale(wurm.Star), true);
                 if (!member.Alive ||
                     wurmEruptionReadyAt.TryGetValue(member, out float ready) && Elapsed < ready ||
-                    wurmEruptionReadyAt.Count >= LocalArrowEffectLimit && !wurmEruptionReadyAt.ContainsKey(member)) continue;
+                    wurmEruptionReadyAt.Count >= 4096 && !wurmEruptionReadyAt.ContainsKey(member)) continue;
                 wurmEruptionReadyAt[member] = Elapsed + 4f;
                 member.StunnedUntil = Mathf.Max(member.StunnedUntil, Elapsed + WurmEruptionStun);
                 member.AttackUntil = member.CastUntil = member.LungeUntil = Elapsed;

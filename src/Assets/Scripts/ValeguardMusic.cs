@@ -245,7 +245,7 @@ namespace Pritanor
                 if (!enemy.Flying) raiders++;
                 if (enemy.Kind == EnemyKind.Warboss || enemy.Kind == EnemyKind.FrostDrake) boss = 1;
                 else if (enemy.Kind == EnemyKind.Ram) boss = Mathf.Max(boss, .7f);
-                else if (enemy.Kind == EnemyKind.Troll) trolls += CombatVolume;
+                else if (enemy.Kind == EnemyKind.Troll) trolls += .25f;
                 else if (enemy.Kind == EnemyKind.OrcBrute) trolls += .14f;
                 if (enemy.ContractWave > 0 && enemy.ContractScale > 1.4f) boss = 1;
             }

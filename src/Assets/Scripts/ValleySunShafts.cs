@@ -111,7 +111,7 @@ namespace Pritanor
         // map's own layer that rejects any hit on the map's children.
         bool ClearToSky(Vector3 end, Vector3 start)
         {
-            for (int i = 1; i <= MaxShafts; i++)
+            for (int i = 1; i <= 12; i++)
             {
                 var p = Vector3.Lerp(end, start, i / 12f);
                 if (p.y < map.GroundHeight(p) + 1.2f) return false;

@@ -111,7 +111,7 @@ namespace Pritanor
                     Line(start, p, width, WithAlpha(stone, flare * .85f), toLocal);
                     Line(start, p, width * .34f, new Color(.94f, .98f, 1, flare), toLocal);
                     if (gold && segment % 4 == 0 && segment < segments) {
-                        var branch = p + new Vector3((segment % 8 == 0 ? 1 : -1) * SilverLifetime, -height * .18f, .5f);
+                        var branch = p + new Vector3((segment % 8 == 0 ? 1 : -1) * 2.4f, -height * .18f, .5f);
                         Line(p, branch, .09f, WithAlpha(stone, flare * .65f), toLocal);
                     }
                     start = p;
@@ -138,7 +138,7 @@ namespace Pritanor
             }
             if (age > .2f) {
                 float appear = Mathf.SmoothStep(0, 1, Mathf.Clamp01((age - .2f) / .65f));
-                float starRadius = gold ? .78f : .58f, spacing = starRadius * SilverLifetime, rise = 2.9f + appear * (gold ? 2.2f : 1.5f);
+                float starRadius = gold ? .78f : .58f, spacing = starRadius * 2.4f, rise = 2.9f + appear * (gold ? 2.2f : 1.5f);
                 for (int s = 0; s < burst.star; s++) Star(ground + new Vector3((s - (burst.star - 1) * .5f) * spacing, rise, 0), starRadius, WithAlpha(stone, health * .88f), toLocal);
             }
         }

@@ -166,7 +166,7 @@ namespace Pritanor
         {
             for (int star = 2; star <= 3; star++)
             {
-                if (ranks[star] > Rows) crowded[star] = true;
+                if (ranks[star] > 18) crowded[star] = true;
                 else if (ranks[star] <= 12) crowded[star] = false;
             }
         }

@@ -455,7 +455,7 @@ namespace Pritanor
 
         public float FrontierLength(int wave)
         {
-            wave = Mathf.Clamp(wave, 1, RouteCount);
+            wave = Mathf.Clamp(wave, 1, 10);
             if (wave <= 4) return Mathf.Lerp(120f, 160f, (wave - 1) / 3f);
             if (wave <= 7) return Mathf.Lerp(160f, 220f, (wave - 4) / 3f);
             return Mathf.Lerp(220f, longestRoute + 1f, (wave - 7) / 3f);

@@ -293,7 +293,7 @@ namespace Pritanor
                 {
                     var inside = previousInside ? previous.point : current.point;
                     var outside = previousInside ? current.point : previous.point;
-                    for (int iteration = 0; iteration < RouteCount; iteration++)
+                    for (int iteration = 0; iteration < 10; iteration++)
                     {
                         var middle = (inside + outside) * .5f;
                         if (MainRoadDistance(middle) >= 2.45f) inside = middle; else outside = middle;

@@ -75,7 +75,7 @@ namespace Pritanor
                 Flaming = flaming
             });
             AddEffect(from, impact, Amber, flight, 0.12f, 0, false, -1, new Vector3(height, 0f, 0f), 1, 1,
-                flaming, 1f, 41, source.Squad.Star, null);
+                flaming, 1f, RangerFlightSequence, source.Squad.Star, null);
             return true;
         }
 
@@ -202,7 +202,7 @@ namespace Pritanor
                     abilitySourceKind = previousSourceKind;
                 }
                 AddEffect(arrow.From, arrow.Impact, Amber, hit ? 0.28f : 0.8f, 0.12f, 1, false, -1,
-                    default(Vector3), 1, 1, arrow.Flaming, 1f, hit ? 42 : 43, arrow.Source.Squad.Star, null);
+                    default(Vector3), 1, 1, arrow.Flaming, 1f, hit ? RangerHitSequence : RangerMissSequence, arrow.Source.Squad.Star, null);
             }
         }
 

@@ -342,16 +342,16 @@ namespace Pritanor
             {
                 downed = new DownedPose { Position = PresentationPosition(member.Id, member.Position), Facing = PresentationFacing(member.Id, member.Facing), Time = elapsed };
                 downedPoses[member.Id] = downed;
-                if (gyrocopterCrashes.Count < 32)
+                if (gyrocopterCrashes.Count < MaxGyrocopterCrashes)
                     gyrocopterCrashes[member.Id] = CreateGyrocopterCrash(downed, member.Id, scale);
             }
             float growAge = Mathf.Max(0f, elapsed - downed.Time);
-            if (growAge >= 7f)
+            if (growAge >= GyrocopterCrashLifetime)
             {
                 gyrocopterCrashes.Remove(member.Id);
                 return;
             }
-            float fade = Mathf.Clamp01(7f - growAge), renderScale = scale * fade;
+            float fade = Mathf.Clamp01(GyrocopterCrashLifetime - growAge), renderScale = scale * fade;
             if (!gyrocopterCrashes.TryGetValue(member.Id, out GyrocopterCrash crash))
             {
                 Quaternion wreckRotation = Quaternion.Euler(24f, downed.Facing, 78f);

@@ -214,7 +214,7 @@ namespace Pritanor
                 GroundThreat(mark,radius,5,32);
                 if(ship.CreaturePhase==1)
                 {
-                    float f=Mathf.Clamp01(1-(ship.CreaturePhaseUntil-clock)/2.6f);
+                    float f=Mathf.Clamp01(1-(ship.CreaturePhaseUntil-clock)/BattleSimulation.WarAirshipWindup);
                     GroundThreat(mark,Mathf.Lerp(radius,.45f,f),10,24);
                 }
             }

@@ -331,7 +331,7 @@ namespace Pritanor
                 ship.AttackFacing = aimAngle - (WarAirshipBombard(ship)
                     ? 0f : ship.Lane * 90f);
                 ship.CreaturePhase = 1;
-                ship.ChannelUntil = ship.CreaturePhaseUntil = Elapsed + 2.6f;
+                ship.ChannelUntil = ship.CreaturePhaseUntil = Elapsed + WarAirshipWindup;
                 EventMessage = "THE IRON TEMPEST — "
                     + (WarAirshipBombard(ship)
                         ? "BOW BOMBARD" : "BROADSIDE VOLLEY")

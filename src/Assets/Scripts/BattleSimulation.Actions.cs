@@ -147,7 +147,7 @@ namespace Pritanor
         {   if(knight.CreaturePhase==DeathRaisePhase)return true;
             if(Elapsed<knight.NextDeathRaise||knight.ChannelUntil>0f||knight.AttackUntil>Elapsed)return false;
             knight.NextDeathRaise=Elapsed+1f;if(deathRaises.Count>=24)return false;
-            var raise=new DeathRaise{Knight=knight,At=Elapsed+4f};
+            var raise=new DeathRaise{Knight=knight,At=Elapsed+DeathRaiseWindup};
             foreach(BoneRemnant bone in boneRemnants)
                 if(bone.Claimed||bone.Expires<=Elapsed||FlatSqr(bone.Fallen.Position,knight.Position)>256f)continue;
                 else{raise.Bones.Add(bone);if(raise.Bones.Count==8)break;}

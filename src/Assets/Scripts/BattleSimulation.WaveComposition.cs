@@ -94,7 +94,7 @@ namespace Pritanor
                 counts[best]++;
                 remainders[best] = -1f;
             }
-            if (wave == 2) ExactIntroCount(entries, counts, EnemyKind.Orc, (int)16);
+            if (wave == 2) ExactIntroCount(entries, counts, EnemyKind.Orc, 16);
             if (wave == 4)
             {
                 ExactIntroCount(entries, counts, EnemyKind.BlightHurler, 2);
@@ -102,7 +102,7 @@ namespace Pritanor
             }
             if (wave == 5)
             {
-                ExactIntroCount(entries, counts, EnemyKind.Phalanx, (int)16);
+                ExactIntroCount(entries, counts, EnemyKind.Phalanx, 16);
                 ExactIntroCount(entries, counts, EnemyKind.OrcShaman, 3);
             }
             if (wave == 6) ExactIntroCount(entries, counts, EnemyKind.Wurm, 2);
@@ -115,7 +115,7 @@ namespace Pritanor
         }
         private static Entry[] WaveEntries(int wave)
         {
-            if (wave == TimberBossWave) return new[] { E(EnemyKind.Orc, 100), E(EnemyKind.Phalanx, 65), E(EnemyKind.OrcBrute, 12), E(EnemyKind.OrcShaman, (int)24), E(EnemyKind.Warboss, 5), E(EnemyKind.Charger, 18) };
+            if (wave == TimberBossWave) return new[] { E(EnemyKind.Orc, 100), E(EnemyKind.Phalanx, 65), E(EnemyKind.OrcBrute, 12), E(EnemyKind.OrcShaman, 24), E(EnemyKind.Warboss, 5), E(EnemyKind.Charger, 18) };
             Entry[] entries = Waves[wave - 1];
             if (wave >= 5 && wave != 12)
             {

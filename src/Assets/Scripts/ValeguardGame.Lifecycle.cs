@@ -179,10 +179,10 @@ namespace Pritanor
                 float speed = Time.unscaledDeltaTime * view.orthographicSize * 0.9f;
                 Vector3 forward = view.transform.right; forward.y = 0; forward.Normalize();
                 Vector3 upOnGround = Vector3.ProjectOnPlane(view.transform.up, Vector3.up).normalized;
-                int streafe = Input.GetKey(KeyCode.D) || Input.GetKey(KeyCode.RightArrow) ? 1 : Input.GetKey(KeyCode.A) || Input.GetKey(KeyCode.LeftArrow) ? -1 : 0;
+                int strafe = Input.GetKey(KeyCode.D) || Input.GetKey(KeyCode.RightArrow) ? 1 : Input.GetKey(KeyCode.A) || Input.GetKey(KeyCode.LeftArrow) ? -1 : 0;
                 int advance = Input.GetKey(KeyCode.W) || Input.GetKey(KeyCode.UpArrow) ? 1 : Input.GetKey(KeyCode.S) || Input.GetKey(KeyCode.DownArrow) ? -1 : 0;
                 if (Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift)) speed *= 2f;
-                cameraFocus += (forward * streafe + upOnGround * advance) * speed;
+                cameraFocus += (forward * strafe + upOnGround * advance) * speed;
                 Vector2 mouse = new Vector2(Input.mousePosition.x * 1600f / Screen.width, (Screen.height - Input.mousePosition.y) * 1000f / Screen.height);
                 bool worldHover = view.pixelRect.Contains(Input.mousePosition) &&
                     (Council.Phase != Phase.Council || PlanningMapPointerAllowed(mouse) &&

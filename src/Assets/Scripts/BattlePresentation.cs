@@ -400,7 +400,7 @@ namespace Pritanor
             {
                 float t = age / .6f;
                 Particle(10, impactCenter + Vector3.up * .55f, Vector3.one * (1.4f * (1f - t)) * scale, null);
-                for (int i = 0; i < MaxDetailedGyrocopterCrashes; i++)
+                for (int i = 0; i < 12; i++)
                 {
                     float angle = i * 2.39996f;
                     Vector3 local = new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * (.3f + t * 2.2f);

@@ -56,6 +56,9 @@ namespace Valeguard.Tests
                 Vector3 focus = map.CouncilFocus(wave);
                 Assert.True(OnMap(focus) && CanyonTerrain.WithinCombatGroundBounds(focus), "focus " + wave + " " + focus);
             }
+            // Ground toward the blighted south wears its decay tier's colour, not the pristine one.
+            var materials = map.GetComponentsInChildren<MeshRenderer>(true).Select(r => r.sharedMaterial).ToList();
+            Assert.NotEqual(materials.First(m => m.name == "Canyon ground").color, materials.First(m => m.name == "Canyon ground_blight4").color);
         }
 
         [Fact]

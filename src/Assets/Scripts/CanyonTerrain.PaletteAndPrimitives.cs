@@ -45,6 +45,8 @@ namespace Pritanor
                     if (palette.ContainsKey(tierName)) continue;
                     var clone = new Material(source.Value); clone.name = "Canyon " + tierName;
                     clone.enableInstancing = true;
+                    Color decay = Color.Lerp(source.Value.color, Color.Lerp(palette["char"].color, palette["blightCrack"].color, (tier - 1) / 3f), tier / 5f);
+                    clone.color = decay; if (clone.HasProperty("_BaseColor")) clone.SetColor("_BaseColor", decay);
                     palette.Add(tierName, clone);
                 }
             }
